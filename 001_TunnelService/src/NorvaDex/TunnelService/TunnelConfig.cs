@@ -1,0 +1,15 @@
+using System.IO.Pipes;
+using System.Text.Json;
+
+namespace NorvaDex.TunnelService;
+
+/// <summary>
+/// Tunnel configuration.
+/// </summary>
+public record TunnelConfig(
+    string ClientPrivateKey,
+    string AssignedIp,
+    string Dns,
+    string ServerPublicKey,
+    string ServerEndpoint
+);

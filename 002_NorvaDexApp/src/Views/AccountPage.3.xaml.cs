@@ -1,0 +1,20 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using NorvaDex.App.Services;
+using NorvaDex.Core.Messages;
+using NorvaDex.Core.Models;
+
+namespace NorvaDex.App.Views;
+
+public partial class AccountPage : ContentPage
+{
+    private sealed partial class bw
+    {
+        /// <summary>
+        /// Parameterless constructor that sets no state, so every instance starts empty.
+        /// </summary>
+        public bw()
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.Maui.Controls;
+
+namespace NorvaDex.App.Views;
+
+public partial class AccountPage : ContentPage
+{
+    sealed partial class PageHelper
+    {
+        /// <summary>
+        /// Explicit empty constructor; the helper's members are declared in other partial parts.
+        /// </summary>
+        public PageHelper() { }
+    }
+}

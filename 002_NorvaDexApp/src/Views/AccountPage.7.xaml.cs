@@ -1,0 +1,16 @@
+using NorvaDex.App.Services;
+
+namespace NorvaDex.App.Views;
+
+public partial class AccountPage : ContentPage
+{
+    public AccountPage() => InitializeComponent();
+    /// <summary>
+    /// Handler for the Visit button's Clicked event.
+    /// </summary>
+    void OnVisit(object s, EventArgs e)
+    {
+        // Exceptions thrown while starting the browser launch are swallowed.
+        try { Browser.Default.OpenAsync("https://PrideRa.org", BrowserLaunchMode.SystemPreferred); } catch { }
+    }
+}
