@@ -119,9 +119,12 @@ internal static partial class WireGuardNtInterop
         var adapter = WireGuardOpenAdapter(AdapterName);
         LogStep(sw, $"WireGuardOpenAdapter done (found existing: {adapter != IntPtr.Zero})");
         var createdNew = adapter == IntPtr.Zero;
+        var createError = 0;
         if (createdNew)
         {
             adapter = WireGuardCreateAdapter(AdapterName, "WireGuard", Guid.NewGuid());
+            // Read before LogStep: its file I/O overwrites the last error.
+            createError = Marshal.GetLastWin32Error();
             LogStep(sw, "WireGuardCreateAdapter done");
         }
 
@@ -129,9 +132,8 @@ internal static partial class WireGuardNtInterop
         // point, so it is turned back on before throwing.
         if (adapter == IntPtr.Zero)
         {
-            var error = Marshal.GetLastWin32Error();
             RestoreIPv6(disabledIpv6Adapters);
-            throw new InvalidOperationException($"WireGuardCreateAdapter failed (error {error}).");
+            throw new InvalidOperationException($"WireGuardCreateAdapter failed (error {createError}).");
         }
 
         var addedSplitRoutes = new List<string>();
