@@ -12,7 +12,7 @@ namespace NorvaDex.App.Services;
 /// </summary>
 public class ApiClient
 {
-    private const string ApiBaseUrl = "https://api.tunnelservice.example";
+    private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("NORVADEX_API_URL") ?? "https://api.tunnelservice.example";
 
     /// <summary>
     /// Web defaults give camelCase property names and case-insensitive reading for responses.
@@ -547,7 +547,7 @@ public class ApiClient
         return await ReadJsonAsync<List<PromoCodeRow>>(response);
     }
 
-    public async Task AdminCreatePromoCodeAsync(string code, int amountCents, int? maxRedemptions, DateTimeOffset? expiresAt)
+    public async Task AdminCreatePromoCodeAsync(string? code, int amountCents, int? maxRedemptions, DateTimeOffset? expiresAt)
     {
         await AttachAuthAsync();
         // The named request record serializes with web defaults. A null maxRedemptions or

@@ -11,6 +11,7 @@ public class ConnectionDiagnosticsService
     // The client's own timeout is disabled; each check applies its own deadline through a
     // linked CancellationTokenSource instead.
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
+    private static readonly Uri ConnectivityCheckUrl = new(Environment.GetEnvironmentVariable("NORVADEX_CONNECTIVITY_CHECK_URL") ?? "https://connectivity-check.example/");
     private static readonly TimeSpan InternetCheckTimeout = TimeSpan.FromSeconds(8);
     private static readonly TimeSpan GatewayCheckTimeout = TimeSpan.FromSeconds(20);
     private static readonly TimeSpan DnsCheckTimeout = TimeSpan.FromSeconds(8);
@@ -57,7 +58,7 @@ public class ConnectionDiagnosticsService
         {
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(InternetCheckTimeout);
-            using var response = await Http.GetAsync("https://connectivity-check.example/", timeoutCts.Token);
+            using var response = await Http.GetAsync(ConnectivityCheckUrl, timeoutCts.Token);
             return response.IsSuccessStatusCode
                 ? new("Internet access", true, "Reachable.")
                 : new("Internet access", false, $"Got an unexpected response (HTTP {(int)response.StatusCode}).");
@@ -108,7 +109,7 @@ public class ConnectionDiagnosticsService
             {
                 using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeoutCts.CancelAfter(DnsCheckTimeout);
-                var addresses = await Dns.GetHostAddressesAsync("connectivity-check.example", timeoutCts.Token);
+                var addresses = await Dns.GetHostAddressesAsync(ConnectivityCheckUrl.Host, timeoutCts.Token);
                 return addresses.Length > 0
                     ? new("DNS resolution", true, "Domain names are resolving normally.")
                     : new("DNS resolution", false, "Resolved to nothing - DNS may be misconfigured.");

@@ -16,7 +16,7 @@ public class NetworkMonitorService
     {
         // This makes Start idempotent, so a second call never registers a second callback.
         if (_callback != null) return; // already watching
-        _connectivityManager = (ConnectivityManager?)Application.Context.GetSystemService(Android.Content.Context.ConnectivityService);
+        _connectivityManager = (ConnectivityManager?)Android.App.Application.Context.GetSystemService(Android.Content.Context.ConnectivityService);
         if (_connectivityManager == null) return;
         // The lambda reads NetworkChanged each time it fires, so handlers added after Start still
         // get notified.

@@ -12,7 +12,7 @@ namespace NorvaDex.App.Services;
 /// </summary>
 public class TunnelManager
 {
-    private const string PreflightTargetHost = "www.gstatic.com";
+    private static readonly string PreflightTargetHost = Environment.GetEnvironmentVariable("NORVADEX_PREFLIGHT_HOST") ?? "www.gstatic.com";
     private const int PreflightTargetPort = 443;
 
     // Shared, process-wide tunnel state; a fresh backend/tunnel pair is

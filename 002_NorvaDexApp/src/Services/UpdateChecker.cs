@@ -9,7 +9,7 @@ namespace NorvaDex.App.Services;
 /// </summary>
 public class UpdateChecker
 {
-    private const string LatestJsonUrl = "https://updates.example/downloads/latest-android.json";
+    private static readonly string LatestJsonUrl = Environment.GetEnvironmentVariable("NORVADEX_UPDATE_MANIFEST_URL") ?? "https://updates.example/downloads/latest-android.json";
 
     /// <summary>
     /// Returns update info if a newer version is available, or null if already

@@ -1,11 +1,8 @@
-using Android.Views.InputMethods;
 using Microsoft.Maui.Graphics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using NorvaDex.App.Models;
 using NorvaDex.App.Services;
-using NorvaDex.App.Services.Breach;
-using NorvaDex.App.Theming;
 using Debug = System.Diagnostics.Debug;
 
 namespace NorvaDex.App.Views;

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using NorvaDex.App.Services;
-using NorvaDex.Core.Messages;
-using NorvaDex.Core.Models;
 
 namespace NorvaDex.App.Views;
 

@@ -7,6 +7,11 @@ public partial class AccountPage : ContentPage
 {
     private sealed partial class FamilyMemberRowTemplate
     {
+        // The page whose handlers the row's buttons call and whose resources it reads.
+        private readonly AccountPage root;
+
+        internal FamilyMemberRowTemplate(AccountPage root) => this.root = root;
+
         /// <summary>
         /// Builds one row: the email sits above the status line in the star column, and two
         /// auto-width buttons on the right span both rows.

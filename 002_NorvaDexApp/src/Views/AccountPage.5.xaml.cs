@@ -1,10 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;
-using NorvaDex.App.Features.Family;
-using NorvaDex.App.Features.Speed;
-using NorvaDex.Core.Api;
-using NorvaDex.Core.Android;
-using NorvaDex.Core.Session;
 
 namespace NorvaDex.App.Views;
 

@@ -4,7 +4,6 @@ namespace NorvaDex.App.Views;
 
 public partial class AccountPage : ContentPage
 {
-    public AccountPage() => InitializeComponent();
     /// <summary>
     /// Handler for the Visit button's Clicked event.
     /// </summary>

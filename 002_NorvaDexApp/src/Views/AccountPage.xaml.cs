@@ -6,6 +6,96 @@ namespace NorvaDex.App.Views;
 
 public partial class AccountPage : ContentPage
 {
+    private readonly ApiClient _api;
+
+    public AccountPage(ApiClient api)
+    {
+        InitializeComponent();
+        _api = api;
+        FamilyMembersList.ItemTemplate = new DataTemplate(() => new FamilyMemberRowTemplate(this).LoadDataTemplate());
+    }
+
+    /// <summary>
+    /// Two-factor status, breach status and the family members load one after another, each in
+    /// its own try, so one failing call leaves the others shown.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        try
+        {
+            await LoadTwoFactorStatusAsync();
+        }
+        catch (Exception ex)
+        {
+            TwoFactorStatusLabel.Text = ex.Message;
+        }
+
+        try
+        {
+            var breach = await _api.GetBreachStatusAsync();
+            RenderBreachStatus(breach.Configured, breach.LastCheckedAt, breach.Breaches);
+        }
+        catch (Exception ex)
+        {
+            BreachSummaryLabel.Text = ex.Message;
+        }
+
+        await LoadFamilyMembersAsync();
+    }
+
+    /// <summary>
+    /// Only a family-plan owner manages members, so the section stays hidden for everyone else
+    /// and when the status can't be read.
+    /// </summary>
+    private async Task LoadFamilyMembersAsync()
+    {
+        try
+        {
+            var family = await _api.GetFamilyStatusAsync();
+            FamilySection.IsVisible = family.IsOwner;
+            if (family.IsOwner)
+                FamilyMembersList.ItemsSource = family.Members.Select(m => new FamilyMemberRowViewModel(m)).ToList();
+        }
+        catch
+        {
+            FamilySection.IsVisible = false;
+        }
+    }
+
+    private async void OnTogglePauseFamilyMemberClicked(object? sender, EventArgs e)
+    {
+        // Each row's buttons carry the row's member as their binding context.
+        if (sender is not Button { BindingContext: FamilyMemberRowViewModel member }) return;
+        try
+        {
+            if (member.IsPaused)
+                await _api.UnpauseFamilyMemberAsync(member.UserId);
+            else
+                await _api.PauseFamilyMemberAsync(member.UserId);
+            await LoadFamilyMembersAsync();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Couldn't update that member", ex.Message, "OK");
+        }
+    }
+
+    private async void OnRemoveFamilyMemberClicked(object? sender, EventArgs e)
+    {
+        if (sender is not Button { BindingContext: FamilyMemberRowViewModel member }) return;
+        if (!await DisplayAlert("Remove member", $"Remove {member.Email} from your family plan?", "Remove", "Cancel")) return;
+        try
+        {
+            await _api.RemoveFamilyMemberAsync(member.UserId);
+            await LoadFamilyMembersAsync();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Couldn't remove that member", ex.Message, "OK");
+        }
+    }
+
     /// <summary>
     /// When the check is not configured the button stays disabled; otherwise it is enabled, and the
     /// list shows only when there is a check date and at least one breach.

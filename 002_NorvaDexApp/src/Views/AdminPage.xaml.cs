@@ -253,7 +253,7 @@ public partial class AdminPage : ContentPage
             switch (choice)
             {
                 case "Fulfill":
-                    await Navigation.PushAsync(new FulfillDedicatedServerPage(_api, order.UserId, order.Email, isEdit: false));
+                    await Navigation.PushAsync(new FulfillDedicatedServerPage(_api, order.UserId, order.Email, isEdit: false, existing: null));
                     // Leave here instead of breaking out, so orders are not reloaded before the
                     // fulfil page has done anything.
                     return; // our OnAppearing reloads the orders when that page is popped
@@ -359,8 +359,8 @@ public partial class AdminPage : ContentPage
         {
             // Same dollars-to-cents conversion as balance adjustments: 4.99 becomes 499. A blank
             // or whitespace-only code goes up as null so the server generates one; any other code
-            // is trimmed first.
-            await _api.AdminCreatePromoCodeAsync(string.IsNullOrWhiteSpace(code) ? null : code.Trim(), (int)Math.Round(amountValue * 100), maxRedemptionsValue);
+            // is trimmed first. The code never expires: nothing here asks for an expiry date.
+            await _api.AdminCreatePromoCodeAsync(string.IsNullOrWhiteSpace(code) ? null : code.Trim(), (int)Math.Round(amountValue * 100), maxRedemptionsValue, expiresAt: null);
             await LoadPromoAsync();
         }
         catch (Exception ex)

@@ -7,7 +7,6 @@ namespace NorvaDex.App.Views;
 /// Logo mark: shield outline + check path drawn as native .NET MAUI Path elements,
 /// scaled together from the Size property (56 is the natural size).
 /// </summary>
-[XamlFilePath("Views\\LogoMark.xaml")]
 public partial class LogoMark : ContentView
 {
     /// <summary>

@@ -2,7 +2,6 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using NorvaDex.App.Models;
 using NorvaDex.App.Services;
-using NorvaDex.App.ViewModels;
 
 namespace NorvaDex.App.Views;
 
@@ -47,8 +46,7 @@ public partial class ServersPage : ContentPage
             var tunnelToken = await _api.GetThirdPartyProxyTokenAsync(row.Id);
             await _tunnelManager.ConnectThirdPartyProxyAsync(
                 new Socks5ProxyConfig(tunnelToken.RelayHost, tunnelToken.RelayPort,
-                    tunnelToken.RelayUsername, tunnelToken.Token, "Socks5"),
-                fallbackToDns: false);
+                    tunnelToken.RelayUsername, tunnelToken.Token, "Socks5"));
 
             _connectedProxyId = row.Id;
             row.IsConnected = true;
@@ -453,31 +451,28 @@ public partial class ServersPage : ContentPage
             return;
         }
 
-        var candidates = _rows.Where(r => r.IsConnectable).ToList();
+        var candidates = _rows.Where(r => r.IsActionEnabled).ToList();
         if (candidates.Count == 0)
         {
             await DisplayAlert("No servers available", "There are no servers your plan can connect to right now.", "OK");
             return;
         }
 
-        // Ping the Buffered servers when there are any, otherwise all candidates.
-        var bufferedCandidates = candidates.Where(r => r.ConnectionMode == "Buffered").ToList();
-        // Example: with three connectable servers of which one is Buffered, only that one is
-        // pinged and picked, even if the others might be faster.
-        var pingPool = bufferedCandidates.Count > 0 ? bufferedCandidates : candidates;
+        // All candidates are pinged: the server list carries no connection mode to narrow them by.
+        var pingPool = candidates;
 
         FastestButton.IsEnabled = false;
         try
         {
-            await Task.WhenAll(pingPool.Select(r => r.PingAsync()));
+            await Task.WhenAll(pingPool.Select(r => r.MeasurePingAsync()));
 
-            var reachable = pingPool.Where(r => r.LastPingMs is not null).ToList();
+            var reachable = pingPool.Where(r => r.PingMs is not null).ToList();
             // Servers under HighPingThresholdMs are preferred. If none qualify, the lowest ping
             // among all reachable servers is used instead. Unreachable servers, with a null ping,
             // are never chosen.
-            var underThreshold = reachable.Where(r => r.LastPingMs < HighPingThresholdMs).ToList();
+            var underThreshold = reachable.Where(r => r.PingMs < HighPingThresholdMs).ToList();
             var best = (underThreshold.Count > 0 ? underThreshold : reachable)
-                .OrderBy(r => r.LastPingMs)
+                .OrderBy(r => r.PingMs)
                 .FirstOrDefault();
 
             if (best is null)

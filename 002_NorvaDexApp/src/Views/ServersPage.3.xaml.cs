@@ -21,5 +21,11 @@ public partial class ServersPage : ContentPage
     /// </summary>
     private static readonly TimeSpan NetworkChangeSuppressionWindow = TimeSpan.FromSeconds(12);
 
-    private readonly record struct ConnectAttemptOutcome(bool Success, bool Canceled, string? Error);
+    private readonly record struct ConnectAttemptOutcome(bool Success, bool Canceled, string? Error = null);
+
+    /// <summary>
+    /// The fastest-server pick prefers servers under this ping; it matches the diagnostics'
+    /// "quite high" band (ConnectionDiagnosticsService, path to server).
+    /// </summary>
+    private const int HighPingThresholdMs = 250;
 }

@@ -1,11 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Maui.Controls;
-using NorvaDex.App.WireGuard;
 
 namespace NorvaDex.App.Views;
 
-[Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Views\\ServersPage.xaml")]
 public partial class ServersPage : ContentPage
 {
     private sealed partial class hv

@@ -1,5 +1,3 @@
-using NorvaDex.Core;
-
 namespace NorvaDex.App.Views;
 
 public partial class ServersPage : ContentPage

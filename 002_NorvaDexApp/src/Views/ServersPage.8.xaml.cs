@@ -1,6 +1,5 @@
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
-using NorvaDex.App.Controls;
 using NorvaDex.App.Services;
 
 namespace NorvaDex.App.Views;
@@ -12,9 +11,9 @@ public partial class ServersPage : ContentPage
     /// </summary>
     private sealed class ServerListItem
     {
-        public ServerSummaryDto? Server { get; init; }
+        public Models.ServerListItem? Server { get; init; }
 
-        public static ServerListItem FromServer(ServerSummaryDto server)
+        public static ServerListItem FromServer(Models.ServerListItem server)
         {
             return new ServerListItem { Server = server };
         }

@@ -579,7 +579,7 @@ public partial class ServersPage : ContentPage
                 _periodicDiagnosticsInFlight = true;
                 // A missing diagnostics source means the pass cannot be canceled by a later
                 // disconnect.
-                _ = RunDiagnosticsAndMaybeOfferFixAsync(interactive: true, _autoDiagnosticsCts?.Token ?? System.Threading.CancellationToken.None)
+                _ = RunDiagnosticsAndMaybeOfferFixAsync(silent: true, _autoDiagnosticsCts?.Token ?? System.Threading.CancellationToken.None)
                     .ContinueWith(_ => _periodicDiagnosticsInFlight = false, TaskScheduler.FromCurrentSynchronizationContext());
             }
         };

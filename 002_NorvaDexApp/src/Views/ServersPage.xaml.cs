@@ -69,6 +69,9 @@ public partial class ServersPage : ContentPage
     public ServersPage(ApiClient api, SecureStore secureStore, TunnelManager tunnelManager, UpdateChecker updateChecker, SpeedTestService speedTestService, ConnectionDiagnosticsService diagnosticsService, NetworkMonitorService networkMonitor, NetworkSafetyMonitor safetyMonitor)
     {
         InitializeComponent();
+        // The list rows are built in code (.8/.9), so their templates are attached here.
+        ServersList.ItemTemplate = CreateServerItemTemplate();
+        ThirdPartyProxyList.ItemTemplate = CreateThirdPartyProxyTemplate();
         _api = api;
         _secureStore = secureStore;
         _tunnelManager = tunnelManager;
@@ -311,7 +314,7 @@ public partial class ServersPage : ContentPage
         var updatedText = "unknown";
         try
         {
-            var context = Platform.AppContext;
+            var context = global::Android.App.Application.Context;
             var packageInfo = context.PackageManager!.GetPackageInfo(context.PackageName!, 0)!;
             // LastUpdateTime is in Unix milliseconds and is converted to local time for display.
             var installed = DateTimeOffset.FromUnixTimeMilliseconds(packageInfo.LastUpdateTime).LocalDateTime;

@@ -17,6 +17,8 @@ public partial class SettingsPage : ContentPage
 
     public SettingsPage(SecureStore secureStore, ApiClient api)
     {
+        // The nav bar is hidden because the page draws its own header with a back button.
+        Shell.SetNavBarIsVisible(this, false);
         InitializeComponent();
         _secureStore = secureStore;
         _api = api;
@@ -51,15 +53,30 @@ public partial class SettingsPage : ContentPage
             AdBlockRow.IsVisible = false;
         }
 
-        // The CIDR block-list section stays hidden; per-app exclusions and
-        // the battery optimization row are shown.
-        CidrSplitTunnelDivider.IsVisible = false;
-        CidrSplitTunnelSection.IsVisible = false;
+        // The tray options only apply on desktop idioms. The switches are still loaded when
+        // their rows are hidden.
+        var isDesktop = DeviceInfo.Idiom == DeviceIdiom.Desktop;
+        MinimizeToTrayDivider.IsVisible = MinimizeToTrayRow.IsVisible = isDesktop;
+        AlwaysStartMinimizedDivider.IsVisible = AlwaysStartMinimizedRow.IsVisible = isDesktop;
+        MinimizeToTraySwitch.IsToggled = await _secureStore.GetMinimizeToTrayOnCloseAsync();
+        AlwaysStartMinimizedSwitch.IsToggled = await _secureStore.GetAlwaysStartMinimizedAsync();
+
+        // The CIDR block-list section and per-app exclusions are shown; the status of the last
+        // save stays visible until the next OnAppearing hides it.
+        CidrSplitTunnelDivider.IsVisible = true;
+        CidrSplitTunnelSection.IsVisible = true;
+        SplitTunnelStatus.Text = string.Empty;
+        SplitTunnelStatus.IsVisible = false;
         PerAppSplitTunnelDivider.IsVisible = true;
         PerAppSplitTunnelRow.IsVisible = true;
         await RefreshExcludedAppsSummaryAsync();
-        BatteryOptimizationDivider.IsVisible = true;
-        BatteryOptimizationRow.IsVisible = true;
+
+        // The battery optimization row is shown only while the app is not yet exempt, so it
+        // hides once the exemption has been granted and the page appears again.
+        var context = Android.App.Application.Context;
+        var powerManager = (Android.OS.PowerManager)context.GetSystemService(Android.Content.Context.PowerService)!;
+        var needsBatteryExemption = !powerManager.IsIgnoringBatteryOptimizations(context.PackageName);
+        BatteryOptimizationDivider.IsVisible = BatteryOptimizationRow.IsVisible = needsBatteryExemption;
 
         _loaded = true;
     }
@@ -140,14 +157,24 @@ public partial class SettingsPage : ContentPage
         if (!_loaded)
             return;
         await _secureStore.SetScheduleEnabledAsync(e.Value);
+        // The pickers show 09:00 and 17:00 before any time is picked; storing what they show
+        // lets the main screen's schedule check act on those times too.
+        await SaveScheduleTimesAsync();
     }
 
     private async void OnScheduleTimePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (!_loaded || e.PropertyName != nameof(TimePicker.Time))
             return;
-        await _secureStore.SetScheduledConnectTimeAsync(ScheduleConnectTimePicker.Time.ToString("hh\\:mm"));
-        await _secureStore.SetScheduledDisconnectTimeAsync(ScheduleDisconnectTimePicker.Time.ToString("hh\\:mm"));
+        await SaveScheduleTimesAsync();
+    }
+
+    // Stored as "HH:mm" (hours 00-23), the form the main screen compares against the clock; a
+    // cleared picker (Time is null in MAUI 10) stores no time.
+    private async Task SaveScheduleTimesAsync()
+    {
+        await _secureStore.SetScheduledConnectTimeAsync(ScheduleConnectTimePicker.Time?.ToString("hh\\:mm") ?? "");
+        await _secureStore.SetScheduledDisconnectTimeAsync(ScheduleDisconnectTimePicker.Time?.ToString("hh\\:mm") ?? "");
     }
 
     // --- Native per-app exclusion picker (#83) ---
@@ -198,6 +225,7 @@ public partial class SettingsPage : ContentPage
 
         if (powerManager.IsIgnoringBatteryOptimizations(packageName))
         {
+            BatteryOptimizationDivider.IsVisible = BatteryOptimizationRow.IsVisible = false;
             await DisplayAlert(
                 "Already allowed",
                 "NorvaDex is already exempt from battery optimization.",
@@ -292,10 +320,39 @@ public partial class SettingsPage : ContentPage
 
     private async void OnSaveSplitTunnelClicked(object? sender, EventArgs e)
     {
-        await _secureStore.SetSplitTunnelExclusionsAsync(SplitTunnelEntry.Text ?? "");
-        SplitTunnelStatus.Text = "Saved.";
-        SplitTunnelStatus.TextColor = (Color)Application.Current!.Resources["Green"];
+        // An accepted count of 0 with no parse error means the entry was cleared.
+        var (accepted, parseError) = ParseSplitTunnelCidrs(SplitTunnelEntry.Text);
         SplitTunnelStatus.IsVisible = true;
+        // A parse error takes priority over the count, and the stored list is left as it was.
+        if (parseError is not null)
+        {
+            SplitTunnelStatus.TextColor = Colors.Red;
+            SplitTunnelStatus.Text = parseError;
+            return;
+        }
+        await _secureStore.SetSplitTunnelExclusionsAsync(string.Join(",", accepted));
+        SplitTunnelStatus.TextColor = (Color)Application.Current!.Resources["Green"];
+        SplitTunnelStatus.Text = accepted.Count == 0
+            ? "Cleared - no IPs excluded."
+            : $"Saved {accepted.Count} CIDR(s). Applies on next connect.";
+    }
+
+    // Same rule as the Windows helper's split-tunnel routes: an IPv4 address, a slash and a
+    // prefix length of 0..32. The first entry that breaks it is named in the error.
+    private static (List<string> Accepted, string? ParseError) ParseSplitTunnelCidrs(string? text)
+    {
+        var accepted = new List<string>();
+        foreach (var cidr in (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var parts = cidr.Split('/');
+            if (parts.Length != 2
+                || !System.Net.IPAddress.TryParse(parts[0], out var ip)
+                || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork
+                || !int.TryParse(parts[1], out var prefixLength) || prefixLength is < 0 or > 32)
+                return (accepted, $"\"{cidr}\" isn't a CIDR range like 192.168.1.0/24.");
+            accepted.Add(cidr);
+        }
+        return (accepted, null);
     }
 
     private async void OnBackClicked(object? sender, EventArgs e)

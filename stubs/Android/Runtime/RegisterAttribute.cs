@@ -1,0 +1,19 @@
+// Stands in for Mono.Android's Android.Runtime.RegisterAttribute: names the Java type or member a binding maps to.
+namespace Android.Runtime;
+
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]
+public sealed class RegisterAttribute : Attribute
+{
+    public RegisterAttribute(string name) => Name = name;
+
+    public RegisterAttribute(string name, string signature, string connector) : this(name)
+    {
+        Signature = signature;
+        Connector = connector;
+    }
+
+    public string Name { get; }
+    public string? Signature { get; }
+    public string? Connector { get; }
+    public bool DoNotGenerateAcw { get; set; }
+}
