@@ -486,7 +486,7 @@ public static class Endpoints
         });
     }
 
-    private static object? Member(Account a) => new { userId = a.Id, email = a.Email, joinedAt = a.FamilyJoinedAt, isPaused = a.FamilyPaused };
+    private static object Member(Account a) => new { userId = a.Id, email = a.Email, joinedAt = a.FamilyJoinedAt, isPaused = a.FamilyPaused };
 
     private static object TicketDto(Store store, Ticket t)
     {

@@ -54,7 +54,7 @@ public class AccountJobTests(StandIn s)
             using var client = await portal.AcceptTcpClientAsync();
             var stream = client.GetStream();
             await stream.ReadAsync(new byte[4096]);
-            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 22\r\nConnection: close\r\n\r\n<html>Hotel Wi-Fi</html>"u8.ToArray());
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 24\r\nConnection: close\r\n\r\n<html>Hotel Wi-Fi</html>"u8.ToArray());
         });
         var api = new ApiClient(s.Store);
         var http = (HttpClient)typeof(ApiClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(api)!;

@@ -1,0 +1,98 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Storage;
+using NorvaDex.App;
+using NorvaDex.App.Views;
+using Xunit;
+
+namespace App.Pages.Tests;
+
+// Builds the app once the way a platform would: a dispatcher, an in-memory SecureStorage and
+// the API pointed at a closed loopback port (calls fail fast; nothing leaves the machine).
+internal static class StartedApp
+{
+    // Set before any test can touch ApiClient, whose base address is read once.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointApiAtLoopback() => Environment.SetEnvironmentVariable("NORVADEX_API_URL", "http://127.0.0.1:9");
+
+    private static readonly Lazy<MauiApp> Built = new(() =>
+    {
+        DispatcherProvider.SetCurrent(new TestDispatcher());
+        typeof(SecureStorage).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [new MemorySecureStorage()]);
+        var app = MauiProgram.CreateMauiApp();
+        app.Services.GetRequiredService<IApplication>();
+        return app;
+    });
+
+    public static MauiApp App => Built.Value;
+
+    // A page with a handler and MauiContext, so its animations and alerts run as on a device.
+    public static T Page<T>() where T : Page
+    {
+        var page = App.Services.GetRequiredService<T>();
+        var handler = new PageHandler();
+        handler.SetMauiContext(new MauiContext(App.Services));
+        page.Handler = handler;
+        return page;
+    }
+
+    private sealed class PageHandler() : ViewHandler<IContentView, object>(ViewMapper)
+    {
+        protected override object CreatePlatformView() => new();
+    }
+
+    private sealed class MemorySecureStorage : ISecureStorage
+    {
+        private readonly ConcurrentDictionary<string, string> _values = new();
+        public Task<string?> GetAsync(string key) => Task.FromResult(_values.TryGetValue(key, out var v) ? v : null);
+        public Task SetAsync(string key, string value) { _values[key] = value; return Task.CompletedTask; }
+        public bool Remove(string key) => _values.TryRemove(key, out _);
+        public void RemoveAll() => _values.Clear();
+    }
+
+    private sealed class TestDispatcher : IDispatcher, IDispatcherProvider
+    {
+        public IDispatcher GetForCurrentThread() => this;
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action action) { action(); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action) { Task.Delay(delay).ContinueWith(_ => action()); return true; }
+        public IDispatcherTimer CreateTimer() => new Timer();
+
+        // The pages' timers only need to start and stop here; no test waits on a tick.
+        private sealed class Timer : IDispatcherTimer
+        {
+            public TimeSpan Interval { get; set; }
+            public bool IsRepeating { get; set; }
+            public bool IsRunning { get; private set; }
+            public event EventHandler? Tick;
+            public void Start() => IsRunning = Tick is not null;
+            public void Stop() => IsRunning = false;
+        }
+    }
+}
+
+[Collection("NorvaDex app")]
+public class StartTests
+{
+    [Fact]
+    public void CreateMauiAppResolvesEveryPageAndOpensTheLoginWindow()
+    {
+        var services = StartedApp.App.Services;
+        foreach (var type in new[] { typeof(LoginPage), typeof(SignupPage), typeof(TermsGatePage), typeof(ServersPage), typeof(AppShell) })
+            Assert.IsAssignableFrom(type, services.GetRequiredService(type));
+
+        var shell = services.GetRequiredService<AppShell>();
+        Assert.IsType<ServersPage>(shell.CurrentItem.CurrentItem.CurrentItem.Content);
+
+        var window = (Window)services.GetRequiredService<IApplication>().CreateWindow(null);
+        var root = Assert.IsType<NavigationPage>(window.Page);
+        Assert.IsType<LoginPage>(root.RootPage);
+
+        // Colors.xaml and Styles.xaml are both merged: the pages read keys from each.
+        var resources = Application.Current!.Resources;
+        Assert.All(new[] { "Green", "TextFaint", "Caption" }, key => Assert.True(resources.TryGetValue(key, out _), key));
+    }
+}

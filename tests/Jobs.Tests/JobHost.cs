@@ -1,0 +1,151 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Jobs.Tests;
+
+[CollectionDefinition("jobs")]
+public class JobsCollection : ICollectionFixture<Backend>;
+
+/// <summary>The backend stand-in (stubs/ApiServer) as its own process, with the owner account from its start settings.</summary>
+public sealed class Backend : IDisposable
+{
+    public const string OwnerEmail = "owner@norvadex.test";
+    public const string OwnerPassword = "owner-pass-1";
+    private readonly List<string> _log = new();
+    private readonly Process _process;
+    private int _users;
+
+    public string Url { get; } = $"http://127.0.0.1:{FreePort()}";
+
+    public Backend()
+    {
+        var started = new ManualResetEventSlim();
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"), "--port", new Uri(Url).Port.ToString(),
+                     "--owner-email", OwnerEmail, "--owner-password", OwnerPassword })
+            info.ArgumentList.Add(arg);
+        _process = Process.Start(info)!;
+        _process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (_log) _log.Add(e.Data);
+            if (e.Data.Contains("Application started")) started.Set();
+        };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        Assert.True(started.Wait(TimeSpan.FromSeconds(60)), "the backend stand-in did not start");
+    }
+
+    public string NewEmail() => $"user{Interlocked.Increment(ref _users)}-{Guid.NewGuid():N}@example.test"[..32];
+
+    /// <summary>The newest e-mailed code the stand-in logged for the address (no mail leaves here).</summary>
+    public string EmailCode(string email)
+    {
+        for (var i = 0; i < 50; i++, Thread.Sleep(100))
+            lock (_log)
+            {
+                var m = _log.Select(l => Regex.Match(l, $"E-mail code for {Regex.Escape(email)}: (\\d{{6}})")).LastOrDefault(m => m.Success);
+                if (m != null) return m.Groups[1].Value;
+            }
+        throw new TimeoutException($"No e-mail code for {email}.");
+    }
+
+    public void Dispose() => _process.Kill(entireProcessTree: true);
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+/// <summary>
+/// The app started from its start through example/ (the host's part), as a person runs it: typed
+/// commands in, the screen as text out. Its settings point every host at this machine.
+/// </summary>
+public sealed class App : IDisposable
+{
+    private readonly Process _process;
+    private readonly StringBuilder _out = new();
+    private readonly object _gate = new();
+
+    public string StateDir { get; } = Directory.CreateTempSubdirectory("norvadex-app-").FullName;
+    public string Screen { get; private set; }
+
+    public App(Backend backend, string? stateDir = null)
+    {
+        if (stateDir != null) StateDir = stateDir;
+        var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "NorvaDex.Example.dll"))
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        info.Environment["NORVADEX_API_URL"] = backend.Url;
+        info.Environment["NORVADEX_UPDATE_MANIFEST_URL"] = backend.Url + "/downloads/latest-android.json";
+        info.Environment["NORVADEX_CONNECTIVITY_CHECK_URL"] = backend.Url + "/connectivity-check";
+        info.Environment["NORVADEX_PREFLIGHT_HOST"] = "127.0.0.1";
+        info.Environment["NORVADEX_HOST_STATE"] = StateDir;
+        info.Environment["TMPDIR"] = StateDir;
+        _process = Process.Start(info)!;
+        // The prompt ends no line, so standard output is read as it comes rather than by lines.
+        _ = Task.Run(() =>
+        {
+            var buffer = new char[4096];
+            int n;
+            while ((n = _process.StandardOutput.Read(buffer, 0, buffer.Length)) > 0)
+                lock (_gate) { _out.Append(buffer, 0, n); Monitor.PulseAll(_gate); }
+        });
+        _process.ErrorDataReceived += (_, e) => { lock (_gate) { _out.AppendLine(e.Data); Monitor.PulseAll(_gate); } };
+        _process.BeginErrorReadLine();
+        Screen = Read();
+    }
+
+    /// <summary>Types one command and answers with what the app shows after it.</summary>
+    public string Do(string command)
+    {
+        _process.StandardInput.WriteLine(command);
+        return Screen = Read();
+    }
+
+    /// <summary>Carries out commands in order; the screen after the last one.</summary>
+    public string Do(params string[] commands)
+    {
+        foreach (var c in commands) Do(c);
+        return Screen;
+    }
+
+    // Each answer ends with the host's prompt.
+    private string Read()
+    {
+        lock (_gate)
+        {
+            var end = DateTime.UtcNow.AddSeconds(60);
+            while (true)
+            {
+                var text = _out.ToString();
+                var at = text.StartsWith("> ") ? 0 : text.IndexOf("\n> ", StringComparison.Ordinal) + 1;
+                if (at > 0 || text.StartsWith("> "))
+                {
+                    _out.Remove(0, at + 2);
+                    return text[..at];
+                }
+                if (_process.HasExited || DateTime.UtcNow > end) return text;
+                Monitor.Wait(_gate, 200);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        try { _process.StandardInput.WriteLine("quit"); _process.WaitForExit(3000); } catch (IOException) { }
+        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
+    }
+}
