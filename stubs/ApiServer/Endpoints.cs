@@ -315,8 +315,8 @@ public static class Endpoints
                 subnet = "10.8.0.0/16",
                 dns = "10.8.0.1",
                 // The gateway (speed test, diagnostics) is this stand-in, on this machine.
-                gatewayIp = "127.0.0.1",
-                obfuscation = b.ObfuscationRequested ? new { obfsHost = "127.0.0.1", obfsPort = env.ObfsPort(), fingerprintSha256 = env.Fingerprint } : null,
+                gatewayIp = Relays.Address.ToString(),
+                obfuscation = b.ObfuscationRequested ? new { obfsHost = Relays.Address.ToString(), obfsPort = env.ObfsPort(), fingerprintSha256 = env.Fingerprint } : null,
             });
         }));
 
@@ -672,7 +672,7 @@ public static class Endpoints
             if (!store.Seed.ThirdPartyProxies.Any(p => p.Id == id)) return Err(404, "No such proxy.");
             string token = Store.NewToken();
             store.ProxyTokens[token] = new ProxyToken(u.Id, id, DateTimeOffset.UtcNow.AddHours(1));
-            return Results.Ok(new { token, relayHost = "127.0.0.1", relayPort = env.SocksPort(), relayUsername = u.Id.ToString("N") });
+            return Results.Ok(new { token, relayHost = Relays.Address.ToString(), relayPort = env.SocksPort(), relayUsername = u.Id.ToString("N") });
         }));
 
         api.MapGet("/device-security/status", (HttpContext ctx) => As(ctx, env, u => Results.Ok(new { eligible = store.HasPaidAccess(u) })));

@@ -11,9 +11,11 @@ namespace NorvaDex.Stubs.ApiServer;
 
 public static class Relays
 {
+    public static IPAddress Address { get; set; } = IPAddress.Loopback;
+
     public static TcpListener Listen(int port)
     {
-        var listener = new TcpListener(IPAddress.Loopback, port);
+        var listener = new TcpListener(Address, port);
         listener.Start();
         return listener;
     }

@@ -13,17 +13,19 @@ public static class StubServer
     /// <summary>
     /// Builds the stand-in from its command line (see README "Stand-ins"): --port, --gateway-port,
     /// --obfs-port, --socks-port, --preflight-port, --owner-email, --owner-password,
-    /// --terms-version, --update-version, --update-file, --data.
+    /// --terms-version, --update-version, --update-file, --data, --host (the loopback address it
+    /// serves everything on, default 127.0.0.1, so several stand-ins can share this machine).
     /// </summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         var config = builder.Configuration;
+        Relays.Address = IPAddress.Parse(config["host"] ?? "127.0.0.1");
         int port = config.GetValue("port", 5080);
         int gatewayPort = config.GetValue("gateway-port", 8790);
-        var urls = new List<string> { $"http://127.0.0.1:{port}" };
+        var urls = new List<string> { $"http://{Relays.Address}:{port}" };
         // 0 leaves the gateway endpoints on the API port only.
-        if (gatewayPort != 0) urls.Add($"http://127.0.0.1:{gatewayPort}");
+        if (gatewayPort != 0) urls.Add($"http://{Relays.Address}:{gatewayPort}");
         builder.WebHost.UseUrls(urls.ToArray());
 
         string baseDir = AppContext.BaseDirectory;
@@ -55,7 +57,7 @@ public static class StubServer
             try { Relays.AcceptLoop(Relays.Listen(preflightPort), _ => Task.CompletedTask, stop); }
             catch (Exception ex) { log.LogWarning("Preflight target not served on port {Port}: {Message}", preflightPort, ex.Message); }
         }
-        log.LogInformation("Obfuscation endpoint 127.0.0.1:{Obfs} (SHA-256 {Fingerprint}), SOCKS5 127.0.0.1:{Socks}", Relays.PortOf(obfs), fingerprint, Relays.PortOf(socks));
+        log.LogInformation("Obfuscation endpoint {Host}:{Obfs} (SHA-256 {Fingerprint}), SOCKS5 {SocksHost}:{Socks}", Relays.Address, Relays.PortOf(obfs), fingerprint, Relays.Address, Relays.PortOf(socks));
 
         string updateFile = config["update-file"] ?? Path.Combine(baseDir, "data", "NorvaDex-update.apk");
         string updateVersion = config["update-version"] ?? "99.0.0";

@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -20,14 +19,20 @@ public sealed class Backend : IDisposable
     private readonly Process _process;
     private int _users;
 
-    public string Url { get; } = $"http://127.0.0.1:{FreePort()}";
+    // An address of its own in the loopback range, so the gateway's fixed port 8790 and the
+    // preflight target's 443 never meet another stand-in on this machine.
+    public string Host { get; } = $"127.{Random.Shared.Next(1, 250)}.{Random.Shared.Next(1, 250)}.{Random.Shared.Next(2, 250)}";
+    public string Url => $"http://{Host}:5080";
 
-    public Backend()
+    /// <summary>Started with the app's own version on offer, unless a test offers a newer one.</summary>
+    public Backend() : this("1.0.0") { }
+
+    internal Backend(string updateVersion)
     {
         var started = new ManualResetEventSlim();
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"), "--port", new Uri(Url).Port.ToString(),
-                     "--owner-email", OwnerEmail, "--owner-password", OwnerPassword })
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"), "--host", Host,
+                     "--owner-email", OwnerEmail, "--owner-password", OwnerPassword, "--update-version", updateVersion })
             info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;
         _process.OutputDataReceived += (_, e) =>
@@ -39,10 +44,10 @@ public sealed class Backend : IDisposable
         _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        Assert.True(started.Wait(TimeSpan.FromSeconds(60)), "the backend stand-in did not start");
+        Assert.True(started.Wait(TimeSpan.FromSeconds(60)), "the backend stand-in did not start: " + string.Join("\n", _log));
     }
 
-    public string NewEmail() => $"user{Interlocked.Increment(ref _users)}-{Guid.NewGuid():N}@example.test"[..32];
+    public string NewEmail() => $"user{Interlocked.Increment(ref _users)}-{Guid.NewGuid():N}"[..16] + "@example.test";
 
     /// <summary>The newest e-mailed code the stand-in logged for the address (no mail leaves here).</summary>
     public string EmailCode(string email)
@@ -57,15 +62,6 @@ public sealed class Backend : IDisposable
     }
 
     public void Dispose() => _process.Kill(entireProcessTree: true);
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }
 
 /// <summary>
@@ -78,20 +74,23 @@ public sealed class App : IDisposable
     private readonly StringBuilder _out = new();
     private readonly object _gate = new();
 
+    private static readonly string ExamplePath = typeof(App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .Single(a => a.Key == "Example").Value!;
+
     public string StateDir { get; } = Directory.CreateTempSubdirectory("norvadex-app-").FullName;
     public string Screen { get; private set; }
 
     public App(Backend backend, string? stateDir = null)
     {
         if (stateDir != null) StateDir = stateDir;
-        var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "NorvaDex.Example.dll"))
+        var info = new ProcessStartInfo("dotnet", ExamplePath)
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         info.Environment["NORVADEX_API_URL"] = backend.Url;
         info.Environment["NORVADEX_UPDATE_MANIFEST_URL"] = backend.Url + "/downloads/latest-android.json";
         info.Environment["NORVADEX_CONNECTIVITY_CHECK_URL"] = backend.Url + "/connectivity-check";
-        info.Environment["NORVADEX_PREFLIGHT_HOST"] = "127.0.0.1";
+        info.Environment["NORVADEX_PREFLIGHT_HOST"] = backend.Host;
         info.Environment["NORVADEX_HOST_STATE"] = StateDir;
         info.Environment["TMPDIR"] = StateDir;
         _process = Process.Start(info)!;
