@@ -23,6 +23,8 @@ public sealed class AppHost
         var mauiApp = createApp();
         _context = new MauiContext(new HostServices(mauiApp.Services, q => _question = q));
         App = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+        // As MauiApplication.OnCreate does on Android: pages reach the app's services through it.
+        IPlatformApplication.Current = new HostPlatformApplication(mauiApp.Services, App);
         var window = (Window)((IApplication)App).CreateWindow(null);
         window.DescendantAdded += (_, e) => { if (e.Element is Page page) Attach(page); };
         var windowHandler = new HostWindowHandler();
@@ -83,7 +85,11 @@ public sealed class AppHost
                 case "toggle": _ui.Invoke(() => Toggle(name, rest)); break;
                 case "pick": _ui.Invoke(() => Pick(name, rest)); break;
                 case "file": Device.PickFile = _ => Task.FromResult<FileResult?>(new FileResult(Path.GetFullPath(line.Trim()[4..].Trim()))); break;
-                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]], toggle NAME on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, wait SECONDS, back, quit";
+                // The phone joins another Wi-Fi network, or mobile data; Android tells the app on a thread of its own.
+                case "network": global::Android.HostDevice.ChangeNetwork(line.Trim()[7..].Trim() is var ssid && ssid != "mobile" ? ssid : null); break;
+                case "reboot": _ui.Invoke(global::Android.HostDevice.Reboot); break;
+                case "device": return DeviceState();
+                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]|N], toggle NAME [ROW] on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, network SSID|mobile, reboot, device, wait SECONDS, back, quit";
             }
         }
         catch (Exception ex)
@@ -139,8 +145,11 @@ public sealed class AppHost
     private void Back()
     {
         var page = CurrentPage();
+        // As Android's window does, a modal page is asked first and closed only when it lets go (the terms gate doesn't).
         if (page.Navigation.ModalStack.Count > 0 && page.Navigation.ModalStack[^1] == page)
-            _ = page.Navigation.PopModalAsync();
+        {
+            if (!page.SendBackButtonPressed()) _ = page.Navigation.PopModalAsync();
+        }
         else if (page.SendBackButtonPressed()) { }
         else _ = page.Navigation.PopAsync();
     }
@@ -172,12 +181,13 @@ public sealed class AppHost
         return found;
     }
 
-    private Element Find(string name)
+    // nth: which of several controls with the same text (tap Manage 1 = the second "Manage").
+    private Element Find(string name, int nth = 0)
     {
         var page = CurrentPage();
         var all = Walk(page).ToList();
         return all.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)).Element
-            ?? all.FirstOrDefault(x => string.Equals(Text(x.Element), name.Replace('_', ' '), StringComparison.OrdinalIgnoreCase) && x.Element is Button or Label).Element
+            ?? all.Where(x => string.Equals(Text(x.Element), name.Replace('_', ' '), StringComparison.OrdinalIgnoreCase) && x.Element is Button or Label).Skip(nth).FirstOrDefault().Element
             ?? throw new InvalidOperationException($"No control '{name}' on {page.GetType().Name}.");
     }
 
@@ -193,8 +203,13 @@ public sealed class AppHost
 
     private void Toggle(string name, string state)
     {
+        // A list row's switch: toggle LIST ROW on|off.
+        var args = state.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        var target = _rows.TryGetValue(name, out var rows) && args.Length == 2
+            ? Descendants(rows[int.Parse(args[0])].Row).First(e => e is Switch or CheckBox) : null;
+        if (target != null) state = args[1];
         var on = state.Equals("on", StringComparison.OrdinalIgnoreCase);
-        switch (Find(name))
+        switch (target ?? Find(name))
         {
             case Switch sw: sw.IsToggled = on; break;
             case CheckBox box: box.IsChecked = on; break;
@@ -225,7 +240,7 @@ public sealed class AppHost
             else Click(Descendants(row).FirstOrDefault(e => e is Button || Gestures(e).Any()) ?? row);
             return;
         }
-        Click(Find(name));
+        Click(Find(name, int.TryParse(rest, out var nth) ? nth : 0));
     }
 
     private static IEnumerable<TapGestureRecognizer> Gestures(Element e)
@@ -256,6 +271,18 @@ public sealed class AppHost
         InputView input => input.Text,
         _ => null,
     };
+
+    // What the phone shows besides the app: the VPN tunnel it runs (wg-quick text), running services, notifications,
+    // the activities apps started (an installer, a system screen).
+    private static string DeviceState()
+    {
+        var sb = new StringBuilder("== device ==\n");
+        foreach (var (name, config) in global::Com.Wireguard.Android.Backend.GoBackendDevice.RunningTunnels) sb.AppendLine($"[tunnel {name}]").AppendLine(config.Trim());
+        foreach (var service in global::Android.HostDevice.RunningServices) sb.AppendLine($"[service] {service.GetType().Name}");
+        foreach (var (id, n) in global::Android.HostDevice.Notifications) sb.AppendLine($"[notification {id}] {n.Title}: {n.Text}");
+        foreach (var intent in global::Android.HostDevice.StartedActivities) sb.AppendLine($"[activity] {intent.Action} {intent.Data} {intent.Type}".TrimEnd());
+        return sb.ToString();
+    }
 
     /// <summary>The current page as text: every visible control with its text or state, lists with their rows.</summary>
     public string Screen() => _ui.Invoke(() =>

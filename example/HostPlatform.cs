@@ -107,6 +107,8 @@ public sealed class HostWindowHandler() : ElementHandler<IWindow, object>(Elemen
     protected override object CreatePlatformElement() => new();
 }
 
+public sealed record HostPlatformApplication(IServiceProvider Services, IApplication Application) : IPlatformApplication;
+
 /// <summary>An open alert, action sheet or prompt, waiting for the user's answer.</summary>
 public sealed record Question(string Text, string[] Buttons, Action<string> Answer, bool FreeText);
 
@@ -164,6 +166,44 @@ public static class Device
         var granted = typeof(Device).GetMethod(nameof(Granted), BindingFlags.Static | BindingFlags.NonPublic);
         foreach (var name in new[] { "RequestAsync", "CheckStatusAsync" })
             harmony.Patch(typeof(Permissions.BasePlatformPermission).GetMethod(name), prefix: new HarmonyMethod(granted));
+        var fileTypes = typeof(Device).GetMethod(nameof(AndroidFileType), BindingFlags.Static | BindingFlags.NonPublic);
+        foreach (var kind in AndroidMimeTypes.Keys)
+            harmony.Patch(typeof(FilePickerFileType).GetMethod($"Platform{kind}FileType", BindingFlags.Static | BindingFlags.NonPublic), prefix: new HarmonyMethod(fileTypes));
+        harmony.Patch(typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic),
+            prefix: new HarmonyMethod(typeof(Device).GetMethod(nameof(OpenFile), BindingFlags.Static | BindingFlags.NonPublic)));
+        harmony.Patch(typeof(FileBase).GetMethod("PlatformGetContentType", BindingFlags.Static | BindingFlags.NonPublic),
+            prefix: new HarmonyMethod(typeof(Device).GetMethod(nameof(FileContentType), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    // A picked file is read from its path, its type told by its extension, as Android's content resolver does.
+    private static bool OpenFile(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
+    }
+
+    private static bool FileContentType(string extension, ref string __result)
+    {
+        __result = extension.TrimStart('.').ToLowerInvariant() switch
+        {
+            "png" => "image/png", "jpg" or "jpeg" => "image/jpeg", "gif" => "image/gif", "webp" => "image/webp",
+            _ => "application/octet-stream",
+        };
+        return false;
+    }
+
+    // FilePickerFileType.Images and the rest, with the MIME types Android's picker filters by.
+    private static readonly Dictionary<string, string[]> AndroidMimeTypes = new()
+    {
+        ["Image"] = ["image/png", "image/jpeg"], ["Png"] = ["image/png"], ["Jpeg"] = ["image/jpeg"],
+        ["Video"] = ["video/*"], ["Pdf"] = ["application/pdf"],
+    };
+
+    private static bool AndroidFileType(MethodBase __originalMethod, ref FilePickerFileType __result)
+    {
+        __result = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
+            { [DevicePlatform.Android] = AndroidMimeTypes[__originalMethod.Name[8..^8]] });
+        return false;
     }
 
     // The device's permission dialog: the user allows what the app asks.

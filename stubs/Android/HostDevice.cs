@@ -86,6 +86,20 @@ public static class HostDevice
     // The device powers off: registered receivers hear ACTION_SHUTDOWN.
     public static void Shutdown() => Application.Context.SendBroadcast(new Intent(Intent.ActionShutdown));
 
+    // The device restarts: registered receivers hear ACTION_SHUTDOWN, the services it ran are gone, then each manifest
+    // receiver whose intent filter names ACTION_BOOT_COMPLETED gets it (a fresh instance, as for any manifest receiver).
+    public static void Reboot()
+    {
+        Shutdown();
+        foreach (var service in RunningServices) StopService(service.GetType());
+        var receivers = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+            .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); } })
+            .Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && t.IsDefined(typeof(BroadcastReceiverAttribute), false)
+                && t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => f.Actions.Contains(Intent.ActionBootCompleted)));
+        foreach (var type in receivers)
+            ((BroadcastReceiver)Activator.CreateInstance(type)!).OnReceive(Application.Context, new Intent(Intent.ActionBootCompleted));
+    }
+
     internal static int NextFd() => Interlocked.Increment(ref _nextFd);
 
     internal static List<T> Snapshot<T>(IEnumerable<T> items)

@@ -86,7 +86,7 @@ public static class Endpoints
         var ended = store.Sessions.Where(s => s.UserId == a.Id && s.EndedAt is not null).ToList();
         return new
         {
-            email = a.Email, tier = a.Tier, role = a.Role, firstName = a.FirstName, lastName = a.LastName,
+            email = a.Email, tier = a.Tier == "Free" && a.FreeTrialEndsAt > now ? "FreeTrial" : a.Tier, role = a.Role, firstName = a.FirstName, lastName = a.LastName,
             balanceCents = a.BalanceCents, payPerUseRateCentsPerMinute = store.Rate("payPerUseCentsPerMinute"), createdAt = a.CreatedAt,
             adBlockEligible = store.HasPaidAccess(a),
             totalBytesDownloaded = ended.Sum(s => s.BytesDownloaded),
@@ -118,12 +118,21 @@ public static class Endpoints
             if (!b.AcceptedTerms) return Err(400, "You must accept the Terms of Service to create an account.");
             if (store.FindAccount(email) is not null) return Err(409, "An account with this e-mail already exists.");
             Account? referrer = null;
+            PromoCode? promo = null;
             if (!string.IsNullOrWhiteSpace(b.ReferralCode))
             {
+                // The app's field takes a referral code or a promo code ("REFERRAL OR PROMO CODE").
                 referrer = store.Accounts.FirstOrDefault(a => string.Equals(a.ReferralCode, b.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase));
-                if (referrer is null) return Err(400, "That referral code doesn't exist.");
+                promo = referrer is null ? store.PromoCodes.FirstOrDefault(p => string.Equals(p.Code, b.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase)
+                    && p.IsActive && !(p.ExpiresAt < DateTimeOffset.UtcNow) && !(p.RedemptionCount >= p.MaxRedemptions)) : null;
+                if (referrer is null && promo is null) return Err(400, "That referral code doesn't exist.");
             }
             var account = store.AddAccount(email, b.Password!, b.FirstName.Trim(), b.LastName?.Trim() ?? "", referrer?.Id);
+            if (promo is not null && account.RedeemedPromoCodes.Add(promo.Id))
+            {
+                promo.RedemptionCount++;
+                account.BalanceCents += promo.AmountCents;
+            }
             account.AcceptedTermsVersion = store.TermsVersion;
             if (b.StartFreeTrial) account.FreeTrialEndsAt = DateTimeOffset.UtcNow.AddDays(store.Rate("freeTrialDays"));
             return Results.Ok(Auth(account, IssueToken(store, account, ctx)));
@@ -346,7 +355,7 @@ public static class Endpoints
         {
             var s = store.Sessions.FirstOrDefault(x => x.Id == id && x.UserId == u.Id);
             if (s is null) return Err(404, "No such session.");
-            return Results.Ok(s.Blocks.AsEnumerable().Reverse().Take(50).Select(x => new { domain = x.Domain.Domain, category = x.Domain.Category, blockedAt = x.At }));
+            return Results.Ok(s.Blocks.AsEnumerable().Reverse().Take(50).Select(x => new { domain = x.Domain.Domain, category = x.Domain.Category == "Trackers" ? "tracker" : "ad", blockedAt = x.At }));
         }));
 
         api.MapGet("/devices", (HttpContext ctx) => As(ctx, env, u => Results.Ok(store.Devices.Where(d => d.UserId == u.Id).Select(d => new
@@ -586,7 +595,6 @@ public static class Endpoints
             if (string.IsNullOrWhiteSpace(b.Message)) return Err(400, "Enter a message.");
             bool fromSupport = t.UserId != u.Id;
             t.Replies.Add((Guid.NewGuid(), u.Id, fromSupport, b.Message.Trim(), DateTimeOffset.UtcNow));
-            t.Status = fromSupport ? "Answered" : "Open";
             return Results.Ok();
         }));
 

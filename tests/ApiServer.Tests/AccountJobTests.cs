@@ -22,7 +22,7 @@ public class AccountJobTests(StandIn s)
         await user.UseAsync();
 
         var me = await Api.GetMeAsync();
-        Assert.Equal((user.Email, "Free", "User", "Test"), (me.Email, me.Tier, me.Role, me.FirstName));
+        Assert.Equal((user.Email, "FreeTrial", "User", "Test"), (me.Email, me.Tier, me.Role, me.FirstName));
         Assert.True(me.FreeTrialEndsAt > DateTimeOffset.UtcNow);
         Assert.True(me.AdBlockEligible);
         Assert.False(me.NeedsTermsAcceptance);

@@ -59,7 +59,7 @@ public class VpnJobTests(StandIn s)
         Assert.Equal(1, stats.AdsBlocked);
         Assert.True(stats.BytesDownloaded >= 1024 * 1024);
         var block = Assert.Single(await Api.GetRecentBlocksAsync(connect.SessionId));
-        Assert.Equal(("stats.doubleclick.net", "Ads"), (block.Domain, block.Category));
+        Assert.Equal(("stats.doubleclick.net", "ad"), (block.Domain, block.Category));
 
         Assert.True(Assert.Single(await Api.GetDevicesAsync()).CurrentlyConnected);
         await Api.DisconnectAsync(connect.SessionId);

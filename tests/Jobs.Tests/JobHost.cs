@@ -61,6 +61,9 @@ public sealed class Backend : IDisposable
         throw new TimeoutException($"No e-mail code for {email}.");
     }
 
+    /// <summary>Whether the stand-in logs a line holding the text within 10 s (theft alerts, as it sends no mail).</summary>
+    public bool Logged(string text) => SpinWait.SpinUntil(() => { lock (_log) return _log.Any(l => l.Contains(text)); }, 10_000);
+
     public void Dispose() => _process.Kill(entireProcessTree: true);
 }
 
@@ -105,6 +108,35 @@ public sealed class App : IDisposable
         _process.ErrorDataReceived += (_, e) => { lock (_gate) { _out.AppendLine(e.Data); Monitor.PulseAll(_gate); } };
         _process.BeginErrorReadLine();
         Screen = Read();
+    }
+
+    public const string Password = "job-pass-1";
+
+    /// <summary>
+    /// A new user signed up through the app's own sign-up page (names, a new e-mail, <see cref="Password"/>,
+    /// terms ticked), standing on the main screen.
+    /// </summary>
+    public static App LoggedIn(Backend backend, out string email, string? stateDir = null)
+    {
+        var app = new App(backend, stateDir);
+        email = backend.NewEmail();
+        app.Do("tap GoToSignupButton", "type FirstNameEntry Job", "type LastNameEntry User", $"type EmailEntry {email}",
+            $"type PasswordEntry {Password}", "toggle AcceptTermsCheckBox on");
+        Assert.Contains("== ServersPage", app.Until("== ServersPage", "tap SignupButton"));
+        return app;
+    }
+
+    /// <summary>
+    /// Carries out the commands, then looks again every half second, for up to 30 s, until the screen holds
+    /// the text: the host answers once the UI thread is idle, which it also is while the app awaits the
+    /// network. The last screen.
+    /// </summary>
+    public string Until(string text, params string[] commands)
+    {
+        Do(commands);
+        for (var end = DateTime.UtcNow.AddSeconds(30); !Screen.Contains(text) && DateTime.UtcNow < end; Thread.Sleep(500))
+            Do("show");
+        return Screen;
     }
 
     /// <summary>Types one command and answers with what the app shows after it.</summary>

@@ -49,7 +49,7 @@ public class TunnelManager
             _backend ??= new GoBackend(context);
             _tunnel ??= new SimpleTunnel(TunnelName);
 
-            var wgConfig = BuildConfig(config, excludedAppPackages);
+            var wgConfig = BuildConfig(config, splitTunnelExclusions, excludedAppPackages);
             var setStateTask = Task.Run(() => _backend.SetState(_tunnel, ITunnel.State.Up, wgConfig)); // SetState is blocking/synchronous JNI
 
             var timeoutTask = Task.Delay(NativeCallTimeout, ct);
@@ -225,7 +225,7 @@ public class TunnelManager
             throw new System.InvalidOperationException("VPN permission was denied - NorvaDex can't connect without it.");
     }
 
-    private static Com.Wireguard.Config.Config BuildConfig(WireGuardClientConfig config, IReadOnlyList<string>? excludedAppPackages)
+    private static Com.Wireguard.Config.Config BuildConfig(WireGuardClientConfig config, IReadOnlyList<string>? splitTunnelExclusions, IReadOnlyList<string>? excludedAppPackages)
     {
         var interfaceBuilder = new Com.Wireguard.Config.Interface.Builder()
             .ParsePrivateKey(config.ClientPrivateKey)
@@ -241,7 +241,7 @@ public class TunnelManager
         var peer = new Peer.Builder()
             .ParsePublicKey(config.ServerPublicKey)
             .ParseEndpoint(config.ServerEndpoint)
-            .ParseAllowedIPs("0.0.0.0/0")
+            .ParseAllowedIPs(AllowedIpsExcluding(splitTunnelExclusions))
             .ParsePersistentKeepalive("25")
             .Build();
 
@@ -249,6 +249,34 @@ public class TunnelManager
             .SetInterface(iface)
             .AddPeer(peer)
             .Build();
+    }
+
+    /// <summary>
+    /// The tunnel carries exactly the peer's allowed IPs, so the split-tunnel CIDRs (checked when
+    /// saved in Settings) bypass it by splitting 0.0.0.0/0 around each of them.
+    /// </summary>
+    private static string AllowedIpsExcluding(IReadOnlyList<string>? exclusions)
+    {
+        static uint Mask(int prefix) => prefix == 0 ? 0 : uint.MaxValue << (32 - prefix);
+        var allowed = new List<(uint Address, int Prefix)> { (0, 0) };
+        foreach (var cidr in exclusions ?? [])
+        {
+            var prefix = int.Parse(cidr.Split('/')[1]);
+            var excluded = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(System.Net.IPAddress.Parse(cidr.Split('/')[0]).GetAddressBytes()) & Mask(prefix);
+            var next = new List<(uint Address, int Prefix)>();
+            foreach (var range in allowed)
+            {
+                var shared = Math.Min(range.Prefix, prefix);
+                // A range apart from the excluded one stays; one inside it goes.
+                if ((range.Address & Mask(shared)) != (excluded & Mask(shared))) next.Add(range);
+                else if (range.Prefix < prefix)
+                    // A wider range keeps, at each bit below its prefix, the half the excluded one is not in.
+                    for (var bit = range.Prefix; bit < prefix; bit++)
+                        next.Add(((excluded & Mask(bit)) | (~excluded & (1u << (31 - bit))), bit + 1));
+            }
+            allowed = next;
+        }
+        return string.Join(", ", allowed.Select(r => $"{r.Address >> 24}.{(r.Address >> 16) & 255}.{(r.Address >> 8) & 255}.{r.Address & 255}/{r.Prefix}"));
     }
 
     private sealed class SimpleTunnel(string name) : Java.Lang.Object, ITunnel

@@ -3,7 +3,7 @@ namespace NorvaDex.App.Views;
 /// <summary>
 /// An AdMob banner slot. The ad is requested once, when the slot is placed in a layout, and the
 /// outcome is reported through <see cref="AdLoaded"/> or <see cref="AdFailedToLoad"/>; an unfilled
-/// slot stays empty.
+/// slot shows the server's house ad (<see cref="HouseAdHelper"/>) when it has one, else stays empty.
 /// </summary>
 public class AdBannerView : ContentView
 {
@@ -31,13 +31,25 @@ public class AdBannerView : ContentView
 
         var error = await AdNetwork.LoadAsync(AdUnitId);
         if (error is null) AdLoaded?.Invoke();
-        else AdFailedToLoad?.Invoke(error);
+        else
+        {
+            AdFailedToLoad?.Invoke(error);
+            try
+            {
+                var config = await App.Services.GetRequiredService<Services.ApiClient>().GetAdsConfigAsync();
+                if (HouseAdHelper.HasContent(config)) Content = HouseAdHelper.BuildView(config, HeightRequest);
+            }
+            catch
+            {
+                // Non-critical - the unfilled slot just stays empty.
+            }
+        }
     }
 }
 
 /// <summary>
-/// A native-ad slot; it is requested the same way as a banner and, like one, stays empty when
-/// nothing fills it.
+/// A native-ad slot; it is requested the same way as a banner and, like one, falls back to the
+/// house ad when nothing fills it.
 /// </summary>
 public class NativeAdMobView : AdBannerView
 {

@@ -11,6 +11,8 @@ public partial class AdminPage : ContentPage
     public AdminPage(ApiClient api, string myRole)
     {
         InitializeComponent();
+        UsersList.ItemTemplate = new DataTemplate(LoadDataTemplate);
+        PromoList.ItemTemplate = CreatePromoItemTemplate();
         _api = api;
         _myRole = myRole;
     }

@@ -422,8 +422,9 @@ public partial class ServersPage : ContentPage
         // reconnects.
         var cts = new System.Threading.CancellationTokenSource();
         _autoReconnectDebounceCts = cts;
-        // Runs off the calling thread. The token is checked once at the start of the reconnect.
-        _ = Task.Run(() => AutoReconnectAsync(cts.Token));
+        // Android calls this on a system thread; the reconnect updates the status card, so it runs
+        // on the UI thread. The token is checked once at the start of the reconnect.
+        MainThread.BeginInvokeOnMainThread(() => _ = AutoReconnectAsync(cts.Token));
     }
 
     /// <summary>The tunnel restart on a network change, via <see cref="SilentReconnectAsync"/>.</summary>
