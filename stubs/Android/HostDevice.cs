@@ -31,17 +31,12 @@ public static class HostDevice
     public static string DeviceFile { get; } = Environment.GetEnvironmentVariable("NORVADEX_ANDROID_DEVICE")
         ?? Path.Combine(AppContext.BaseDirectory, "android-device.json");
 
-    internal static DeviceData Data => _data ??= JsonSerializer.Deserialize<DeviceData>(File.ReadAllText(DeviceFile), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+    internal static DeviceData Data => _data ??= JsonSerializer.Deserialize<DeviceData>(File.ReadAllText(DeviceFile), new JsonSerializerOptions(JsonSerializerDefaults.Web) { ReadCommentHandling = JsonCommentHandling.Skip })!;
 
     // The app's cache folder, a folder under the machine's temp folder.
     internal static string CacheDir => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), PackageName, "cache")).FullName;
 
-    public static bool ScreenLockSet
-    {
-        get => _screenLockSet ??= Data.ScreenLockSet;
-        set => _screenLockSet = value;
-    }
-    private static bool? _screenLockSet;
+    public static bool ScreenLockSet => Data.ScreenLockSet;
 
     // The current network: its Wi-Fi name, null on mobile data.
     public static string? WifiSsid => CurrentNetwork?.WifiSsid;
@@ -71,17 +66,6 @@ public static class HostDevice
 
     // The VPN interface an app established and has not closed yet.
     public static VpnInterface? Vpn { get; internal set; }
-
-    // Someone enters a wrong screen-lock code: active device admins hear of it.
-    public static void FailUnlock() => SendToAdmins("android.app.action.ACTION_PASSWORD_FAILED");
-
-    // Someone tries to deactivate the device admins in the system settings (the way to uninstall an admin app):
-    // each admin hears the request, then is removed.
-    public static void DeactivateAdminsFromSettings()
-    {
-        SendToAdmins("android.app.action.DEVICE_ADMIN_DISABLE_REQUESTED");
-        foreach (var admin in Snapshot(ActiveAdmins)) RemoveAdmin(admin);
-    }
 
     // The device powers off: registered receivers hear ACTION_SHUTDOWN.
     public static void Shutdown() => Application.Context.SendBroadcast(new Intent(Intent.ActionShutdown));
@@ -175,11 +159,6 @@ public static class HostDevice
         lock (Sync)
             if (!ActiveAdmins.Remove(className)) return;
         SendToAdmin(className, "android.app.action.DEVICE_ADMIN_DISABLED");
-    }
-
-    private static void SendToAdmins(string action)
-    {
-        foreach (var admin in Snapshot(ActiveAdmins)) SendToAdmin(admin, action);
     }
 
     // A manifest receiver gets a fresh instance for each broadcast.

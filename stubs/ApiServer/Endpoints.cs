@@ -691,7 +691,6 @@ public static class Endpoints
             if (string.IsNullOrWhiteSpace(b.Reason)) return Err(400, "Missing reason.");
             // Stands in for the alert e-mail to the account holder.
             string alert = $"Theft alert for {u.Email}: {b.Reason} on {b.Platform} {b.Detail}".TrimEnd();
-            store.TheftAlerts.Add(alert);
             env.Log.LogWarning("{Alert}", alert);
             return Results.Ok();
         }));

@@ -189,12 +189,11 @@ public sealed class Store
     public List<Flag> Flags { get; } = new();
     public List<Checkout> Checkouts { get; } = new();
     public Dictionary<string, ProxyToken> ProxyTokens { get; } = new();
-    public List<string> TheftAlerts { get; } = new();
     private int _nextDeviceHost = 2;
 
     public Store(string seedPath, int termsVersion)
     {
-        Seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        Seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), new JsonSerializerOptions(JsonSerializerDefaults.Web) { ReadCommentHandling = JsonCommentHandling.Skip })!;
         TermsVersion = termsVersion;
         foreach (var s in Seed.Servers)
         {

@@ -11,7 +11,7 @@ public static class Totp
 
     public static string NewSecret() => ToBase32(RandomNumberGenerator.GetBytes(20));
 
-    public static string Code(string base32Secret, DateTimeOffset at)
+    private static string Code(string base32Secret, DateTimeOffset at)
     {
         long step = at.ToUnixTimeSeconds() / 30;
         byte[] counter = BitConverter.GetBytes(step);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using NorvaDex.App.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,7 +13,7 @@ public class StandInCollection : ICollectionFixture<StandIn>;
 
 /// <summary>
 /// Starts stubs/ApiServer as its own process on free loopback ports, points the app's ApiClient at
-/// it through NORVADEX_API_URL, and keeps the stand-in's log so tests can read the e-mailed codes.
+/// it through NORVADEX_API_URL, and keeps the stand-in's log so tests can read what it reports.
 /// </summary>
 public sealed class StandIn : IAsyncLifetime
 {
@@ -25,8 +24,8 @@ public sealed class StandIn : IAsyncLifetime
     private Process? _process;
     private int _userCount;
 
-    public int GatewayPort { get; } = FreePort();
-    public string BaseUrl { get; } = $"http://127.0.0.1:{FreePort()}";
+    private readonly int _gatewayPort = FreePort();
+    private readonly string _baseUrl = $"http://127.0.0.1:{FreePort()}";
     public SecureStore Store { get; } = new();
     public ApiClient Api { get; private set; } = null!;
     public User Owner { get; private set; } = null!;
@@ -36,7 +35,7 @@ public sealed class StandIn : IAsyncLifetime
         // SecureStorage has no implementation on plain net10.0; the tests install an in-memory one.
         typeof(Microsoft.Maui.Storage.SecureStorage).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [new MemoryStorage()]);
-        Environment.SetEnvironmentVariable("NORVADEX_API_URL", BaseUrl);
+        Environment.SetEnvironmentVariable("NORVADEX_API_URL", _baseUrl);
 
         var started = new TaskCompletionSource();
         var info = new ProcessStartInfo("dotnet")
@@ -45,8 +44,8 @@ public sealed class StandIn : IAsyncLifetime
             RedirectStandardError = true,
             ArgumentList =
             {
-                Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"), "--port", new Uri(BaseUrl).Port.ToString(),
-                "--gateway-port", GatewayPort.ToString(), "--preflight-port", "0",
+                Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"), "--port", new Uri(_baseUrl).Port.ToString(),
+                "--gateway-port", _gatewayPort.ToString(), "--preflight-port", "0",
                 "--owner-email", OwnerEmail, "--owner-password", OwnerPassword,
             },
         };
@@ -64,7 +63,7 @@ public sealed class StandIn : IAsyncLifetime
 
         Api = new ApiClient(Store);
         var login = await Api.LoginAsync(OwnerEmail, OwnerPassword);
-        Owner = new User(this, OwnerEmail, OwnerPassword, login.Token!);
+        Owner = new User(this, OwnerEmail, login.Token!);
     }
 
     public Task DisposeAsync()
@@ -75,11 +74,11 @@ public sealed class StandIn : IAsyncLifetime
     }
 
     /// <summary>Signs up a fresh account through ApiClient and makes it the current caller.</summary>
-    public async Task<User> SignUpAsync(bool freeTrial = false, string? referralCode = null, string domain = "example.test")
+    public async Task<User> SignUpAsync(string? referralCode = null)
     {
-        string email = $"user{Interlocked.Increment(ref _userCount)}@{domain}";
-        var auth = await Api.SignupAsync(email, "password-1", "Test", "User", true, referralCode, freeTrial);
-        var user = new User(this, email, "password-1", auth.Token);
+        string email = $"user{Interlocked.Increment(ref _userCount)}@example.test";
+        var auth = await Api.SignupAsync(email, "password-1", "Test", "User", true, referralCode, false);
+        var user = new User(this, email, auth.Token);
         await user.UseAsync();
         return user;
     }
@@ -93,27 +92,6 @@ public sealed class StandIn : IAsyncLifetime
         await Api.AdminSetTierAsync(id, "Subscribed");
         await user.UseAsync();
         return user;
-    }
-
-    /// <summary>The newest e-mail code the stand-in logged for the address (no mail leaves here).</summary>
-    public async Task<string> EmailCodeAsync(string email, int skip = 0)
-    {
-        for (int i = 0; i < 50; i++)
-        {
-            lock (_log)
-            {
-                var codes = _log.Select(l => Regex.Match(l, $"E-mail code for {Regex.Escape(email)}: (\\d{{6}})"))
-                    .Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
-                if (codes.Count > skip) return codes[^1];
-            }
-            await Task.Delay(100);
-        }
-        throw new TimeoutException($"No e-mail code logged for {email}.");
-    }
-
-    public int EmailCodeCount(string email)
-    {
-        lock (_log) return _log.Count(l => l.Contains($"E-mail code for {email}:"));
     }
 
     public bool LogContains(string text)
@@ -141,11 +119,9 @@ public sealed class StandIn : IAsyncLifetime
 }
 
 /// <summary>An account of the stand-in; UseAsync makes it the one ApiClient's calls act as.</summary>
-public sealed class User(StandIn standIn, string email, string password, string token)
+public sealed class User(StandIn standIn, string email, string token)
 {
     public string Email { get; } = email;
-    public string Password { get; } = password;
-    public string Token { get; set; } = token;
 
-    public Task UseAsync() => standIn.Store.SetTokenAsync(Token);
+    public Task UseAsync() => standIn.Store.SetTokenAsync(token);
 }

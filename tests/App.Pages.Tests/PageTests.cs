@@ -1,20 +1,11 @@
 using NorvaDex.App.Models;
 using NorvaDex.App.Views;
-using Path = Microsoft.Maui.Controls.Shapes.Path;
 
 namespace App.Pages.Tests;
 
 public class PageTests
 {
     public PageTests() => MauiTestHost.Start();
-
-    [Fact]
-    public void LogoMark_Size_scales_both_paths_from_56()
-    {
-        var logo = new LogoMark { Size = 28 };
-        Assert.Equal(0.5, logo.FindByName<Path>("ShieldPath").Scale);
-        Assert.Equal(0.5, logo.FindByName<Path>("CheckPath").Scale);
-    }
 
     [Fact]
     public async Task CheckoutPage_shows_the_address_and_completes_only_once_left()

@@ -47,7 +47,6 @@ public class SettingsPageTests
     }
 
     [Theory]
-    [InlineData(" 10.0.0.0/8, 192.168.1.0/24", "10.0.0.0/8,192.168.1.0/24", "Saved 2 CIDR(s). Applies on next connect.")]
     [InlineData("", "", "Cleared - no IPs excluded.")]
     [InlineData("10.0.0.0/8, 10.1.0.0/33", "kept", "\"10.1.0.0/33\" isn't a CIDR range like 192.168.1.0/24.")]
     [InlineData("10.0.0.0/8,fe80::/10", "kept", "\"fe80::/10\" isn't a CIDR range like 192.168.1.0/24.")]

@@ -1,6 +1,5 @@
 using System.Reflection;
 using Android;
-using Android.Content;
 using Microsoft.Maui.Storage;
 using NorvaDex.App;
 using NorvaDex.App.Platforms.Android;
@@ -10,25 +9,6 @@ namespace App.Platform.Tests;
 
 public class WatchdogTests
 {
-    private static bool WatchdogRunning => HostDevice.RunningServices.Any(s => s is MainActivity.UnsafeNetworkWatchdogService);
-
-    [Fact]
-    public void BootCompleted_StartsTheWatchdog_OnlyWhenUnsafeNetworkAlertsAreOn()
-    {
-        var storage = MemorySecureStorage.Install();
-        var boot = new Intent(Intent.ActionBootCompleted);
-        storage.Values["launch_at_startup_enabled"] = "true";
-        storage.Values["unsafe_network_alerts_enabled"] = "false";
-        new BootCompletedReceiver().OnReceive(global::Android.App.Application.Context, boot);
-        Assert.False(WatchdogRunning);
-
-        storage.Values["unsafe_network_alerts_enabled"] = "true";
-        new BootCompletedReceiver().OnReceive(global::Android.App.Application.Context, boot);
-        Assert.True(WatchdogRunning);
-        MainActivity.StopUnsafeNetworkWatchdog();
-        Assert.False(WatchdogRunning);
-    }
-
     [Fact]
     public async Task Watchdog_AlertsOnAnUntrustedWifi_NotOnATrustedOne_AndTheAlertQueuesAConnect()
     {

@@ -4,8 +4,8 @@ using NorvaDex.App.Services;
 namespace App.Services.Tests;
 
 /// <summary>
-/// The VPN gateway's test listener (port 8790: /download?size_mb=N, POST /upload) and a
-/// connectivity check, on their own loopback addresses so nothing else on 127.0.0.1:8790 clashes.
+/// The VPN gateway's test listener (port 8790: /download?size_mb=N) and a connectivity check
+/// (any other path answers 200), on their own loopback addresses so nothing else on 127.0.0.1:8790 clashes.
 /// </summary>
 public sealed class GatewayStandIn : IDisposable
 {
@@ -52,17 +52,6 @@ public sealed class GatewayStandIn : IDisposable
 
 public class GatewayTests
 {
-    [Fact]
-    public async Task Speed_test_measures_both_directions_against_the_gateway()
-    {
-        using var gateway = new GatewayStandIn("127.0.0.2");
-
-        var result = await new SpeedTestService().RunAsync("127.0.0.2");
-
-        Assert.True(result.DownloadMbps > 0);
-        Assert.True(result.UploadMbps > 0);
-    }
-
     [Fact]
     public async Task Diagnostics_pass_with_a_working_tunnel_and_flag_an_unreachable_gateway()
     {

@@ -39,13 +39,12 @@ public class Notification : Java.Lang.Object
     }
 }
 
-public class NotificationChannel(string id, string name, NotificationImportance importance) : Java.Lang.Object
+// Only the id matters here: a notification is posted on a channel that was created (see Notify).
+public class NotificationChannel : Java.Lang.Object
 {
-    public string Id { get; } = id;
+    public NotificationChannel(string id, string name, NotificationImportance importance) => Id = id;
 
-    public string Name { get; } = name;
-
-    public NotificationImportance Importance { get; } = importance;
+    public string Id { get; }
 }
 
 public enum NotificationImportance

@@ -30,7 +30,7 @@ public static class DeviceSecurityService
         var result = new PrivacyAdvisorResult([], [], []);
         foreach (var app in UserApps())
         {
-            var entry = new PrivacyAdvisorEntry(app.PackageName, app.Label);
+            var entry = new PrivacyAdvisorEntry(app.Label);
             if (app.Granted.Contains("android.permission.ACCESS_FINE_LOCATION") || app.Granted.Contains("android.permission.ACCESS_COARSE_LOCATION"))
                 result.LocationApps.Add(entry);
             if (app.Granted.Contains("android.permission.CAMERA")) result.CameraApps.Add(entry);
@@ -72,7 +72,7 @@ public static class DeviceSecurityService
     private sealed record InstalledApp(string PackageName, string Label, HashSet<string> Requested, HashSet<string> Granted);
 }
 
-public record PrivacyAdvisorEntry(string PackageName, string AppLabel);
+public record PrivacyAdvisorEntry(string AppLabel);
 
 public record PrivacyAdvisorResult(List<PrivacyAdvisorEntry> LocationApps, List<PrivacyAdvisorEntry> CameraApps, List<PrivacyAdvisorEntry> MicrophoneApps);
 

@@ -41,7 +41,7 @@ internal sealed class JavaGoBackend() : JavaObject("com/wireguard/android/backen
         "setState" => SetState(args[0]!, args.Get<JavaEnum>(1)!, args.Get<JavaConfig>(2)),
         "getState" => StateOf(args[0]),
         "getRunningTunnelNames" => JavaCollection.Set(_currentTunnel is null ? [] : [NameOf(_currentTunnel)]),
-        "getStatistics" => new JavaStatistics(args[0] == _currentTunnel ? _currentConfig : null),
+        "getStatistics" => new JavaStatistics(),
         "getVersion" => new JavaString(GoVersion),
         _ => base.Invoke(member, args),
     };
@@ -124,8 +124,5 @@ internal sealed class JavaBackendException() : JavaThrowable("com/wireguard/andr
     };
 }
 
-// Transfer statistics of the running tunnel's peers (no traffic passes through the stand-in).
-internal sealed class JavaStatistics(JavaConfig? config) : JavaObject("com/wireguard/android/backend/Statistics")
-{
-    public IReadOnlyList<byte[]> PeerKeys { get; } = config?.Peers.Select(p => p.PublicKey).ToList() ?? [];
-}
+// Transfer statistics of the running tunnel: nothing to count, as no traffic passes through the stand-in.
+internal sealed class JavaStatistics() : JavaObject("com/wireguard/android/backend/Statistics");

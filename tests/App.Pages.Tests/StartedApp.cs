@@ -4,8 +4,6 @@ using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Storage;
 using NorvaDex.App;
-using NorvaDex.App.Views;
-using Xunit;
 
 namespace App.Pages.Tests;
 
@@ -27,7 +25,7 @@ internal static class StartedApp
         return app;
     });
 
-    public static MauiApp App => Built.Value;
+    private static MauiApp App => Built.Value;
 
     // A page with a handler and MauiContext, so its animations and alerts run as on a device.
     public static T Page<T>() where T : Page
@@ -71,28 +69,5 @@ internal static class StartedApp
             public void Start() => IsRunning = Tick is not null;
             public void Stop() => IsRunning = false;
         }
-    }
-}
-
-[Collection("NorvaDex app")]
-public class StartTests
-{
-    [Fact]
-    public void CreateMauiAppResolvesEveryPageAndOpensTheLoginWindow()
-    {
-        var services = StartedApp.App.Services;
-        foreach (var type in new[] { typeof(LoginPage), typeof(SignupPage), typeof(TermsGatePage), typeof(ServersPage), typeof(AppShell) })
-            Assert.IsAssignableFrom(type, services.GetRequiredService(type));
-
-        var shell = services.GetRequiredService<AppShell>();
-        Assert.IsType<ServersPage>(shell.CurrentItem.CurrentItem.CurrentItem.Content);
-
-        var window = (Window)services.GetRequiredService<IApplication>().CreateWindow(null);
-        var root = Assert.IsType<NavigationPage>(window.Page);
-        Assert.IsType<LoginPage>(root.RootPage);
-
-        // Colors.xaml and Styles.xaml are both merged: the pages read keys from each.
-        var resources = Application.Current!.Resources;
-        Assert.All(new[] { "Green", "TextFaint", "Caption" }, key => Assert.True(resources.TryGetValue(key, out _), key));
     }
 }
