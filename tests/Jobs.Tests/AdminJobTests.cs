@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -18,10 +17,10 @@ public class AdminJobTests(Backend backend)
         Assert.Contains("[0] \"VPN drops\" | \"", app.Until("VPN drops\" |", "tap Submit"));
 
         // The support desk (staff, outside this app) answers and reads the ticket.
-        var id = (string)Api(backend, HttpMethod.Get, "tickets/mine", Token(app))[0]!["id"]!;
-        var staff = (string)Api(backend, HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
-        Api(backend, HttpMethod.Post, $"tickets/{id}/reply", staff, new { message = "Try obfuscated mode" });
-        Api(backend, HttpMethod.Post, $"tickets/{id}/mark-read", staff);
+        var id = (string)backend.Api(HttpMethod.Get, "tickets/mine", app.Token)[0]!["id"]!;
+        var staff = (string)backend.Api(HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
+        backend.Api(HttpMethod.Post, $"tickets/{id}/reply", staff, new { message = "Try obfuscated mode" });
+        backend.Api(HttpMethod.Post, $"tickets/{id}/mark-read", staff);
 
         Assert.Contains("Support (1)", app.Until("Support (1)", "back", "tap Menu"));
         var detail = app.Until("Try obfuscated mode", "answer Cancel", "tap Support", "tap TicketsList 0");
@@ -84,9 +83,9 @@ public class AdminJobTests(Backend backend)
     public void A18_Admin_OwnerManagesUsersOrdersBansPromosAndFlags()
     {
         var email = backend.NewEmail();
-        var token = (string)Api(backend, HttpMethod.Post, "auth/signup", null,
+        var token = (string)backend.Api(HttpMethod.Post, "auth/signup", null,
             new { email, password = App.Password, firstName = "Ad", lastName = "Min", acceptedTerms = true })["token"]!;
-        Api(backend, HttpMethod.Post, "subscriptions/dedicated-server/order", token, new { preferredLocation = "Oslo" });
+        backend.Api(HttpMethod.Post, "subscriptions/dedicated-server/order", token, new { preferredLocation = "Oslo" });
         using var owner = Owner(backend);
         Assert.Contains("SettingsTabButton: [Settings]", owner.Screen);
 
@@ -107,7 +106,7 @@ public class AdminJobTests(Backend backend)
         Assert.Contains("EndpointEntry: <entry \"127.0.0.1:51820\"", owner.Screen);
         Assert.Contains("Fulfilled · Oslo-2", owner.Until("Fulfilled · Oslo-2", "type NameEntry Oslo-2", "tap SubmitButton"));
         Assert.Equal("", Order("answer Revoke", "answer Revoke"));
-        Api(backend, HttpMethod.Post, "subscriptions/dedicated-server/order", token, new { preferredLocation = "Oslo" });
+        backend.Api(HttpMethod.Post, "subscriptions/dedicated-server/order", token, new { preferredLocation = "Oslo" });
         owner.Do("back");
         owner.Until("SettingsTabButton", "tap Menu", "answer Admin");
         owner.Do("tap OrdersTabButton");
@@ -157,18 +156,4 @@ public class AdminJobTests(Backend backend)
 
     // A list row's line (the text quoted there, not in an open question); empty once the row is gone.
     private static string Line(string screen, string text) => screen.Split('\n').SingleOrDefault(l => l.Contains($"\"{text}\"")) ?? "";
-
-    private static string Token(App app) =>
-        (string)JsonNode.Parse(File.ReadAllText(Path.Combine(app.StateDir, "secure-storage.json")))!["auth_token"]!;
-
-    private static JsonNode Api(Backend b, HttpMethod method, string path, string? token, object? body = null)
-    {
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(method, $"{b.Url}/api/{path}") { Content = body is null ? null : JsonContent.Create(body) };
-        if (token != null) request.Headers.Authorization = new("Bearer", token);
-        using var response = http.Send(request);
-        var text = response.Content.ReadAsStringAsync().Result;
-        Assert.True(response.IsSuccessStatusCode, text);
-        return JsonNode.Parse(text is "" ? "{}" : text)!;
-    }
 }

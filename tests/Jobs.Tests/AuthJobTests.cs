@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace Jobs.Tests;
@@ -28,7 +27,7 @@ public class AuthJobTests(Backend backend)
     public void A2_SignUp_ShowsErrors_ThenWithReferralCodeAndTrialOpensMainScreen()
     {
         using var referrer = App.LoggedIn(backend, out _);
-        var code = (string)Api(backend, HttpMethod.Get, "referrals/me", Token(referrer))["code"]!;
+        var code = (string)backend.Api(HttpMethod.Get, "referrals/me", referrer.Token)["code"]!;
         using var app = new App(backend);
         app.Do("tap GoToSignupButton", "type FirstNameEntry Ann", "type LastNameEntry Lee", $"type EmailEntry {backend.NewEmail()}",
             $"type PasswordEntry {App.Password}", "type ReferralCodeEntry NOSUCH1", "toggle StartFreeTrialCheckBox on");
@@ -39,7 +38,7 @@ public class AuthJobTests(Backend backend)
         // The trial opens the HighSpeed servers that a Free account sees locked.
         Assert.Contains("PlanLabel: \"Free Trial\"", main);
         Assert.Matches(@"""Tokyo 1"".*\[Connect\]", main);
-        Assert.Equal(1, (int)Api(backend, HttpMethod.Get, "referrals/me", Token(referrer))["referredCount"]!);
+        Assert.Equal(1, (int)backend.Api(HttpMethod.Get, "referrals/me", referrer.Token)["referredCount"]!);
     }
 
     [Fact]
@@ -48,9 +47,9 @@ public class AuthJobTests(Backend backend)
         string email, setupCode;
         using (var setup = App.LoggedIn(backend, out email))
         {
-            var token = Token(setup);
-            Api(backend, HttpMethod.Post, "auth/2fa/email/setup", token);
-            Api(backend, HttpMethod.Post, "auth/2fa/email/enable", token, new { code = setupCode = backend.EmailCode(email) });
+            var token = setup.Token;
+            backend.Api(HttpMethod.Post, "auth/2fa/email/setup", token);
+            backend.Api(HttpMethod.Post, "auth/2fa/email/enable", token, new { code = setupCode = backend.EmailCode(email) });
         }
         using var app = new App(backend);
         Assert.Contains("Wrong e-mail or password.", app.Until("ErrorLabel", $"type EmailEntry {email}", "type PasswordEntry wrong-pass"));
@@ -74,7 +73,7 @@ public class AuthJobTests(Backend backend)
         Assert.Contains("== TermsGatePage", app.Until("== TermsGatePage", $"type EmailEntry {Backend.OwnerEmail}", $"type PasswordEntry {Backend.OwnerPassword}"));
         Assert.Contains("== TermsGatePage", app.Do("back"));
         Assert.Contains("== ServersPage", app.Until("== ServersPage", "tap AgreeButton"));
-        Assert.False((bool)Api(fresh, HttpMethod.Get, "auth/me", Token(app))["needsTermsAcceptance"]!);
+        Assert.False((bool)fresh.Api(HttpMethod.Get, "auth/me", app.Token)["needsTermsAcceptance"]!);
     }
 
     [Fact]
@@ -118,19 +117,5 @@ public class AuthJobTests(Backend backend)
         var code = previous;
         Assert.True(SpinWait.SpinUntil(() => (code = backend.EmailCode(email)) != previous, 5000), "no new e-mail code");
         return code;
-    }
-
-    private static string Token(App app) =>
-        (string)JsonNode.Parse(File.ReadAllText(Path.Combine(app.StateDir, "secure-storage.json")))!["auth_token"]!;
-
-    private static JsonNode Api(Backend b, HttpMethod method, string path, string token, object? body = null)
-    {
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(method, $"{b.Url}/api/{path}") { Content = body is null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new("Bearer", token);
-        using var response = http.Send(request);
-        var text = response.Content.ReadAsStringAsync().Result;
-        Assert.True(response.IsSuccessStatusCode, text);
-        return JsonNode.Parse(text is "" ? "{}" : text)!;
     }
 }

@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Reflection;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +66,18 @@ public sealed class Backend : IDisposable
     /// <summary>Whether the stand-in logs a line holding the text within 10 s (theft alerts, as it sends no mail).</summary>
     public bool Logged(string text) => SpinWait.SpinUntil(() => { lock (_log) return _log.Any(l => l.Contains(text)); }, 10_000);
 
+    /// <summary>Calls the stand-in's API directly, for what a test sets up that no screen does.</summary>
+    public JsonNode Api(HttpMethod method, string path, string? token, object? body = null)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(method, $"{Url}/api/{path}") { Content = body is null ? null : JsonContent.Create(body) };
+        if (token != null) request.Headers.Authorization = new("Bearer", token);
+        using var response = http.Send(request);
+        var text = response.Content.ReadAsStringAsync().Result;
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonNode.Parse(text is "" ? "{}" : text)!;
+    }
+
     public void Dispose() => _process.Kill(entireProcessTree: true);
 }
 
@@ -111,6 +125,9 @@ public sealed class App : IDisposable
     }
 
     public const string Password = "job-pass-1";
+
+    /// <summary>The session token the app keeps in its secure storage.</summary>
+    public string Token => (string)JsonNode.Parse(File.ReadAllText(Path.Combine(StateDir, "secure-storage.json")))!["auth_token"]!;
 
     /// <summary>
     /// A new user signed up through the app's own sign-up page (names, a new e-mail, <see cref="Password"/>,

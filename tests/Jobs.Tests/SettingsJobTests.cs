@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Jobs.Tests;
@@ -9,8 +7,6 @@ namespace Jobs.Tests;
 [Collection("jobs")]
 public class SettingsJobTests(Backend backend)
 {
-    private static readonly HttpClient Http = new();
-
     [Fact]
     public void A12_Settings_EverySwitchPersistsAndIsObeyed()
     {
@@ -61,12 +57,12 @@ public class SettingsJobTests(Backend backend)
         // A subscribed owner (tiers change only by an admin) with two members who joined by its code.
         var email = backend.NewEmail().Replace("@example.test", "@mail.test");
         var token = SignUp(email);
-        var admin = Call("/auth/login", new { email = Backend.OwnerEmail, password = Backend.OwnerPassword }).GetProperty("token").GetString();
-        var id = Call("/admin/users", token: admin).EnumerateArray().Single(u => u.GetProperty("email").GetString() == email).GetProperty("id");
-        Call($"/admin/users/{id}/tier", new { tier = "Subscribed" }, admin);
-        var code = Call("/family/status", token: token).GetProperty("joinCode").GetString();
+        var admin = (string)backend.Api(HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
+        var id = backend.Api(HttpMethod.Get, "admin/users", admin).AsArray().Single(u => (string)u!["email"]! == email)!["id"];
+        backend.Api(HttpMethod.Post, $"admin/users/{id}/tier", admin, new { tier = "Subscribed" });
+        var code = (string)backend.Api(HttpMethod.Get, "family/status", token)["joinCode"]!;
         var members = new[] { backend.NewEmail(), backend.NewEmail() };
-        foreach (var member in members) Call("/family/join", new { code }, SignUp(member));
+        foreach (var member in members) backend.Api(HttpMethod.Post, "family/join", SignUp(member), new { code });
 
         using var app = new App(backend);
         Assert.Contains("== ServersPage", app.Do($"type EmailEntry {email}", $"type PasswordEntry {App.Password}"));
@@ -107,19 +103,8 @@ public class SettingsJobTests(Backend backend)
         Assert.Contains("No devices registered yet.", app.Do("answer Remove"));
     }
 
-    private string SignUp(string email) => Call("/auth/signup",
-        new { email, password = App.Password, firstName = "Job", lastName = "User", acceptedTerms = true }).GetProperty("token").GetString()!;
-
-    private JsonElement Call(string path, object? body = null, string? token = null)
-    {
-        using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, $"{backend.Url}/api{path}");
-        if (body != null) request.Content = JsonContent.Create(body);
-        if (token != null) request.Headers.Authorization = new("Bearer", token);
-        using var response = Http.Send(request);
-        var text = response.Content.ReadAsStringAsync().Result;
-        Assert.True(response.IsSuccessStatusCode, text);
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
+    private string SignUp(string email) => (string)backend.Api(HttpMethod.Post, "auth/signup", null,
+        new { email, password = App.Password, firstName = "Job", lastName = "User", acceptedTerms = true })["token"]!;
 
     // What an authenticator app shows for the secret: RFC 6238, HMAC-SHA1, 30-second steps, 6 digits.
     private static string Totp(string base32)

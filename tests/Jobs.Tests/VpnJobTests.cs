@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -20,12 +19,12 @@ public class VpnJobTests(Backend backend)
         Assert.DoesNotContain("SupportBadgeDot", screen);
 
         // The owner subscribes the user and answers the user's ticket.
-        var ticket = (string)Api(HttpMethod.Post, "tickets", Token(app), new { subject = "Slow", message = "Help" })["id"]!;
-        var owner = (string)Api(HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
-        var user = Api(HttpMethod.Get, "admin/users", owner).AsArray().Single(u => (string)u!["email"]! == email)!;
-        Api(HttpMethod.Post, $"admin/users/{user["id"]}/tier", owner, new { tier = "Subscribed" });
-        Api(HttpMethod.Post, $"tickets/{ticket}/reply", owner, new { message = "Try another server" });
-        Api(HttpMethod.Post, $"tickets/{ticket}/mark-read", owner);
+        var ticket = (string)backend.Api(HttpMethod.Post, "tickets", app.Token, new { subject = "Slow", message = "Help" })["id"]!;
+        var owner = (string)backend.Api(HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
+        var user = backend.Api(HttpMethod.Get, "admin/users", owner).AsArray().Single(u => (string)u!["email"]! == email)!;
+        backend.Api(HttpMethod.Post, $"admin/users/{user["id"]}/tier", owner, new { tier = "Subscribed" });
+        backend.Api(HttpMethod.Post, $"tickets/{ticket}/reply", owner, new { message = "Try another server" });
+        backend.Api(HttpMethod.Post, $"tickets/{ticket}/mark-read", owner);
 
         screen = app.Do("tap Refresh");
         Assert.Contains("PlanLabel: \"Subscribed\"", screen);
@@ -101,18 +100,4 @@ public class VpnJobTests(Backend backend)
     }
 
     private static string Row(string screen, string text) => Regex.Match(screen, $@"\[(\d+)\] ""{Regex.Escape(text)}""").Groups[1].Value;
-
-    private static string Token(App app) =>
-        (string)JsonNode.Parse(File.ReadAllText(Path.Combine(app.StateDir, "secure-storage.json")))!["auth_token"]!;
-
-    private JsonNode Api(HttpMethod method, string path, string? token, object? body = null)
-    {
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(method, $"{backend.Url}/api/{path}") { Content = body is null ? null : JsonContent.Create(body) };
-        if (token != null) request.Headers.Authorization = new("Bearer", token);
-        using var response = http.Send(request);
-        var text = response.Content.ReadAsStringAsync().Result;
-        Assert.True(response.IsSuccessStatusCode, text);
-        return JsonNode.Parse(text is "" ? "{}" : text)!;
-    }
 }
