@@ -16,33 +16,31 @@ public sealed class AppHost
 
     public Application App { get; }
 
-    private AppHost(UiThread ui, Func<MauiApp> createApp)
+    private AppHost(UiThread ui, System.Reflection.Assembly app)
     {
         _ui = ui;
         DispatcherProvider.SetCurrent(ui);
-        var mauiApp = createApp();
-        _context = new MauiContext(new HostServices(mauiApp.Services, q => _question = q));
-        App = (Application)mauiApp.Services.GetRequiredService<IApplication>();
-        // As MauiApplication.OnCreate does on Android: pages reach the app's services through it.
-        IPlatformApplication.Current = new HostPlatformApplication(mauiApp.Services, App);
-        var window = (Window)((IApplication)App).CreateWindow(null);
+        // The phone opens the app: MainApplication builds it, then the launcher activity opens its window.
+        global::Android.HostDevice.LaunchApp(app);
+        var platform = IPlatformApplication.Current!;
+        _context = new MauiContext(new HostServices(platform.Services, q => _question = q));
+        App = (Application)platform.Application;
+        var window = App.Windows[0];
         window.DescendantAdded += (_, e) => { if (e.Element is Page page) Attach(page); };
         var windowHandler = new HostWindowHandler();
         windowHandler.SetMauiContext(_context);
         window.Handler = windowHandler;
         Attach(window.Page!);
         foreach (var page in window.Page!.Navigation.NavigationStack.Append(window.Page)) if (page != null) Attach(page);
-        ((IWindow)window).Activated();
-        ((IWindow)window).Resumed();
     }
 
     /// <summary>Starts the app on its own UI thread, as the platform does at launch.</summary>
-    public static AppHost Start(Func<MauiApp> createApp, string stateDir, string appVersion)
+    public static AppHost Start(System.Reflection.Assembly app, string stateDir, string appVersion)
     {
         Device.Install(stateDir, appVersion);
         var ui = new UiThread();
         MainThreadHook(ui);
-        var host = ui.Invoke(() => new AppHost(ui, createApp));
+        var host = ui.Invoke(() => new AppHost(ui, app));
         host.WaitQuiet(TimeSpan.FromSeconds(10));
         return host;
     }
@@ -85,11 +83,16 @@ public sealed class AppHost
                 case "toggle": _ui.Invoke(() => Toggle(name, rest)); break;
                 case "pick": _ui.Invoke(() => Pick(name, rest)); break;
                 case "file": Device.PickFile = _ => Task.FromResult<FileResult?>(new FileResult(Path.GetFullPath(line.Trim()[4..].Trim()))); break;
-                // The phone joins another Wi-Fi network, or mobile data; Android tells the app on a thread of its own.
-                case "network": global::Android.HostDevice.ChangeNetwork(line.Trim()[7..].Trim() is var ssid && ssid != "mobile" ? ssid : null); break;
+                // The phone joins another Wi-Fi network (its security last, wpa2 unless given), or mobile data; Android
+                // tells the app on a thread of its own.
+                case "network": JoinNetwork(line.Trim()[7..].Trim()); break;
                 case "reboot": _ui.Invoke(global::Android.HostDevice.Reboot); break;
+                // What happens to the phone itself: its SIM is taken out, a wrong unlock code, device admin turned off.
+                case "sim" when name == "remove": _ui.Invoke(global::Android.HostDevice.RemoveSim); break;
+                case "unlock" when name == "fail": _ui.Invoke(global::Android.HostDevice.FailUnlock); break;
+                case "admin" when name == "disable": _ui.Invoke(global::Android.HostDevice.RequestAdminDisable); break;
                 case "device": return DeviceState();
-                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]|N], toggle NAME [ROW] on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, network SSID|mobile, reboot, device, wait SECONDS, back, quit";
+                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]|N], toggle NAME [ROW] on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, network SSID [open|wep|wpa|wpa2|wpa3]|mobile, reboot, sim remove, unlock fail, admin disable, device, wait SECONDS, back, quit";
             }
         }
         catch (Exception ex)
@@ -98,6 +101,15 @@ public sealed class AppHost
         }
         WaitQuiet(TimeSpan.FromSeconds(20));
         return Screen();
+    }
+
+    private static void JoinNetwork(string text)
+    {
+        if (text == "mobile") { global::Android.HostDevice.ChangeNetwork(null); return; }
+        var words = text.Split(' ');
+        if (words.Length > 1 && words[^1] is "open" or "wep" or "wpa" or "wpa2" or "wpa3")
+            global::Android.HostDevice.ChangeNetwork(string.Join(' ', words[..^1]), words[^1]);
+        else global::Android.HostDevice.ChangeNetwork(text);
     }
 
     /// <summary>Waits until the app has nothing left to do for a moment, or asks a question.</summary>
@@ -272,15 +284,15 @@ public sealed class AppHost
         _ => null,
     };
 
-    // What the phone shows besides the app: the VPN tunnel it runs (wg-quick text), running services, notifications,
-    // the activities apps started (an installer, a system screen).
+    // What the phone shows besides the app: the VPN tunnel it runs (wg-quick text), running services, the notifications
+    // posted (in order), the activities apps started (an installer, a system screen).
     private static string DeviceState()
     {
         var sb = new StringBuilder("== device ==\n");
         foreach (var (name, config) in global::Com.Wireguard.Android.Backend.GoBackendDevice.RunningTunnels) sb.AppendLine($"[tunnel {name}]").AppendLine(config.Trim());
         foreach (var service in global::Android.HostDevice.RunningServices) sb.AppendLine($"[service] {service.GetType().Name}");
-        foreach (var (id, n) in global::Android.HostDevice.Notifications) sb.AppendLine($"[notification {id}] {n.Title}: {n.Text}");
-        foreach (var intent in global::Android.HostDevice.StartedActivities) sb.AppendLine($"[activity] {intent.Action} {intent.Data} {intent.Type}".TrimEnd());
+        foreach (var (id, n) in global::Android.HostDevice.NotificationLog) sb.AppendLine($"[notification {id}] {n.Title}: {n.Text}");
+        foreach (var intent in global::Android.HostDevice.StartedActivities) sb.AppendLine("[activity] " + string.Join(' ', new[] { intent.Action, intent.Data?.ToString(), intent.Type, intent.Component?.ClassName }.Where(p => !string.IsNullOrEmpty(p))));
         return sb.ToString();
     }
 

@@ -107,8 +107,6 @@ public sealed class HostWindowHandler() : ElementHandler<IWindow, object>(Elemen
     protected override object CreatePlatformElement() => new();
 }
 
-public sealed record HostPlatformApplication(IServiceProvider Services, IApplication Application) : IPlatformApplication;
-
 /// <summary>An open alert, action sheet or prompt, waiting for the user's answer.</summary>
 public sealed record Question(string Text, string[] Buttons, Action<string> Answer, bool FreeText);
 

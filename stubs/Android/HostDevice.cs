@@ -15,6 +15,7 @@ public static class HostDevice
     private static readonly List<Service> _runningServices = [];
     private static readonly List<Activity> _activities = [];
     internal static readonly Dictionary<int, Notification> PostedNotifications = [];
+    private static readonly List<(int Id, Notification Notification)> _notificationLog = [];
     internal static readonly HashSet<string> NotificationChannels = [];
     internal static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers = [];
     internal static readonly List<(Net.NetworkRequest Request, Net.ConnectivityManager.NetworkCallback Callback)> NetworkCallbacks = [];
@@ -43,16 +44,16 @@ public static class HostDevice
 
     internal static Net.Network? CurrentNetwork
     {
-        get => _currentNetwork ??= new Net.Network(Data.WifiSsid);
+        get => _currentNetwork ??= new Net.Network(Data.WifiSsid, Data.WifiSecurity ?? "wpa2");
         private set => _currentNetwork = value;
     }
     private static Net.Network? _currentNetwork;
 
-    // The device joins a new network (a Wi-Fi network of that name, or mobile data when null); callbacks whose
-    // request it meets hear OnAvailable.
-    public static void ChangeNetwork(string? wifiSsid)
+    // The device joins a new network (a Wi-Fi network of that name and security: open, wep, wpa, wpa2 or wpa3; or
+    // mobile data when the name is null); callbacks whose request it meets hear OnAvailable.
+    public static void ChangeNetwork(string? wifiSsid, string security = "wpa2")
     {
-        var network = new Net.Network(wifiSsid);
+        var network = new Net.Network(wifiSsid, security);
         CurrentNetwork = network;
         foreach (var (request, callback) in Snapshot(NetworkCallbacks))
             if (request.IsMetBy(network)) callback.OnAvailable(network);
@@ -64,24 +65,69 @@ public static class HostDevice
 
     public static IReadOnlyDictionary<int, Notification> Notifications { get { lock (Sync) return new Dictionary<int, Notification>(PostedNotifications); } }
 
+    // Every notification posted, in order, also those a later one with the same id replaced.
+    public static IReadOnlyList<(int Id, Notification Notification)> NotificationLog => Snapshot(_notificationLog);
+
+    internal static void Post(int id, Notification notification)
+    {
+        lock (Sync)
+        {
+            PostedNotifications[id] = notification;
+            _notificationLog.Add((id, notification));
+        }
+    }
+
     // The VPN interface an app established and has not closed yet.
     public static VpnInterface? Vpn { get; internal set; }
 
     // The device powers off: registered receivers hear ACTION_SHUTDOWN.
     public static void Shutdown() => Application.Context.SendBroadcast(new Intent(Intent.ActionShutdown));
 
-    // The device restarts: registered receivers hear ACTION_SHUTDOWN, the services it ran are gone, then each manifest
-    // receiver whose intent filter names ACTION_BOOT_COMPLETED gets it (a fresh instance, as for any manifest receiver).
+    // The device restarts: registered receivers hear ACTION_SHUTDOWN, the services it ran are gone, then the manifest
+    // receivers get ACTION_BOOT_COMPLETED.
     public static void Reboot()
     {
         Shutdown();
         foreach (var service in RunningServices) StopService(service.GetType());
+        SendToManifestReceivers(new Intent(Intent.ActionBootCompleted));
+    }
+
+    // The user opens the app: its process starts with the manifest's application class (OnCreate), then the launcher
+    // activity is created with ACTION_MAIN.
+    public static void LaunchApp(System.Reflection.Assembly app)
+    {
+        var types = app.GetTypes();
+        var application = types.Single(t => t.IsDefined(typeof(ApplicationAttribute), false));
+        ((Application)Activator.CreateInstance(application, IntPtr.Zero, Runtime.JniHandleOwnership.DoNotTransfer)!).OnCreate();
+        var launcher = types.Single(t => t.GetCustomAttributes(typeof(ActivityAttribute), false).Cast<ActivityAttribute>().Any(a => a.MainLauncher));
+        Application.Context.StartActivity(new Intent(Application.Context, launcher).SetAction(Intent.ActionMain));
+    }
+
+    // The SIM card is taken out: the system's SIM state broadcast, its state extra ("ss") ABSENT.
+    public static void RemoveSim()
+        => SendToManifestReceivers(new Intent("android.intent.action.SIM_STATE_CHANGED").PutExtra("ss", "ABSENT"));
+
+    // Someone enters a wrong screen-lock code: each active device admin hears it.
+    public static void FailUnlock()
+    {
+        foreach (var admin in Snapshot(ActiveAdmins)) SendToAdmin(admin, "android.app.action.ACTION_PASSWORD_FAILED");
+    }
+
+    // The user asks Settings to turn a device admin off: each active admin is asked first (and stays active).
+    public static void RequestAdminDisable()
+    {
+        foreach (var admin in Snapshot(ActiveAdmins)) SendToAdmin(admin, "android.app.action.DEVICE_ADMIN_DISABLE_REQUESTED");
+    }
+
+    // Each manifest receiver whose intent filter names the action gets it (a fresh instance, as for any manifest receiver).
+    private static void SendToManifestReceivers(Intent intent)
+    {
         var receivers = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
             .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); } })
             .Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && t.IsDefined(typeof(BroadcastReceiverAttribute), false)
-                && t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => f.Actions.Contains(Intent.ActionBootCompleted)));
+                && t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => f.Actions.Contains(intent.Action)));
         foreach (var type in receivers)
-            ((BroadcastReceiver)Activator.CreateInstance(type)!).OnReceive(Application.Context, new Intent(Intent.ActionBootCompleted));
+            ((BroadcastReceiver)Activator.CreateInstance(type)!).OnReceive(Application.Context, intent);
     }
 
     internal static int NextFd() => Interlocked.Increment(ref _nextFd);
@@ -169,7 +215,7 @@ public static class HostDevice
         receiver.OnReceive(Application.Context, new Intent(action));
     }
 
-    internal sealed record DeviceData(bool ScreenLockSet, string? WifiSsid, List<AppData> Apps);
+    internal sealed record DeviceData(bool ScreenLockSet, string? WifiSsid, string? WifiSecurity, List<AppData> Apps);
 
     internal sealed record AppData(string PackageName, string Label, bool System, bool Launcher, long LastUpdateTime, Dictionary<string, bool>? Permissions);
 }

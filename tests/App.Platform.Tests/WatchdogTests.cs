@@ -17,10 +17,10 @@ public class WatchdogTests
         MainActivity.StartUnsafeNetworkWatchdog();
         try
         {
-            HostDevice.ChangeNetwork("Airport Free Wi-Fi");
+            HostDevice.ChangeNetwork("Airport Free Wi-Fi", "open");
             var alert = await WaitForAsync(() => HostDevice.Notifications.Values.FirstOrDefault(n => n.Text?.Contains("Airport Free Wi-Fi") == true));
 
-            HostDevice.ChangeNetwork("office");
+            HostDevice.ChangeNetwork("office", "open");
             await Task.Delay(500);
             Assert.Contains(HostDevice.Notifications.Values, n => n == alert);
 

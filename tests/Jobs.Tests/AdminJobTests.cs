@@ -80,6 +80,32 @@ public class AdminJobTests(Backend backend)
     }
 
     [Fact]
+    public void A17_TheftAlerts_SimUnlockAndAdminDisableAlertOnlyWhileOn_ShutdownWatchedAgainAfterRestart()
+    {
+        string state, email;
+        using (var app = App.LoggedIn(backend, out email))
+        {
+            state = app.StateDir;
+            using (var owner = Owner(backend)) Subscribe(owner, email);
+            app.Until("ScreenLockStatusLabel", "tap Account", "tap Device_security", "tap Activate_device_protection");
+            app.Until("FailedUnlockSwitch", "back", "tap Device_security");
+            // Each device event once with its switch off, then once with it on: one alert each.
+            app.Do("sim remove", "toggle SimRemovedSwitch on", "sim remove", "unlock fail", "toggle FailedUnlockSwitch on", "unlock fail",
+                "admin disable", "toggle UninstallProtectionSwitch on", "admin disable", "toggle DeviceShutdownSwitch on");
+            foreach (var reason in new[] { "sim_removed", "failed_unlock", "uninstall_attempt" })
+            {
+                Assert.True(backend.Logged($"Theft alert for {email}: {reason}"));
+                Assert.Equal(1, backend.LoggedTimes($"Theft alert for {email}: {reason}"));
+            }
+        }
+
+        // The app started again, as after the phone was switched on: the shutdown alert is watched from its start.
+        using var again = new App(backend, state);
+        again.Until("== ServersPage", "reboot");
+        Assert.True(backend.Logged($"Theft alert for {email}: device_shutdown"));
+    }
+
+    [Fact]
     public void A18_Admin_OwnerManagesUsersOrdersBansPromosAndFlags()
     {
         var email = backend.NewEmail();

@@ -66,6 +66,9 @@ public sealed class Backend : IDisposable
     /// <summary>Whether the stand-in logs a line holding the text within 10 s (theft alerts, as it sends no mail).</summary>
     public bool Logged(string text) => SpinWait.SpinUntil(() => { lock (_log) return _log.Any(l => l.Contains(text)); }, 10_000);
 
+    /// <summary>How many lines the stand-in logged holding the text.</summary>
+    public int LoggedTimes(string text) { lock (_log) return _log.Count(l => l.Contains(text)); }
+
     /// <summary>Calls the stand-in's API directly, for what a test sets up that no screen does.</summary>
     public JsonNode Api(HttpMethod method, string path, string? token, object? body = null)
     {

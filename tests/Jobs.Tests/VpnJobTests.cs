@@ -89,6 +89,17 @@ public class VpnJobTests(Backend backend)
         Assert.DoesNotContain("UnsafeNetworkWatchdogService", app.Do("reboot", "device"));
     }
 
+    [Fact]
+    public void UnsafeNetworkWatchdog_AlertsOnOpenWepAndWpaWifi_NotOnWpa2OrATrustedOne()
+    {
+        using var app = App.LoggedIn(backend, out _);
+        app.Do("tap Settings", "tap Manage", "type ManualSsidEntry Office", "tap Add", "back", "back");
+        app.Do("network Home wpa2", "network Office open", "network Cafe open", "network Old wep", "network Legacy wpa");
+        Assert.True(SpinWait.SpinUntil(() => app.Do("device").Contains("\"Legacy\""), 60_000));
+        var alerts = Regex.Matches(app.Screen, @"\[notification 2002\] [^\n]*""(\w+)""").Select(m => m.Groups[1].Value);
+        Assert.Equal(["Cafe", "Legacy", "Old"], alerts.Distinct().Order());
+    }
+
     // A trial gives the HighSpeed servers and ad blocking.
     private App TrialUser()
     {

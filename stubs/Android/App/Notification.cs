@@ -1,6 +1,6 @@
 // Stands in for Mono.Android's Android.App notifications (Notification and its Builder, NotificationChannel,
-// NotificationManager): what an app posts is kept on the device (HostDevice.Notifications) for a host to read and tap
-// (ContentIntent.Send()).
+// NotificationManager): what an app posts is kept on the device (HostDevice.Notifications, and in order in
+// HostDevice.NotificationLog) for a host to read and tap (ContentIntent.Send()).
 using Android.Content;
 
 namespace Android.App;
@@ -65,6 +65,6 @@ public class NotificationManager : Java.Lang.Object
     {
         lock (HostDevice.Sync)
             if (HostDevice.NotificationChannels.Contains(notification.ChannelId))
-                HostDevice.PostedNotifications[id] = notification;
+                HostDevice.Post(id, notification);
     }
 }

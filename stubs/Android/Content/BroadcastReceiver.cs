@@ -13,4 +13,6 @@ public sealed class BroadcastReceiverAttribute : Attribute
     public bool Enabled { get; set; }
 
     public bool Exported { get; set; }
+
+    public string? Permission { get; set; }
 }

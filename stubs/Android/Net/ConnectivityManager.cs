@@ -26,12 +26,18 @@ public class ConnectivityManager : Java.Lang.Object
     }
 }
 
-// A network the device joined: Wi-Fi with its name, or mobile data (no name). Both carry internet.
+// A network the device joined: Wi-Fi with its name and security, or mobile data (no name). Both carry internet.
 public class Network : Java.Lang.Object
 {
-    internal Network(string? wifiSsid) => WifiSsid = wifiSsid;
+    internal Network(string? wifiSsid, string wifiSecurity)
+    {
+        WifiSsid = wifiSsid;
+        WifiSecurity = wifiSecurity;
+    }
 
     internal string? WifiSsid { get; }
+
+    internal string WifiSecurity { get; }
 
     internal bool Has(NetCapability capability) => capability == NetCapability.Internet;
 }

@@ -1,5 +1,6 @@
 using Android.App;
 using Android.Content;
+using Android.Net.Wifi;
 using Android.OS;
 using NorvaDex.App.Platforms.Android;
 using NorvaDex.App.Services;
@@ -7,11 +8,12 @@ using NorvaDex.App.Services;
 namespace NorvaDex.App;
 
 /// <summary>
-/// The app's activity. It also carries the static hand-offs the pages use: the VPN consent and device-admin screens,
+/// The app's launcher activity: it opens the app's window. It also carries the static hand-offs the pages use: the VPN consent and device-admin screens,
 /// the unsafe-network and device-shutdown watchdogs, and the requests that arrive as intents (the quick tile's toggle,
 /// an unsafe-network alert's "connect") for ServersPage to act on.
 /// </summary>
-public class MainActivity : Activity
+[Activity(MainLauncher = true)]
+public class MainActivity : MauiAppCompatActivity
 {
     public const string ActionQuickTileToggle = "com.norvadex.app.QUICK_TILE_TOGGLE";
     public const string ActionUnsafeNetworkConnect = "com.norvadex.app.UNSAFE_NETWORK_CONNECT";
@@ -37,6 +39,15 @@ public class MainActivity : Activity
         base.OnCreate(savedInstanceState);
         _current = this;
         HandleIntent(Intent);
+        _ = RestoreDeviceShutdownWatchdogAsync();
+    }
+
+    // The shutdown receiver lives only as long as the app's process, so each start registers it again while its
+    // setting is on.
+    private static async Task RestoreDeviceShutdownWatchdogAsync()
+    {
+        if (await new SecureStore().GetTheftAlertDeviceShutdownEnabledAsync())
+            StartDeviceShutdownWatchdog();
     }
 
     protected override void OnNewIntent(Intent? intent)
@@ -105,9 +116,10 @@ public class MainActivity : Activity
 
     /// <summary>
     /// The unsafe-network watchdog: a foreground service that checks every network the device joins and alerts when
-    /// it is a Wi-Fi network the user hasn't trusted while the VPN is off. Tapping the alert brings MainActivity up
-    /// with the connect request.
+    /// it is an open or outdated-encryption Wi-Fi network the user hasn't trusted while the VPN is off. Tapping the
+    /// alert brings MainActivity up with the connect request.
     /// </summary>
+    [Service]
     public class UnsafeNetworkWatchdogService : Service
     {
         private const string ChannelId = "unsafe_network_alerts";
@@ -150,13 +162,25 @@ public class MainActivity : Activity
             // Read straight from secure storage, as BootCompletedReceiver does: after a boot no page has run yet.
             if ((await new SecureStore().GetTrustedNetworksAsync()).Contains(ssid, StringComparer.OrdinalIgnoreCase))
                 return;
+            if (!IsOpenOrOutdated(ssid))
+                return;
 
             var connect = new Intent(this, typeof(MainActivity)).SetAction(ActionUnsafeNetworkConnect);
             Notifications.Notify(AlertNotificationId, new Notification.Builder(this, ChannelId)
                 .SetContentTitle("Unsafe Wi-Fi network")
-                .SetContentText($"\"{ssid}\" isn't one of your trusted networks. Tap to connect NorvaDex.")
+                .SetContentText($"\"{ssid}\" is open or uses outdated encryption. Tap to connect NorvaDex.")
                 .SetContentIntent(PendingIntent.GetActivity(this, 0, connect, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable))
                 .Build());
+        }
+
+        // Android describes a network's security in its scan result, e.g. "[WPA2-PSK-CCMP][RSN-PSK-CCMP][ESS]": no WPA
+        // or RSN entry is an open network; WEP, and WPA with TKIP alone, are the outdated ones. Unknown counts as safe.
+        private bool IsOpenOrOutdated(string ssid)
+        {
+            var capabilities = ((WifiManager)GetSystemService(WifiService)!).ScanResults?.FirstOrDefault(r => r.Ssid == ssid)?.Capabilities;
+            if (capabilities is null) return false;
+            return capabilities.Contains("WEP") || (!capabilities.Contains("WPA") && !capabilities.Contains("RSN"))
+                || (capabilities.Contains("TKIP") && !capabilities.Contains("CCMP"));
         }
     }
 

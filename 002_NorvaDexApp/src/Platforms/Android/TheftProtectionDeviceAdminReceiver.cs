@@ -9,6 +9,9 @@ namespace NorvaDex.App.Platforms.Android;
 /// the admin off (the step before uninstalling), and report them as theft alerts when those settings are on. Turning
 /// it off sends one final alert.
 /// </summary>
+[BroadcastReceiver(Permission = "android.permission.BIND_DEVICE_ADMIN", Exported = true)]
+[global::Android.App.MetaData("android.app.device_admin", Resource = "@xml/device_admin")]
+[global::Android.App.IntentFilter(new[] { "android.app.action.DEVICE_ADMIN_ENABLED" })]
 public class TheftProtectionDeviceAdminReceiver : DeviceAdminReceiver
 {
     public override void OnPasswordFailed(Context context, Intent intent)

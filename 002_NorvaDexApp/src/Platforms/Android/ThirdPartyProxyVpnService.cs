@@ -11,6 +11,7 @@ namespace NorvaDex.App.Platforms.Android;
 /// HTTP-CONNECT proxy. TunnelManager starts it with the proxy in the extras and waits on PendingConnectResult; the
 /// disconnect action stops it.
 /// </summary>
+[Service(Permission = "android.permission.BIND_VPN_SERVICE")]
 public class ThirdPartyProxyVpnService : VpnService
 {
     public const string ActionDisconnect = "com.norvadex.app.THIRD_PARTY_PROXY_DISCONNECT";

@@ -1,5 +1,6 @@
-// Stands in for Mono.Android's Android.Net.Wifi.WifiManager and WifiInfo: the Wi-Fi network the device is on
-// (HostDevice.ChangeNetwork), its SSID quoted as Android reports it.
+// Stands in for Mono.Android's Android.Net.Wifi.WifiManager, WifiInfo and ScanResult: the Wi-Fi network the device is
+// on (HostDevice.ChangeNetwork), its SSID quoted as Android reports it, and the scan result of that network with the
+// capabilities string Android gives its security.
 namespace Android.Net.Wifi;
 
 public class WifiManager : Java.Lang.Object
@@ -8,9 +9,27 @@ public class WifiManager : Java.Lang.Object
     public const string UnknownSsid = "<unknown ssid>";
 
     public WifiInfo? ConnectionInfo => new(HostDevice.WifiSsid is { } ssid ? $"\"{ssid}\"" : UnknownSsid);
+
+    public IList<ScanResult>? ScanResults => HostDevice.CurrentNetwork is { WifiSsid: { } ssid } network
+        ? [new ScanResult(ssid, network.WifiSecurity switch
+        {
+            "open" => "[ESS]",
+            "wep" => "[WEP][ESS]",
+            "wpa" => "[WPA-PSK-TKIP][ESS]",
+            "wpa3" => "[RSN-SAE-CCMP][ESS]",
+            _ => "[WPA2-PSK-CCMP][RSN-PSK-CCMP][ESS]",
+        })]
+        : [];
 }
 
 public class WifiInfo(string ssid) : Java.Lang.Object
 {
     public string? SSID { get; } = ssid;
+}
+
+public class ScanResult(string ssid, string capabilities) : Java.Lang.Object
+{
+    public string? Ssid { get; } = ssid;
+
+    public string? Capabilities { get; } = capabilities;
 }
