@@ -91,8 +91,9 @@ public sealed class AppHost
                 case "sim" when name == "remove": _ui.Invoke(global::Android.HostDevice.RemoveSim); break;
                 case "unlock" when name == "fail": _ui.Invoke(global::Android.HostDevice.FailUnlock); break;
                 case "admin" when name == "disable": _ui.Invoke(global::Android.HostDevice.RequestAdminDisable); break;
+                case "notification": _ui.Invoke(() => global::Android.HostDevice.Notifications[int.Parse(name)].ContentIntent!.Send()); break;
                 case "device": return DeviceState();
-                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]|N], toggle NAME [ROW] on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, network SSID [open|wep|wpa|wpa2|wpa3]|mobile, reboot, sim remove, unlock fail, admin disable, device, wait SECONDS, back, quit";
+                default: return $"unknown command '{verb}'. Commands: show, type NAME TEXT, tap NAME [ROW [TEXT]|N], toggle NAME [ROW] on|off, pick NAME ITEM, file PATH, answer BUTTON|TEXT, network SSID [open|wep|wpa|wpa2|wpa3]|mobile, reboot, sim remove, unlock fail, admin disable, notification ID, device, wait SECONDS, back, quit";
             }
         }
         catch (Exception ex)

@@ -90,7 +90,7 @@ public class VpnJobTests(Backend backend)
     }
 
     [Fact]
-    public void UnsafeNetworkWatchdog_AlertsOnOpenWepAndWpaWifi_NotOnWpa2OrATrustedOne()
+    public void UnsafeNetworkWatchdog_AlertsOnOpenWepAndWpaWifi_NotOnWpa2OrATrustedOne_TheAlertConnects()
     {
         using var app = App.LoggedIn(backend, out _);
         app.Do("tap Settings", "tap Manage", "type ManualSsidEntry Office", "tap Add", "back", "back");
@@ -98,6 +98,7 @@ public class VpnJobTests(Backend backend)
         Assert.True(SpinWait.SpinUntil(() => app.Do("device").Contains("\"Legacy\""), 60_000));
         var alerts = Regex.Matches(app.Screen, @"\[notification 2002\] [^\n]*""(\w+)""").Select(m => m.Groups[1].Value);
         Assert.Equal(["Cafe", "Legacy", "Old"], alerts.Distinct().Order());
+        Assert.Contains("StatusLabel: \"Connected\"", app.Until("StatusLabel: \"Connected\"", "notification 2002"));
     }
 
     // A trial gives the HighSpeed servers and ad blocking.

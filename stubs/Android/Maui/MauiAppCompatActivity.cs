@@ -2,7 +2,6 @@
 // the app's window (IApplication.CreateWindow) and brings it to the front. Android's views are not here: the window
 // gets no platform handler from this stand-in (the host's part gives it one).
 using Android.OS;
-using Microsoft.Maui.Hosting;
 
 namespace Microsoft.Maui;
 
