@@ -8,9 +8,9 @@ using NorvaDex.App.Services;
 namespace NorvaDex.App;
 
 /// <summary>
-/// The app's launcher activity: it opens the app's window. It also carries the static hand-offs the pages use: the VPN consent and device-admin screens,
-/// the unsafe-network and device-shutdown watchdogs, and the requests that arrive as intents (the quick tile's toggle,
-/// an unsafe-network alert's "connect") for ServersPage to act on.
+/// The app's launcher activity: it opens the app's window. It also carries the static hand-offs the pages use: the VPN
+/// consent and device-admin screens, the unsafe-network and device-shutdown watchdogs, and the requests that arrive as
+/// intents (the quick tile's toggle, an unsafe-network alert's "connect") for ServersPage to act on.
 /// </summary>
 [Activity(MainLauncher = true)]
 public class MainActivity : MauiAppCompatActivity
