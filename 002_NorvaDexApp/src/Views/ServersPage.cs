@@ -302,9 +302,10 @@ public partial class ServersPage : ContentPage
             QuickTileState.SetConnected(false, null);
             row.IsConnected = false;
             row.IsBusy = false;
-            // Clears the "another server is connected" flag on every other row, which undoes what
-            // a successful connect set.
+            // Clears the "another is connected" flag on every other row and every proxy row, which
+            // undoes what a successful connect (and the reload after it) set.
             foreach (var other in _rows.Where(r => r.Id != row.Id)) { other.OtherServerConnected = false; }
+            foreach (var proxy in _proxyRows) { proxy.OtherConnected = false; }
 
             StopStatusTimer();
             StatusLabel.Text = "Not connected";
@@ -814,6 +815,10 @@ public partial class ServersPage : ContentPage
         }
 
         _secureStore.ClearSession();
+        // The timers would keep running in the dropped page and its next reload's 401 would
+        // replace the login page.
+        _scheduleTimer?.Stop();
+        _listRefreshTimer?.Stop();
         // The login page is set as the new root, so this page and its navigation stack are
         // dropped.
         Microsoft.Maui.Controls.Application.Current!.MainPage = new NavigationPage(

@@ -82,8 +82,8 @@ public partial class ServersPage : ContentPage
         _safetyMonitor = safetyMonitor;
         _networkMonitor.NetworkChanged += OnNetworkChanged;
         _networkMonitor.Start();
-        // Both timers are created and started in the constructor and run for the page's lifetime,
-        // not only while it is visible.
+        // Both timers are created and started in the constructor and run for the page's lifetime
+        // (until log-out or a 401 drops it), not only while it is visible.
         _scheduleTimer = Dispatcher.CreateTimer();
         _scheduleTimer.Interval = TimeSpan.FromSeconds(20);
         _scheduleTimer.Tick += async (_, _) => await CheckScheduleAsync();
@@ -465,6 +465,8 @@ public partial class ServersPage : ContentPage
         catch (ApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
             _secureStore.ClearSession();
+            _scheduleTimer?.Stop();
+            _listRefreshTimer?.Stop();
             Application.Current!.MainPage = new NavigationPage(App.Services.GetRequiredService<LoginPage>());
         }
         catch (Exception ex)
