@@ -313,6 +313,8 @@ public static class Endpoints
                 store.Devices.Add(device);
             }
             (device.LastConnectedAt, device.LastServerId) = (DateTimeOffset.UtcNow, server.Id);
+            // The sign-in this device connects with, which removing the device ends.
+            device.Token = ctx.Request.Headers.Authorization.ToString()["Bearer ".Length..];
             var session = new Session { UserId = u.Id, DeviceId = device.Id, ServerId = server.Id, AdBlock = b.AdBlockEnabled && store.HasPaidAccess(u) };
             store.Sessions.Add(session);
             return Results.Ok(new
@@ -374,6 +376,7 @@ public static class Endpoints
             if (device is null) return Err(404, "No such device.");
             foreach (var s in store.Sessions.Where(s => s.DeviceId == id && s.EndedAt is null)) EndSession(store, s);
             store.Devices.Remove(device);
+            store.Tokens.Remove(device.Token);
             return Results.Ok();
         }));
     }
@@ -594,7 +597,11 @@ public static class Endpoints
             if (VisibleTicket(u, id) is not { } t) return Err(404, "No such ticket.");
             if (string.IsNullOrWhiteSpace(b.Message)) return Err(400, "Enter a message.");
             bool fromSupport = t.UserId != u.Id;
-            t.Replies.Add((Guid.NewGuid(), u.Id, fromSupport, b.Message.Trim(), DateTimeOffset.UtcNow));
+            var now = DateTimeOffset.UtcNow;
+            t.Replies.Add((Guid.NewGuid(), u.Id, fromSupport, b.Message.Trim(), now));
+            // The side that wrote the reply has read the ticket up to it.
+            if (fromSupport) t.SupportLastReadAt = now;
+            else t.UserLastReadAt = now;
             return Results.Ok();
         }));
 
@@ -635,12 +642,12 @@ public static class Endpoints
 
         object ConsoleStatus(Account u) => new
         {
-            eligible = ConsoleEligible(u), host = "127.0.0.1", port = store.Rate("consoleProxyPort"), username = ConsoleUser(u),
+            eligible = ConsoleEligible(u), host = Relays.Address.ToString(), port = store.Rate("consoleProxyPort"), username = ConsoleUser(u),
             activeWhitelist = u.ProxyWhitelist.Where(w => w.ExpiresAt > DateTimeOffset.UtcNow).Select(w => new { ipAddress = w.Ip, expiresAt = w.ExpiresAt }),
         };
         bool ConsoleEligible(Account u) => store.FlagOn("consoleproxy") && store.HasPaidAccess(u);
         string ConsoleUser(Account u) => "np-" + u.Id.ToString("N")[..12];
-        object Credential(Account u) => new { username = ConsoleUser(u), password = u.ConsoleProxyPassword, host = "127.0.0.1", port = store.Rate("consoleProxyPort") };
+        object Credential(Account u) => new { username = ConsoleUser(u), password = u.ConsoleProxyPassword, host = Relays.Address.ToString(), port = store.Rate("consoleProxyPort") };
 
         api.MapGet("/console-proxy/status", (HttpContext ctx) => As(ctx, env, u => Results.Ok(ConsoleStatus(u))));
 

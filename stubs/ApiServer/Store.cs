@@ -84,6 +84,7 @@ public sealed class Device
     public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? LastConnectedAt { get; set; }
     public Guid? LastServerId { get; set; }
+    public string Token { get; set; } = "";
 }
 
 public sealed class Session

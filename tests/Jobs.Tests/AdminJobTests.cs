@@ -31,6 +31,8 @@ public class AdminJobTests(Backend backend)
         Assert.DoesNotContain("Support (1)", menu);
 
         Assert.Contains("\"Works now\"\n", app.Until("\"Works now\"\n", "answer Cancel", "tap Support", "tap TicketsList 0", "type ReplyEditor Works now", "tap Send"));
+        // The user's own reply leaves the ticket read on their side.
+        Assert.DoesNotContain("Support (1)", app.Do("back", "back", "tap Menu"));
     }
 
     [Fact]

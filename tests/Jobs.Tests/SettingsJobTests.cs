@@ -100,7 +100,9 @@ public class SettingsJobTests(Backend backend)
         Assert.Contains("\"Connected now\" | [Remove]", app.Do("tap Manage 1"));
         app.Do("tap DevicesList 0 Remove");
         Assert.Contains("[question] Remove device?", app.Screen);
-        Assert.Contains("No devices registered yet.", app.Do("answer Remove"));
+        // The removed device is this one: its sign-in ends with it, so it is back at the login page.
+        Assert.Contains("Your session has expired", app.Do("answer Remove"));
+        Assert.Contains("== LoginPage", app.Until("== LoginPage", "answer OK", "back", "back"));
     }
 
     private string SignUp(string email) => (string)backend.Api(HttpMethod.Post, "auth/signup", null,
