@@ -1,3 +1,4 @@
+using Android.Views.InputMethods;
 using Microsoft.Maui.Graphics;
 using System.Net.Http.Json;
 using System.Text.Json;

@@ -1,4 +1,4 @@
-// Stand in for the marshal delegates the Xamarin.Android binding generator emits (native method callbacks:
+// Stands in for the marshal delegates the Xamarin.Android binding generator emits (native method callbacks:
 // P = pointer argument, L = reference result, V = void).
 public delegate IntPtr _JniMarshal_PP_L(IntPtr jnienv, IntPtr klass);
 
