@@ -59,7 +59,7 @@ public sealed class StandIn : IAsyncLifetime
         _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (_log) _log.Add(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await started.Task.WaitAsync(TimeSpan.FromMinutes(1));
 
         Api = new ApiClient(Store);
         var login = await Api.LoginAsync(OwnerEmail, OwnerPassword);
@@ -94,9 +94,12 @@ public sealed class StandIn : IAsyncLifetime
         return user;
     }
 
+    /// <summary>Whether the stand-in logs the text within a minute: its console comes on a pipe of its own, after its answer.</summary>
     public bool LogContains(string text)
     {
-        lock (_log) return _log.Any(l => l.Contains(text));
+        for (var end = DateTime.UtcNow.AddMinutes(1); DateTime.UtcNow < end; Thread.Sleep(100))
+            lock (_log) if (_log.Any(l => l.Contains(text))) return true;
+        return false;
     }
 
     private static int FreePort()

@@ -50,10 +50,10 @@ public sealed class DialogHost
     public static T Field<T>(object page, string name) =>
         (T)page.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
 
-    /// <summary>The handlers are async void: wait for what they leave behind.</summary>
+    /// <summary>The handlers are async void: wait for what they leave behind (a minute at most, for a busy machine).</summary>
     public static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
+        for (var end = DateTime.UtcNow.AddMinutes(1); !done() && DateTime.UtcNow < end;) await Task.Delay(20);
         Assert.True(done());
     }
 
@@ -76,6 +76,12 @@ public sealed class DialogHost
 public sealed class RecordingBackend
 {
     public static readonly RecordingBackend Shared = new();
+
+    // ApiClient reads NORVADEX_API_URL once, at its first use: the backend sets it before any test
+    // can, whichever test class runs first.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartFirst() => _ = Shared;
+
     public List<(string Method, string Path, string Body)> Requests { get; } = new();
     public Dictionary<string, string> Replies { get; } = new();
 

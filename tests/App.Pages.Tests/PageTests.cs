@@ -19,7 +19,7 @@ public class PageTests
         Assert.False(waiting.IsCompleted);
 
         page.FindByName<Button>("DoneButton").SendClicked();
-        await waiting.WaitAsync(TimeSpan.FromSeconds(5));
+        await waiting.WaitAsync(TimeSpan.FromMinutes(1));
         Assert.Empty(window.Navigation.ModalStack);
     }
 

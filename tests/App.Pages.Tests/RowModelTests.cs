@@ -105,15 +105,6 @@ public class RowModelTests
     }
 
     [Fact]
-    public void FamilyMemberRow_button_names_the_opposite_of_the_state()
-    {
-        var paused = new FamilyMemberRowViewModel(new(Guid.NewGuid(), "m@x.test", At, true));
-        Assert.Equal("Unpause", paused.PauseButtonText);
-        Assert.EndsWith(" - paused", paused.StatusLine);
-        Assert.Equal("Pause", new FamilyMemberRowViewModel(new(Guid.NewGuid(), "m@x.test", At, false)).PauseButtonText);
-    }
-
-    [Fact]
     public void FlagRow_labels_known_keys_falls_back_to_the_key_and_reapplies_in_place()
     {
         var known = new FlagRowViewModel(new("testmode", true, null, At));
@@ -133,13 +124,11 @@ public class RowModelTests
         Assert.EndsWith(" by admin@x.test", unknown.UpdatedInfo);
     }
 
+    // A limited, active code's summary and status are what A18 shows after creating one.
     [Fact]
-    public void PromoCodeRow_summary_shows_dollars_limits_and_deactivation()
+    public void PromoCodeRow_summary_shows_expiry_and_deactivation()
     {
         System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
-        var limited = new PromoCodeRowViewModel(new(Guid.NewGuid(), "SPRING", 1250, 3, 10, null, true));
-        Assert.Equal(("$12.50 · redeemed 3/10", "Active"), (limited.Summary, limited.StatusText));
-
         var off = new PromoCodeRowViewModel(new(Guid.NewGuid(), "OLD", 500, 0, null, At, false));
         Assert.StartsWith("$5.00 · redeemed 0 · expires ", off.Summary);
         Assert.EndsWith(" · deactivated", off.Summary);

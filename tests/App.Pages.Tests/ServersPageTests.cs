@@ -29,11 +29,10 @@ public class ServersPageTests
         var seen = new List<string>();
         status.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Label.Text)) lock (seen) seen.Add(status.Text); };
 
-        // The backend is unreachable, so every attempt fails; the page then settles on
+        // No device key pair exists yet, so every attempt fails; the page then settles on
         // "Not connected" and waits on its "Connect failed" alert.
         Call(page, "OnFastestServerClicked", null, EventArgs.Empty);
-        for (var i = 0; i < 200 && !seen.Contains("Not connected"); i++)
-            await Task.Delay(50);
+        await DialogHost.Until(() => { lock (seen) return seen.Contains("Not connected"); });
 
         lock (seen)
             Assert.Equal(["Connecting to Near…", "Connecting to Dead…", "Not connected"], seen);

@@ -12,7 +12,6 @@ public class SettingsPageTests
     {
         MauiTestHost.Start();
         RecordingBackend.UseMemorySecureStorage();
-        _ = RecordingBackend.Shared;
         _store = new SecureStore();
         _page = new SettingsPage(_store, new ApiClient(_store));
     }
@@ -40,26 +39,23 @@ public class SettingsPageTests
         var stored = (await _store.GetScheduledDaysAsync())!.Split(',').Select(int.Parse).Order();
         Assert.Equal([(int)DayOfWeek.Monday, (int)DayOfWeek.Wednesday], stored);
 
-        // Appearing again keeps the one row of seven day buttons the handlers index.
+        // Appearing again keeps the one row of seven day buttons the handlers index (the schedule
+        // loads from the store before the page's first await on the network).
         DialogHost.Appear(_page);
-        await Task.Delay(200);
         Assert.Equal(7, days.Children.Count);
     }
 
-    [Theory]
-    [InlineData("", "", "Cleared - no IPs excluded.")]
-    [InlineData("10.0.0.0/8, 10.1.0.0/33", "kept", "\"10.1.0.0/33\" isn't a CIDR range like 192.168.1.0/24.")]
-    [InlineData("10.0.0.0/8,fe80::/10", "kept", "\"fe80::/10\" isn't a CIDR range like 192.168.1.0/24.")]
-    [InlineData("192.168.1.0", "kept", "\"192.168.1.0\" isn't a CIDR range like 192.168.1.0/24.")]
-    public async Task Split_tunnel_list_is_saved_only_when_every_entry_is_a_CIDR(string typed, string stored, string status)
+    // A list with an entry that is no CIDR is refused and the stored one kept: A12 drives that.
+    [Fact]
+    public async Task Split_tunnel_list_saved_empty_clears_the_stored_one()
     {
         await _store.SetSplitTunnelExclusionsAsync("kept");
-        DialogHost.Field<Entry>(_page, "SplitTunnelEntry").Text = typed;
+        DialogHost.Field<Entry>(_page, "SplitTunnelEntry").Text = "";
         var section = DialogHost.Field<VerticalStackLayout>(_page, "CidrSplitTunnelSection");
         ((Button)((Grid)section.Children[2]).Children[1]).SendClicked();
 
         var statusLabel = DialogHost.Field<Label>(_page, "SplitTunnelStatus");
-        await DialogHost.Until(() => statusLabel.Text == status);
-        Assert.Equal(stored, await _store.GetSplitTunnelExclusionsAsync());
+        await DialogHost.Until(() => statusLabel.Text == "Cleared - no IPs excluded.");
+        Assert.Equal("", await _store.GetSplitTunnelExclusionsAsync());
     }
 }

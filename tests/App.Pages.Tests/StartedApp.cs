@@ -7,14 +7,10 @@ using NorvaDex.App;
 
 namespace App.Pages.Tests;
 
-// Builds the app once the way a platform would: a dispatcher, an in-memory SecureStorage and
-// the API pointed at a closed loopback port (calls fail fast; nothing leaves the machine).
+// Builds the app once the way a platform would: a dispatcher and an in-memory SecureStorage; its
+// API calls go to RecordingBackend (nothing leaves the machine).
 internal static class StartedApp
 {
-    // Set before any test can touch ApiClient, whose base address is read once.
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void PointApiAtLoopback() => Environment.SetEnvironmentVariable("NORVADEX_API_URL", "http://127.0.0.1:9");
-
     private static readonly Lazy<MauiApp> Built = new(() =>
     {
         DispatcherProvider.SetCurrent(new TestDispatcher());

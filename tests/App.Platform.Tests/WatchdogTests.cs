@@ -17,12 +17,16 @@ public class WatchdogTests
         MainActivity.StartUnsafeNetworkWatchdog();
         try
         {
+            // Each check reads the network it runs on: the check of the network the watchdog started
+            // on may also see the airport's and post the alert again, under the same id.
+            static Android.App.Notification? Alert() => HostDevice.Notifications.Values.FirstOrDefault(n => n.Text?.Contains("Airport Free Wi-Fi") == true);
             HostDevice.ChangeNetwork("Airport Free Wi-Fi");
-            var alert = await WaitForAsync(() => HostDevice.Notifications.Values.FirstOrDefault(n => n.Text?.Contains("Airport Free Wi-Fi") == true));
+            await WaitForAsync(Alert);
 
             HostDevice.ChangeNetwork("office");
             await Task.Delay(500);
-            Assert.Contains(HostDevice.Notifications.Values, n => n == alert);
+            var alert = Alert();
+            Assert.NotNull(alert);
 
             MainActivity.PendingUnsafeNetworkConnect = false;
             alert.ContentIntent!.Send();
@@ -36,11 +40,8 @@ public class WatchdogTests
 
     internal static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
     {
-        for (var i = 0; i < 100; i++)
-        {
+        for (var end = DateTime.UtcNow.AddMinutes(1); DateTime.UtcNow < end; await Task.Delay(50))
             if (probe() is { } value) return value;
-            await Task.Delay(50);
-        }
         throw new TimeoutException();
     }
 

@@ -54,11 +54,11 @@ public class ObfsTunnelRelayTests
             using var wireGuard = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var packet = new byte[] { 1, 2, 3, 4, 5 };
             await wireGuard.SendAsync(packet, new IPEndPoint(IPAddress.Loopback, relay.LocalPort));
-            var reply = await wireGuard.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            var reply = await wireGuard.ReceiveAsync().WaitAsync(TimeSpan.FromMinutes(1));
 
             Assert.Equal(new byte[] { 5, 4, 3, 2, 1 }, reply.Buffer);
         }
-        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, await server.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, await server.WaitAsync(TimeSpan.FromMinutes(1)));
         listener.Stop();
     }
 

@@ -12,25 +12,35 @@ public class AdminJobTests(Backend backend)
         using var app = App.LoggedIn(backend, out _);
         var shot = Path.Combine(app.StateDir, "shot.png");
         File.WriteAllBytes(shot, [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3]);
-        app.Do("tap Support", "tap NewTicketButton", "type SubjectEntry VPN drops", "type MessageEditor Every hour", $"file {shot}", "tap AttachButton");
-        Assert.Contains("AttachedFileLabel: \"shot.png\"", app.Screen);
+        app.Do("tap Support", "tap NewTicketButton", "type SubjectEntry VPN drops", "type MessageEditor Every hour", $"file {shot}");
+        Assert.Contains("AttachedFileLabel: \"shot.png\"", app.Until("AttachedFileLabel", "tap AttachButton"));
         Assert.Contains("[0] \"VPN drops\" | \"", app.Until("VPN drops\" |", "tap Submit"));
 
         // The support desk (staff, outside this app) answers and reads the ticket.
-        var id = (string)backend.Api(HttpMethod.Get, "tickets/mine", app.Token)[0]!["id"]!;
-        var staff = (string)backend.Api(HttpMethod.Post, "auth/login", null, new { email = Backend.OwnerEmail, password = Backend.OwnerPassword })["token"]!;
+        var token = app.Token;
+        var id = (string)backend.Api(HttpMethod.Get, "tickets/mine", token)[0]!["id"]!;
+        var staff = backend.OwnerToken;
         backend.Api(HttpMethod.Post, $"tickets/{id}/reply", staff, new { message = "Try obfuscated mode" });
         backend.Api(HttpMethod.Post, $"tickets/{id}/mark-read", staff);
 
-        Assert.Contains("Support (1)", app.Until("Support (1)", "back", "tap Menu"));
-        var detail = app.Until("Try obfuscated mode", "answer Cancel", "tap Support", "tap TicketsList 0");
+        // The menu counts the unread ticket the main screen fetched when it appeared again.
+        app.Until("SupportBadgeDot", "back");
+        Assert.Contains("Support (1)", app.Do("tap Menu"));
+        app.Until("VPN drops\" |", "answer Cancel", "tap Support");
+        var detail = app.Until("Try obfuscated mode", "tap TicketsList 0");
         Assert.Contains("\"You attached a screenshot\"", detail);
         Assert.Contains("\"Every hour\"", detail);
-        var menu = app.Do("back", "back", "tap Menu");
+        // Opening the ticket marks it read; back on the main screen the badge and the count are gone.
+        Assert.True(Backend.Eventually(() => backend.Api(HttpMethod.Get, "tickets/mine", token)[0] is var t
+            && (DateTimeOffset)t!["userLastReadAt"]! > (DateTimeOffset)t["replies"]![0]!["createdAt"]!));
+        app.Until(s => !s.Contains("SupportBadgeDot"), "back", "back");
+        var menu = app.Do("tap Menu");
         Assert.Contains("/ Support /", menu);
         Assert.DoesNotContain("Support (1)", menu);
 
-        Assert.Contains("\"Works now\"\n", app.Until("\"Works now\"\n", "answer Cancel", "tap Support", "tap TicketsList 0", "type ReplyEditor Works now", "tap Send"));
+        app.Until("VPN drops\" |", "answer Cancel", "tap Support");
+        app.Until("Try obfuscated mode", "tap TicketsList 0");
+        Assert.Contains("\"Works now\"\n", app.Until("\"Works now\"\n", "type ReplyEditor Works now", "tap Send"));
     }
 
     [Fact]
@@ -38,12 +48,9 @@ public class AdminJobTests(Backend backend)
     {
         using var app = App.LoggedIn(backend, out var email);
         Assert.Contains("UpsellFrame", app.Until("UpsellFrame", "tap Account", "tap Console_proxy"));
-        using (var owner = Owner(backend))
-        {
-            owner.Until("Console proxy", "tap SettingsTabButton");
-            owner.Do($"toggle FlagsList {Row(owner.Screen, "\"Console proxy\"")} on");
-            Subscribe(owner, email);
-        }
+        // The owner's flags tab and tiers are driven by A18; here they are set beside the app.
+        backend.Api(HttpMethod.Post, "admin/flags/consoleproxy", backend.OwnerToken, new { enabled = true });
+        backend.Subscribe(email);
 
         app.Until("HostLabel", "back", "tap Console_proxy");
         Assert.Contains("UsernameLabel: \"np-", app.Screen);
@@ -57,21 +64,21 @@ public class AdminJobTests(Backend backend)
     public void A17_DeviceSecurity_ScreenLock_PrivacyLists_TheftAlerts_DeviceAdmin_Scan()
     {
         using var app = App.LoggedIn(backend, out var email);
-        using (var owner = Owner(backend)) Subscribe(owner, email);
+        backend.Subscribe(email);
 
         var page = app.Until("ScreenLockStatusLabel", "tap Account", "tap Device_security");
         Assert.Contains("No screen lock is set", page);
         Assert.DoesNotContain("RealTimeProtectionSwitch", page);
         Assert.Contains("Location access: NorvaDex\nChrome\nTelegram", app.Do("tap LocationCountButton").ReplaceLineEndings("\n"));
         app.Do("answer OK", "tap FixScreenLockButton", "toggle SimRemovedSwitch on", "tap Activate_device_protection");
-        Assert.Contains("[activity] android.app.action.ADD_DEVICE_ADMIN", app.Do("device"));
+        Assert.Contains("[activity] android.app.action.ADD_DEVICE_ADMIN", app.Until("ADD_DEVICE_ADMIN", "device"));
         Assert.Contains("[activity] android.settings.SECURITY_SETTINGS", app.Screen);
 
         // Back from the system's screens: admin active, the switch kept.
         var reopened = app.Until("FailedUnlockSwitch", "back", "tap Device_security");
         Assert.Contains("SimRemovedSwitch: <switch on>", reopened);
-        app.Do("toggle FailedUnlockSwitch on", "tap Deactivate_device_protection", "answer Deactivate");
-        Assert.Contains("[Activate device protection]", app.Screen);
+        app.Do("toggle FailedUnlockSwitch on", "tap Deactivate_device_protection");
+        Assert.Contains("[Activate device protection]", app.Until("[Activate device protection]", "answer Deactivate"));
         Assert.True(backend.Logged($"Theft alert for {email}: device_admin_disabled"));
         app.Do("toggle DeviceShutdownSwitch on", "reboot");
         Assert.True(backend.Logged($"Theft alert for {email}: device_shutdown"));
@@ -89,49 +96,58 @@ public class AdminJobTests(Backend backend)
         using var owner = Owner(backend);
         Assert.Contains("SettingsTabButton: [Settings]", owner.Screen);
 
-        string User(params string[] answers) => Line(owner.Do([$"tap UsersList {Row(owner.Screen, email)}", .. answers.Select(a => $"answer {a}")]), email);
-        Assert.Contains("\"Suspended\"", User("Suspend", "Abuse"));
-        Assert.Contains("\"Active\"", User("Unsuspend"));
-        Assert.Contains("\"Support · Free", User("Change role", "Support"));
-        Assert.Contains("Support · Subscribed · $0.00", User("Change tier", "Subscribed"));
-        Assert.Contains("$12.50", User("Adjust balance", "12.5", "Goodwill"));
+        // Each action reloads the list from the backend; the row shows the outcome once that is back.
+        void User(string shows, params string[] answers) => Assert.Contains(shows, Line(owner.Until(s => Line(s, email).Contains(shows),
+            [$"tap UsersList {Row(owner.Screen, email)}", .. answers.Select(a => $"answer {a}")]), email));
+        User("\"Suspended\"", "Suspend", "Abuse");
+        User("\"Active\"", "Unsuspend");
+        User("\"Support · Free", "Change role", "Support");
+        User("Support · Subscribed · $0.00", "Change tier", "Subscribed");
+        User("$12.50", "Adjust balance", "12.5", "Goodwill");
 
         owner.Do("tap OrdersTabButton");
-        string Order(params string[] commands) => Line(owner.Do([$"tap OrdersList {Row(owner.Screen, email)}", .. commands]), email);
-        Assert.Contains("Counter-offer sent: Stockholm", Order("answer Counter-offer", "answer Stockholm", "answer Lower ping"));
-        Order("answer Fulfill", "type NameEntry Oslo-1", "type RegionEntry Oslo", "type EndpointEntry 127.0.0.1:51820",
-            "type PublicKeyEntry AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=", "type AgentUrlEntry http://127.0.0.1:8787", "type AgentKeyEntry k1");
+        string Order(Func<string, bool> shows, params string[] commands) =>
+            Line(owner.Until(s => shows(Line(s, email)), [$"tap OrdersList {Row(owner.Screen, email)}", .. commands]), email);
+        Assert.Contains("Counter-offer sent: Stockholm", Order(l => l.Contains("Counter-offer sent"), "answer Counter-offer", "answer Stockholm", "answer Lower ping"));
+        owner.Do($"tap OrdersList {Row(owner.Screen, email)}", "answer Fulfill", "type NameEntry Oslo-1", "type RegionEntry Oslo",
+            "type EndpointEntry 127.0.0.1:51820", "type PublicKeyEntry AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=",
+            "type AgentUrlEntry http://127.0.0.1:8787", "type AgentKeyEntry k1");
         Assert.Contains("Fulfilled · Oslo-1", owner.Until("Fulfilled", "tap SubmitButton"));
-        Order("answer Edit");
+        owner.Do($"tap OrdersList {Row(owner.Screen, email)}", "answer Edit");
         Assert.Contains("EndpointEntry: <entry \"127.0.0.1:51820\"", owner.Screen);
         Assert.Contains("Fulfilled · Oslo-2", owner.Until("Fulfilled · Oslo-2", "type NameEntry Oslo-2", "tap SubmitButton"));
-        Assert.Equal("", Order("answer Revoke", "answer Revoke"));
+        Assert.Equal("", Order(l => l == "", "answer Revoke", "answer Revoke"));
         backend.Api(HttpMethod.Post, "subscriptions/dedicated-server/order", token, new { preferredLocation = "Oslo" });
         owner.Do("back");
         owner.Until("SettingsTabButton", "tap Menu", "answer Admin");
         owner.Do("tap OrdersTabButton");
-        Assert.Equal("", Order("answer Cancel & refund", "answer Cancel order"));
+        Assert.Equal("", Order(l => l == "", "answer Cancel & refund", "answer Cancel order"));
 
-        owner.Do("tap BansTabButton", "tap Ban_an_IP", "answer 203.0.113.9", "answer Spam");
-        Assert.Contains("Spam", owner.Screen);
-        Assert.DoesNotContain("203.0.113.9", owner.Do($"tap BansList {Row(owner.Screen, "203.0.113.9")}", "answer Unban"));
+        owner.Do("tap BansTabButton", "tap Ban_an_IP", "answer 203.0.113.9");
+        Assert.Contains("Spam", owner.Until("Spam", "answer Spam"));
+        Assert.DoesNotContain("203.0.113.9", owner.Until(s => !s.Contains("203.0.113.9"), $"tap BansList {Row(owner.Screen, "203.0.113.9")}", "answer Unban"));
 
         var code = "JOB" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
-        owner.Do("tap PromoTabButton", "tap Create_promo_code", $"answer {code}", "answer 5", "answer 10");
-        string Promo(params string[] answers) => Line(owner.Do([$"tap PromoList {Row(owner.Screen, code)}", .. answers.Select(a => $"answer {a}")]), code);
-        Assert.Contains("$5.00 · redeemed 0/10", Line(owner.Screen, code));
-        Assert.Contains("\"Deactivated\"", Promo("Deactivate"));
-        Assert.Contains("\"Active\"", Promo("Reactivate"));
-        Assert.Equal("", Promo("Delete", "Delete"));
+        owner.Do("tap PromoTabButton", "tap Create_promo_code", $"answer {code}", "answer 5");
+        Assert.Contains("$5.00 · redeemed 0/10", Line(owner.Until(s => Line(s, code) != "", "answer 10"), code));
+        void Promo(Func<string, bool> shows, params string[] answers) => Assert.True(shows(Line(owner.Until(s => shows(Line(s, code)),
+            [$"tap PromoList {Row(owner.Screen, code)}", .. answers.Select(a => $"answer {a}")]), code)));
+        Promo(l => l.Contains("\"Deactivated\""), "Deactivate");
+        Promo(l => l.Contains("\"Active\""), "Reactivate");
+        Promo(l => l == "", "Delete", "Delete");
 
+        // The switch shows a toggle at once; the backend holds it once the call is through, and the
+        // tab shows it again when the page is opened anew.
         var flag = Row(owner.Until("Facebook auto-post", "tap SettingsTabButton"), "\"Facebook auto-post\"");
-        owner.Do($"toggle FlagsList {flag} on", "back");
+        owner.Do($"toggle FlagsList {flag} on");
+        Assert.True(Backend.Eventually(() => backend.Api(HttpMethod.Get, "admin/flags", owner.Token).AsArray()
+            .Any(f => (string)f!["key"]! == "fbautopost" && (bool)f["enabled"]!)));
+        owner.Do("back");
         owner.Until("SettingsTabButton", "tap Menu", "answer Admin");
         Assert.Contains($"by {Backend.OwnerEmail}\" | <switch on>", Line(owner.Until("Facebook auto-post", "tap SettingsTabButton"), "Facebook auto-post"));
         owner.Do($"toggle FlagsList {flag} off", "tap UsersTabButton");
-
         owner.Do($"tap UsersList {Row(owner.Screen, email)}", "answer Delete");
-        Assert.DoesNotContain(email, owner.Do("answer Delete"));
+        Assert.DoesNotContain(email, owner.Until(s => !s.Contains(email), "answer Delete"));
     }
 
     // A21: the ApiClient calls no screen makes yet are each run against the stand-in in tests/ApiServer.Tests.
@@ -140,16 +156,11 @@ public class AdminJobTests(Backend backend)
     private static App Owner(Backend b)
     {
         var owner = new App(b);
-        owner.Until("Page", $"type EmailEntry {Backend.OwnerEmail}", $"type PasswordEntry {Backend.OwnerPassword}");
-        if (owner.Screen.Contains("== TermsGatePage")) owner.Do("tap AgreeButton");
+        // Logged in, the main screen loads the account and either opens the terms gate or lists the servers.
+        owner.Until(s => s.Contains("== TermsGatePage") || s.Contains("Ping: "), $"type EmailEntry {Backend.OwnerEmail}", $"type PasswordEntry {Backend.OwnerPassword}");
+        if (owner.Screen.Contains("== TermsGatePage")) owner.Until("== ServersPage", "tap AgreeButton");
         Assert.Contains("== AdminPage", owner.Until("SettingsTabButton", "tap Menu", "answer Admin"));
         return owner;
-    }
-
-    private static void Subscribe(App owner, string email)
-    {
-        owner.Do("tap UsersTabButton");
-        Assert.Contains("Subscribed", Line(owner.Do($"tap UsersList {Row(owner.Screen, email)}", "answer Change tier", "answer Subscribed"), email));
     }
 
     private static string Row(string screen, string text) => Regex.Match(screen, $@"\[(\d+)\][^\n]*{Regex.Escape(text)}").Groups[1].Value;

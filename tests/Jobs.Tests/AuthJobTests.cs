@@ -19,7 +19,7 @@ public class AuthJobTests(Backend backend)
         stored["auth_token"] = "expired";
         File.WriteAllText(file, stored.ToJsonString());
         using var expired = new App(backend, state);
-        Assert.True(SpinWait.SpinUntil(() => !File.ReadAllText(file).Contains("auth_token"), 30_000));
+        Assert.True(Backend.Eventually(() => !File.ReadAllText(file).Contains("auth_token")));
         Assert.Contains("== LoginPage", expired.Do("show"));
     }
 
@@ -106,7 +106,7 @@ public class AuthJobTests(Backend backend)
         {
             app.Until("[question]");
             app.Until("Opening installer", "answer Update");
-            Assert.Contains("[activity] android.intent.action.VIEW content://com.norvadex.app.fileprovider/cache/NorvaDex-Update.apk application/vnd.android.package-archive", app.Do("device"));
+            Assert.Contains("[activity] android.intent.action.VIEW content://com.norvadex.app.fileprovider/cache/NorvaDex-Update.apk application/vnd.android.package-archive", app.Until("[activity]", "device"));
         }
         Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "NorvaDex-update.apk")), File.ReadAllBytes(apk));
     }
@@ -115,7 +115,7 @@ public class AuthJobTests(Backend backend)
     private string NextCode(string email, string previous)
     {
         var code = previous;
-        Assert.True(SpinWait.SpinUntil(() => (code = backend.EmailCode(email)) != previous, 5000), "no new e-mail code");
+        Assert.True(Backend.Eventually(() => (code = backend.EmailCode(email)) != previous), "no new e-mail code");
         return code;
     }
 }

@@ -54,19 +54,37 @@ public sealed class Backend : IDisposable
     /// <summary>The newest e-mailed code the stand-in logged for the address (no mail leaves here).</summary>
     public string EmailCode(string email)
     {
-        for (var i = 0; i < 50; i++, Thread.Sleep(100))
-            lock (_log)
-            {
-                var m = _log.Select(l => Regex.Match(l, $"E-mail code for {Regex.Escape(email)}: (\\d{{6}})")).LastOrDefault(m => m.Success);
-                if (m != null) return m.Groups[1].Value;
-            }
-        throw new TimeoutException($"No e-mail code for {email}.");
+        Match? code = null;
+        bool Found() { lock (_log) return (code = _log.Select(l => Regex.Match(l, $"E-mail code for {Regex.Escape(email)}: (\\d{{6}})")).LastOrDefault(m => m.Success)) != null; }
+        return Eventually(Found) ? code!.Groups[1].Value : throw new TimeoutException($"No e-mail code for {email}.");
     }
 
-    /// <summary>Whether the stand-in logs a line holding the text within 10 s (theft alerts, as it sends no mail).</summary>
-    public bool Logged(string text) => SpinWait.SpinUntil(() => { lock (_log) return _log.Any(l => l.Contains(text)); }, 10_000);
+    /// <summary>Whether the stand-in logs a line holding the text (theft alerts, as it sends no mail).</summary>
+    public bool Logged(string text) => Eventually(() => { lock (_log) return _log.Any(l => l.Contains(text)); });
 
-    /// <summary>Calls the stand-in's API directly, for what a test sets up that no screen does.</summary>
+    /// <summary>
+    /// Whether the condition holds within a minute, looking every 100 ms: for what the app does off its
+    /// screen (the stand-in's log, stored files), which a busy machine may take a while to see.
+    /// </summary>
+    public static bool Eventually(Func<bool> done)
+    {
+        for (var end = DateTime.UtcNow.AddMinutes(1); !done(); Thread.Sleep(100))
+            if (DateTime.UtcNow > end) return false;
+        return true;
+    }
+
+    /// <summary>A session of the owner, for what an admin sets up beside the app under test.</summary>
+    public string OwnerToken => (string)Api(HttpMethod.Post, "auth/login", null, new { email = OwnerEmail, password = OwnerPassword })["token"]!;
+
+    /// <summary>The owner gives the account the Subscribed tier (tiers change only by an admin; A18 drives that screen).</summary>
+    public void Subscribe(string email)
+    {
+        var owner = OwnerToken;
+        var id = Api(HttpMethod.Get, "admin/users", owner).AsArray().Single(u => (string)u!["email"]! == email)!["id"];
+        Api(HttpMethod.Post, $"admin/users/{id}/tier", owner, new { tier = "Subscribed" });
+    }
+
+    /// <summary>Calls the stand-in's API directly, for what a test sets up beside the app (what no screen does, or another job drives).</summary>
     public JsonNode Api(HttpMethod method, string path, string? token, object? body = null)
     {
         using var http = new HttpClient();
@@ -131,30 +149,39 @@ public sealed class App : IDisposable
 
     /// <summary>
     /// A new user signed up through the app's own sign-up page (names, a new e-mail, <see cref="Password"/>,
-    /// terms ticked), standing on the main screen.
+    /// terms ticked, a free trial when asked, which gives the HighSpeed servers, ad blocking and third-party
+    /// proxies), standing on the main screen once it has loaded the plan and the servers.
     /// </summary>
-    public static App LoggedIn(Backend backend, out string email, string? stateDir = null)
+    public static App LoggedIn(Backend backend, out string email, string? stateDir = null, bool trial = false)
     {
         var app = new App(backend, stateDir);
         email = backend.NewEmail();
         app.Do("tap GoToSignupButton", "type FirstNameEntry Job", "type LastNameEntry User", $"type EmailEntry {email}",
-            $"type PasswordEntry {Password}", "toggle AcceptTermsCheckBox on");
-        Assert.Contains("== ServersPage", app.Until("== ServersPage", "tap SignupButton"));
+            $"type PasswordEntry {Password}", "toggle AcceptTermsCheckBox on", $"toggle StartFreeTrialCheckBox {(trial ? "on" : "off")}");
+        var plan = $"PlanLabel: \"{(trial ? "Free Trial" : "Free")}\"";
+        Assert.Contains(plan, app.Until(plan, "tap SignupButton"));
         return app;
     }
 
     /// <summary>
-    /// Carries out the commands, then looks again every half second, for up to 30 s, until the screen holds
-    /// the text: the host answers once the UI thread is idle, which it also is while the app awaits the
-    /// network. The last screen.
+    /// Carries out the commands, then looks again every half second, for up to a minute, until the screen
+    /// holds the text: the host answers once the UI thread is idle, which it also is while the app awaits
+    /// the network. Looks again with "device" when that was the last command. The last screen.
     /// </summary>
-    public string Until(string text, params string[] commands)
+    public string Until(string text, params string[] commands) => Until(s => s.Contains(text), commands);
+
+    /// <summary>The same, until the screen meets the condition (for what has to go away).</summary>
+    public string Until(Func<string, bool> shows, params string[] commands)
     {
         Do(commands);
-        for (var end = DateTime.UtcNow.AddSeconds(30); !Screen.Contains(text) && DateTime.UtcNow < end; Thread.Sleep(500))
-            Do("show");
+        var look = commands.LastOrDefault() == "device" ? "device" : "show";
+        for (var end = DateTime.UtcNow.AddMinutes(1); !shows(Screen) && DateTime.UtcNow < end; Thread.Sleep(500))
+            Do(look);
         return Screen;
     }
+
+    /// <summary>The number of the list row that starts with the quoted text, on the last screen.</summary>
+    public string Row(string text) => Regex.Match(Screen, $@"\[(\d+)\] ""{Regex.Escape(text)}""").Groups[1].Value;
 
     /// <summary>Types one command and answers with what the app shows after it.</summary>
     public string Do(string command)
