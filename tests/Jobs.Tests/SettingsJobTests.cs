@@ -15,6 +15,9 @@ public class SettingsJobTests(Backend backend)
         {
             state = app.StateDir;
             app.Until("StatusLabel: \"Connected\"", "tap FastestButton");
+            // The main screen runs the unsafe-network watchdog while alerts are on.
+            const string watchdog = "[service] UnsafeNetworkWatchdogService";
+            app.Until(watchdog, "device");
             app.Until("[Choose apps]", "tap Settings");
             app.Do("toggle AutoConnectSwitch on", "toggle UnsafeNetworkAlertsSwitch off", "toggle LaunchAtStartupSwitch off",
                 "toggle ObfuscatedModeSwitch on", "toggle KillSwitchSwitch on", "toggle ScheduleSwitch on", "tap Mon",
@@ -25,12 +28,10 @@ public class SettingsJobTests(Backend backend)
             Assert.Contains("[1] \"Spotify\"", app.Until("[1] \"Spotify\"", "tap Choose_apps"));
             Assert.Contains("1 app bypass the VPN.", app.Until("1 app bypass the VPN.", "toggle AppsList 1 on", "back"));
             Assert.Contains("1 trusted network", app.Until("1 trusted network", "tap Manage", "type ManualSsidEntry Office", "tap Add", "back"));
-            // The main screen runs the unsafe-network watchdog while alerts are on (once it has loaded);
-            // after a reboot it starts again only with launch at startup on.
-            const string watchdog = "[service] UnsafeNetworkWatchdogService";
-            Assert.DoesNotContain(watchdog, app.Until(s => !s.Contains(watchdog), "back", "device"));
-            app.Until("[Choose apps]", "tap Settings");
-            Assert.Contains(watchdog, app.Until(watchdog, "toggle UnsafeNetworkAlertsSwitch on", "back", "device"));
+            // Still on Settings: its switch stopped the watchdog (turned off above) and starts it again; after a
+            // reboot it starts again only with launch at startup on.
+            Assert.DoesNotContain(watchdog, app.Until(s => !s.Contains(watchdog), "device"));
+            Assert.Contains(watchdog, app.Until(watchdog, "toggle UnsafeNetworkAlertsSwitch on", "device"));
             Assert.DoesNotContain(watchdog, app.Do("reboot", "device"));
         }
 

@@ -84,11 +84,9 @@ public class VpnJobTests(Backend backend)
     public void UnsafeNetworkWatchdog_AlertsOnOpenWepAndWpaWifi_NotOnWpa2OrATrustedOne_TheAlertConnects()
     {
         using var app = App.LoggedIn(backend, out _);
-        app.Do("tap Settings", "tap Manage", "type ManualSsidEntry Office", "tap Add", "back", "back");
-        Assert.True(Backend.Eventually(() => app.Do("device").Contains("[service] UnsafeNetworkWatchdogService")));
-        app.Do("network Home wpa2", "network Office open", "network Cafe open", "network Old wep", "network Legacy wpa");
-        Assert.True(Backend.Eventually(() => app.Do("device").Contains("\"Legacy\"")));
-        var alerts = Regex.Matches(app.Screen, @"\[notification 2002\] [^\n]*""(\w+)""").Select(m => m.Groups[1].Value);
+        app.Until("[service] UnsafeNetworkWatchdogService", "tap Settings", "tap Manage", "type ManualSsidEntry Office", "tap Add", "back", "back", "device");
+        var device = app.Until("\"Legacy\"", "network Home wpa2", "network Office open", "network Cafe open", "network Old wep", "network Legacy wpa", "device");
+        var alerts = Regex.Matches(device, @"\[notification 2002\] [^\n]*""(\w+)""").Select(m => m.Groups[1].Value);
         Assert.Equal(["Cafe", "Legacy", "Old"], alerts.Distinct().Order());
         Assert.Contains("StatusLabel: \"Connected\"", app.Until("StatusLabel: \"Connected\"", "notification 2002"));
     }
