@@ -55,11 +55,13 @@ public class GatewayTests
     [Fact]
     public async Task Diagnostics_pass_with_a_working_tunnel_and_flag_an_unreachable_gateway()
     {
-        using var gateway = new GatewayStandIn("127.0.0.3");
-        Environment.SetEnvironmentVariable("NORVADEX_CONNECTIVITY_CHECK_URL", "http://127.0.0.3:8790/");
+        // An address of its own, so another run on this machine at the same time keeps its own port 8790.
+        var ip = $"127.{Random.Shared.Next(1, 250)}.{Random.Shared.Next(1, 250)}.{Random.Shared.Next(5, 250)}";
+        using var gateway = new GatewayStandIn(ip);
+        Environment.SetEnvironmentVariable("NORVADEX_CONNECTIVITY_CHECK_URL", $"http://{ip}:8790/");
         var diagnostics = new ConnectionDiagnosticsService();
 
-        var healthy = await diagnostics.RunAsync("127.0.0.3", "127.0.0.1", adBlockShouldBeActive: false);
+        var healthy = await diagnostics.RunAsync(ip, "127.0.0.1", adBlockShouldBeActive: false);
         var noGateway = await diagnostics.RunAsync("127.0.0.4", "127.0.0.1", adBlockShouldBeActive: false);
 
         Assert.Equal(new[] { "Internet access", "VPN tunnel", "DNS resolution", "Path to server" }, healthy.Select(r => r.Name));
