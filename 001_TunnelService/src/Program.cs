@@ -152,7 +152,7 @@ static void Disconnect(string resultPath)
         var state = PersistedTunnelState.Load();
         if (state is not null)
         {
-            if (ShutdownExistingTunnelProcess(state) == false)
+            if (ShutdownExistingTunnelProcess(state) != true)
             {
                 WireGuardNtInterop.DisconnectByName(state);
             }

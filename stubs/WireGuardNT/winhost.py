@@ -52,14 +52,18 @@ def load():
             state = json.load(f)
     # Routes bound to an interface go with it: a WireGuard adapter the wireguard.dll stand-in
     # has removed takes its routes along.
-    interfaces = {a["ifIndex"] for a in state["Adapters"]}
-    try:
-        with open(os.path.join(DIR, "wireguard-adapters")) as f:
-            interfaces |= {int(line.split()[0]) for line in f if line.strip()}
-    except OSError:
-        pass
+    interfaces = {a["ifIndex"] for a in state["Adapters"]} | set(wireguard_adapters(index=True))
     state["Routes"] = [r for r in state["Routes"] if r["ifIndex"] in interfaces]
     return state
+
+
+def wireguard_adapters(index=False):
+    # The WireGuard adapters the wireguard.dll stand-in keeps: their names, or their ifIndex.
+    try:
+        with open(os.path.join(DIR, "wireguard-adapters")) as f:
+            return [int(line.split()[0]) if index else line.split(maxsplit=3)[3].strip() for line in f if line.strip()]
+    except OSError:
+        return []
 
 
 def save(state):

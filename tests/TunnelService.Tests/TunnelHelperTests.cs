@@ -53,7 +53,11 @@ public class TunnelHelperTests
             log.Where(l => l.StartsWith("route:")));
 
         var rules = host.Host()["FirewallRules"]!.AsArray();
-        Assert.Equal(["Allow NorvaDex", "Block "], rules.Select(r => $"{r!["Action"]} {r["InterfaceAlias"]}"));
+        Assert.Equal(["Allow", "Block"], rules.Select(r => (string)r!["Action"]!));
+        Assert.Equal("NorvaDex", (string)rules[0]!["InterfaceAlias"]!);
+        // Block rules win over allow rules, so the Block rule leaves out the tunnel and its server.
+        Assert.Equal(["Ethernet", "Bob's Wi-Fi", "Bluetooth"], Strings(rules[1]!["InterfaceAlias"]));
+        Assert.Equal("0.0.0.0-203.0.113.9,203.0.113.11-255.255.255.255", (string)rules[1]!["RemoteAddress"]!);
         Assert.Equal([], Ipv6Enabled(host));
 
         var state = host.Data("active-tunnel.json")!;
@@ -90,6 +94,36 @@ public class TunnelHelperTests
         Assert.Empty(host.Host()["FirewallRules"]!.AsArray());
         Assert.Equal(routesBefore, host.Host()["Routes"]!.ToJsonString());
         Assert.Equal(["Ethernet", "Bob's Wi-Fi"], Ipv6Enabled(host));
+    }
+
+    [Fact]
+    public void Disconnect_OfAnOlderStateOrAGoneAdapter_StillTearsDown()
+    {
+        foreach (var olderState in new[] { true, false })
+        {
+            using var host = new TunnelHost();
+            var routesBefore = host.Host()["Routes"]!.ToJsonString();
+            host.Run("connect", host.Request(killSwitch: true, "192.168.50.0/24"), host.ResultPath);
+            if (olderState)
+            {
+                // A state file from before the process id was kept.
+                var state = host.Data("active-tunnel.json")!.AsObject();
+                state.Remove("ProcessId");
+                File.WriteAllText(Path.Combine(host.DataDir, "active-tunnel.json"), state.ToJsonString());
+            }
+            else
+            {
+                // The adapter is gone, as after a service restart.
+                File.Delete(Path.Combine(host.HostDir, "wireguard-adapters"));
+            }
+
+            host.Run("disconnect", host.ResultPath);
+
+            AssertResult(host.Result(), ok: true);
+            Assert.Empty(host.Host()["FirewallRules"]!.AsArray());
+            Assert.Equal(routesBefore, host.Host()["Routes"]!.ToJsonString());
+            Assert.Equal(["Ethernet", "Bob's Wi-Fi"], Ipv6Enabled(host));
+        }
     }
 
     [Fact]

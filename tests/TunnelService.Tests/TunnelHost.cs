@@ -37,7 +37,7 @@ internal sealed class TunnelHost : IDisposable
         Directory.CreateDirectory(DataDir);
     }
 
-    private string HostDir => Path.Combine(_root, "host");
+    public string HostDir => Path.Combine(_root, "host");
     private string Upper => Path.Combine(_root, "share");
     /// <summary>What the helper sees as /usr/share/NorvaDex.</summary>
     public string DataDir => Path.Combine(Upper, "NorvaDex");

@@ -164,7 +164,7 @@ internal static partial class WireGuardNtInterop
 
             if (killSwitchEnabled)
             {
-                EnableKillSwitch();
+                EnableKillSwitch(serverIp);
                 LogStep(sw, "EnableKillSwitch done");
             }
         }
@@ -176,6 +176,7 @@ internal static partial class WireGuardNtInterop
             LogStep(sw, "FAILED: " + ex.GetType().Name + ": " + ex.Message);
             foreach (var cidr in addedSplitRoutes)
                 RemoveSplitTunnelRoute(cidr);
+            RunRoute($"delete {serverIp}");
             DisableKillSwitch();
             RestoreIPv6(disabledIpv6Adapters);
             // The adapter is closed whether it was reused or newly created, so a failed connect
@@ -195,12 +196,9 @@ internal static partial class WireGuardNtInterop
     public static void DisconnectByName(PersistedTunnelStateData state)
     {
         EnsureLibraryLoaded();
+        // No adapter by that name means there is nothing to close (WireGuardCloseAdapter ignores a
+        // null handle); the persisted firewall, route and IPv6 state is still undone.
         var adapter = WireGuardOpenAdapter(AdapterName);
-        // No adapter by that name means there is nothing to close. The persisted firewall, route
-        // and IPv6 state is then left as it is.
-        if (adapter == IntPtr.Zero)
-            return;
-
         Disconnect(new TunnelHandle(
             adapter,
             state.ServerIp,
@@ -238,7 +236,7 @@ internal static partial class WireGuardNtInterop
 
     // --- Kill switch -------------------------------------------------------------
 
-    private static void EnableKillSwitch()
+    private static void EnableKillSwitch(string serverIp)
     {
         // Existing rules in the group are cleared first, so reconnecting does not stack duplicate
         // Allow or Block rules.
@@ -247,14 +245,17 @@ internal static partial class WireGuardNtInterop
             $"New-NetFirewallRule -Group '{KillSwitchGroup}' " +
             $"-DisplayName 'NorvaDex Kill Switch - Allow Tunnel' " +
             $"-Direction Outbound -InterfaceAlias '{AdapterName}' -Action Allow -Enabled True | Out-Null");
-        // The broad Block rule is added after the tunnel Allow rule. Windows Firewall gives block
-        // rules precedence over allow rules that match, so ordering alone does not decide the
-        // outcome.
+        // Windows Firewall gives block rules precedence over allow rules that match, so the Block
+        // rule leaves out the tunnel adapter and the server address that carries its packets.
+        var server = BinaryPrimitives.ReadUInt32BigEndian(IPAddress.Parse(serverIp).GetAddressBytes());
         RunPowerShell(
             $"New-NetFirewallRule -Group '{KillSwitchGroup}' " +
             $"-DisplayName 'NorvaDex Kill Switch - Block All' " +
-            $"-Direction Outbound -Action Block -Enabled True | Out-Null");
+            $"-Direction Outbound -InterfaceAlias (Get-NetAdapter | Where-Object Name -ne '{AdapterName}').Name " +
+            $"-RemoteAddress 0.0.0.0-{Ipv4(server - 1)},{Ipv4(server + 1)}-255.255.255.255 -Action Block -Enabled True | Out-Null");
     }
+
+    private static string Ipv4(uint address) => new IPAddress((uint)IPAddress.HostToNetworkOrder((int)address)).ToString();
 
     private static void DisableKillSwitch()
     {
@@ -286,7 +287,7 @@ internal static partial class WireGuardNtInterop
         var parts = cidr.Trim().Split('/');
         // Only IPv4 prefixes of 0..32 are accepted; anything else makes the caller skip the entry,
         // so a malformed exclusion is never added and never removed.
-        if (parts.Length != 2 || !IPAddress.TryParse(parts[0], out var ip) || !int.TryParse(parts[1], out var prefixLength) || prefixLength is < 0 or > 32)
+        if (parts.Length != 2 || !IPAddress.TryParse(parts[0], out var ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || !int.TryParse(parts[1], out var prefixLength) || prefixLength is < 0 or > 32)
             return false;
 
         network = ip.ToString();
