@@ -156,8 +156,11 @@ public class AdminJobTests(Backend backend)
         Assert.DoesNotContain("203.0.113.9", owner.Until(s => !s.Contains("203.0.113.9"), $"tap BansList {Row(owner.Screen, "203.0.113.9")}", "answer Unban"));
 
         var code = "JOB" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
-        owner.Do("tap PromoTabButton", "tap Create_promo_code", $"answer {code}", "answer 5");
+        var canceled = "CXL" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        owner.Do("tap PromoTabButton", "tap Create_promo_code", $"answer {canceled}", "answer 5", "answer Cancel");
+        owner.Do("tap Create_promo_code", $"answer {code}", "answer 5");
         Assert.Contains("$5.00 · redeemed 0/10", Line(owner.Until(s => Line(s, code) != "", "answer 10"), code));
+        Assert.Equal("", Line(owner.Screen, canceled));
         void Promo(Func<string, bool> shows, params string[] answers) => Assert.True(shows(Line(owner.Until(s => shows(Line(s, code)),
             [$"tap PromoList {Row(owner.Screen, code)}", .. answers.Select(a => $"answer {a}")]), code)));
         Promo(l => l.Contains("\"Deactivated\""), "Deactivate");

@@ -79,9 +79,15 @@ public class AuthJobTests(Backend backend)
     [Fact]
     public void A10_LogOut_ShowsLogin_StoredSessionGone()
     {
-        using var app = App.LoggedIn(backend, out _);
-        Assert.Contains("== LoginPage", app.Do("tap Log_out"));
+        using var app = App.LoggedIn(backend, out var email);
+        // Connected, then past the 12 s the main screen lets a network change settle after a connect.
+        app.Until("StatusLabel: \"Connected\"", $"tap ServersList {app.Row("Amsterdam 1")} Connect");
+        Assert.Contains("== LoginPage", app.Do("wait 13", "tap Log_out"));
         Assert.DoesNotContain("auth_token", File.ReadAllText(Path.Combine(app.StateDir, "secure-storage.json")));
+
+        // Logged in again, a new network leaves the tunnel down: the dropped screen no longer reconnects.
+        app.Until("== ServersPage", $"type EmailEntry {email}", $"type PasswordEntry {App.Password}");
+        Assert.DoesNotContain("[tunnel", app.Do("network Cafe", "wait 10", "device"));
     }
 
     [Fact]

@@ -118,21 +118,18 @@ public class SpeedTestService
         var sw = Stopwatch.StartNew();
         await Task.WhenAll(Enumerable.Range(0, ParallelStreams).Select(async _ =>
         {
-            // Each iteration is a separate POST; only chunks whose request
-            // completed are counted. Every response is disposed immediately.
+            // Each iteration is a separate POST; its body counts as it is sent, so a POST cut off
+            // by the deadline still counts what went out. Every response is disposed immediately.
             try
             {
                 while (!timeToken.IsCancellationRequested)
                 {
-                    using var content = new ByteArrayContent(chunk);
+                    using var content = new SentCountingContent(chunk, sent => Interlocked.Add(ref totalBytes, sent));
                     using var response = await Http.PostAsync(
                         $"http://{gatewayIp}:8790/upload",
                         content,
                         timeToken);
                     response.EnsureSuccessStatusCode();
-                    // The chunk is counted only after a successful response, so a POST cut off by
-                    // the deadline adds nothing and upload tends to read low.
-                    Interlocked.Add(ref totalBytes, chunk.Length);
                 }
             }
             catch (Exception) when (timeToken.IsCancellationRequested)
@@ -145,6 +142,26 @@ public class SpeedTestService
         // it; this rethrows it instead of returning a partial figure.
         ct.ThrowIfCancellationRequested();
         return BytesToMbps(totalBytes, sw.Elapsed);
+    }
+
+    /// <summary>An upload body written in 64 KiB pieces, each reported once the connection took it.</summary>
+    private sealed class SentCountingContent(byte[] body, Action<int> sent) : HttpContent
+    {
+        protected override async Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context)
+        {
+            for (var offset = 0; offset < body.Length; offset += 64 * 1024)
+            {
+                var count = Math.Min(64 * 1024, body.Length - offset);
+                await stream.WriteAsync(body.AsMemory(offset, count));
+                sent(count);
+            }
+        }
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = body.Length;
+            return true;
+        }
     }
 
     private static double BytesToMbps(long bytes, TimeSpan elapsed)

@@ -179,10 +179,11 @@ public class TunnelManager
         using var cancellationRegistration = linkedCt.Register(() => resultTcs.TrySetCanceled(linkedCt));
         var timeoutTask = Task.Delay(TimeSpan.FromSeconds(10), linkedCt);
 
-        // If cancellation fires first, the delay task completes canceled and wins WhenAny, so the
-        // cancellation is reported as a timeout.
+        // If cancellation fires first, the delay task completes canceled and wins WhenAny; that
+        // ends this wait as canceled and leaves the tunnel to the newer connect or disconnect.
         if (await Task.WhenAny(resultTcs.Task, timeoutTask) == timeoutTask)
         {
+            linkedCt.ThrowIfCancellationRequested();
             await DisconnectThirdPartyProxyAsync();
             throw new TimeoutException("Timed out waiting for the third-party proxy tunnel to come up.");
         }

@@ -344,6 +344,7 @@ public partial class AdminPage : ContentPage
             return;
         }
         var maxRedemptions = await DisplayPromptAsync("Create promo code", "Max redemptions (leave blank for unlimited):", "OK", "Cancel", keyboard: Microsoft.Maui.Keyboard.Numeric);
+        if (maxRedemptions is null) return; // Cancel aborts here too
         int? maxRedemptionsValue = null;
         // Blank or whitespace means unlimited and is sent as null. Anything else has to be a whole
         // number of at least 1.

@@ -235,8 +235,8 @@ public partial class DeviceSecurityPage : ContentPage
 
     /// <summary>
     /// The scan runs on a worker thread so the UI stays responsive. The label updates after the
-    /// await run back on the UI thread. The finally block re-enables the button even if the scan
-    /// throws, so a failed scan never leaves the button disabled.
+    /// await run back on the UI thread. A scan that throws is reported, and the finally block
+    /// re-enables the button, so a failed scan never leaves the button disabled.
     /// </summary>
     private async void OnScanNowClicked(object? sender, EventArgs e)
     {
@@ -265,6 +265,10 @@ public partial class DeviceSecurityPage : ContentPage
                     LineBreakMode = Microsoft.Maui.LineBreakMode.WordWrap
                 });
             }
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Couldn't scan your apps", ex.Message, "OK");
         }
         finally
         {

@@ -85,11 +85,15 @@ public partial class ServersPage : ContentPage
         {
             await _tunnelManager.DisconnectThirdPartyProxyAsync();
         }
+        catch (Exception ex)
+        {
+            // The rows still flip to disconnected below, but the user is told something went wrong.
+            await DisplayAlert("Disconnect reported an error", ex.Message, "OK");
+        }
         finally
         {
-            // Everything in this finally block runs even when the tunnel teardown throws. The
-            // page's state and the rows always end up disconnected, and the exception still
-            // reaches the caller afterwards.
+            // Everything in this finally block runs even when the tunnel teardown throws, so the
+            // page's state and the rows always end up disconnected.
             _connectedProxyId = null;
             row.IsConnected = false;
             row.IsBusy = false;
@@ -355,7 +359,8 @@ public partial class ServersPage : ContentPage
         _autoDiagnosticsCts = cts;
 
         // Fire-and-forget. The only exception handled here is cancellation, and the run's own
-        // error paths return quietly in silent mode.
+        // error paths return quietly in silent mode. The run itself goes back to the UI thread,
+        // since a failed check alerts and reconnects.
         _ = Task.Run(async () =>
         {
             try
@@ -363,7 +368,7 @@ public partial class ServersPage : ContentPage
                 // The 5-second delay is cancellable through the same token. A reschedule within
                 // that window drops this run before any network check starts.
                 await Task.Delay(TimeSpan.FromSeconds(5), cts.Token);
-                await RunDiagnosticsAndMaybeOfferFixAsync(silent: true, cts.Token);
+                await MainThread.InvokeOnMainThreadAsync(() => RunDiagnosticsAndMaybeOfferFixAsync(silent: true, cts.Token));
             }
             catch (OperationCanceledException) { }
         });

@@ -815,10 +815,13 @@ public partial class ServersPage : ContentPage
         }
 
         _secureStore.ClearSession();
-        // The timers would keep running in the dropped page and its next reload's 401 would
-        // replace the login page.
+        // The timers, the network-change handler and the unsafe-network hook would keep the
+        // dropped page working: its next reload's 401 would replace the login page, and a network
+        // change would reconnect it.
         _scheduleTimer?.Stop();
         _listRefreshTimer?.Stop();
+        _networkMonitor.NetworkChanged -= OnNetworkChanged;
+        MainActivity.OnUnsafeNetworkConnectRequested = null;
         // The login page is set as the new root, so this page and its navigation stack are
         // dropped.
         Microsoft.Maui.Controls.Application.Current!.MainPage = new NavigationPage(

@@ -83,7 +83,8 @@ public partial class ServersPage : ContentPage
         _networkMonitor.NetworkChanged += OnNetworkChanged;
         _networkMonitor.Start();
         // Both timers are created and started in the constructor and run for the page's lifetime
-        // (until log-out or a 401 drops it), not only while it is visible.
+        // (until log-out or a 401 drops it), not only while it is visible; so do the
+        // network-change handler and the hook below.
         _scheduleTimer = Dispatcher.CreateTimer();
         _scheduleTimer.Interval = TimeSpan.FromSeconds(20);
         _scheduleTimer.Tick += async (_, _) => await CheckScheduleAsync();
@@ -452,10 +453,12 @@ public partial class ServersPage : ContentPage
                     }
                     // This reads whatever _rows holds when the pings finish. A later LoadAsync can
                     // have replaced it in the meantime, in which case the newer list is the one
-                    // sorted and shown.
-                    var sorted = _rows.OrderBy(r => r.PingMs ?? int.MaxValue).ToList();
+                    // sorted and shown; one that replaces it after this read keeps its own rows.
+                    var read = _rows;
+                    var sorted = read.OrderBy(r => r.PingMs ?? int.MaxValue).ToList();
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
+                        if (_rows != read) return;
                         _rows = sorted;
                         ServersList.ItemsSource = _rows;
                     });
@@ -467,6 +470,8 @@ public partial class ServersPage : ContentPage
             _secureStore.ClearSession();
             _scheduleTimer?.Stop();
             _listRefreshTimer?.Stop();
+            _networkMonitor.NetworkChanged -= OnNetworkChanged;
+            MainActivity.OnUnsafeNetworkConnectRequested = null;
             Application.Current!.MainPage = new NavigationPage(App.Services.GetRequiredService<LoginPage>());
         }
         catch (Exception ex)

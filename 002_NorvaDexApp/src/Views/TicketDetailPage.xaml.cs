@@ -236,7 +236,7 @@ public partial class TicketDetailPage : ContentPage
     {
         var message = ReplyEditor.Text?.Trim();
         // The picked file is captured before any await, so a file attached while this send is
-        // running is neither uploaded nor lost here, though the reset below clears it.
+        // running is not uploaded here, and the reset below keeps it for the next send.
         var file = _attachedFile;
         // A blank or whitespace-only message with no file sends nothing.
         if (string.IsNullOrEmpty(message) && file is null)
@@ -265,8 +265,11 @@ public partial class TicketDetailPage : ContentPage
             }
 
             ReplyEditor.Text = string.Empty;
-            _attachedFile = null;
-            ReplyAttachedFileLabel.IsVisible = false;
+            if (_attachedFile == file)
+            {
+                _attachedFile = null;
+                ReplyAttachedFileLabel.IsVisible = false;
+            }
             // Reloading picks up the new reply and attachment from the server and re-applies the
             // Open check on the reply bar.
             await LoadAsync();
