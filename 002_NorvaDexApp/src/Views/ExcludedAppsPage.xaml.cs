@@ -46,8 +46,16 @@ public partial class ExcludedAppsPage : ContentPage
 
         // PackageManager enumeration walks every installed package's
         // ApplicationInfo. Offload to a background thread so the UI
-        // stays responsive and the spinner can be seen while it runs.
-        _allApps = await Task.Run(() => EnumerateApps(excluded));
+        // stays responsive and the spinner can be seen while it runs. A failed query is reported
+        // and leaves the list as it was.
+        try
+        {
+            _allApps = await Task.Run(() => EnumerateApps(excluded));
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Couldn't list your apps", ex.Message, "OK");
+        }
 
         AppsList.ItemsSource = _allApps;
 
