@@ -221,8 +221,7 @@ static bool? ShutdownExistingTunnelProcess(PersistedTunnelStateData state)
 
 static void WriteResult(string resultPath, bool ok, string? error)
 {
-    var result = new HelperResult(ok, error);
     File.WriteAllText(
         resultPath,
-        JsonSerializer.Serialize(result));
+        JsonSerializer.Serialize(new HelperResult(ok, error)));
 }

@@ -308,10 +308,9 @@ internal static partial class WireGuardNtInterop
 
     private static List<string> DisableIPv6OnPhysicalAdapters()
     {
-        var json = RunPowerShellForNames(
+        return RunPowerShellForNames(
             "Get-NetAdapterBinding -ComponentID ms_tcpip6 | Where-Object { $_.Enabled } | " +
             "ForEach-Object { Disable-NetAdapterBinding -Name $_.Name -ComponentID ms_tcpip6; $_.Name } | ConvertTo-Json -Compress");
-        return json;
     }
 
     private static void RestoreIPv6(IReadOnlyList<string> adapterNames)
