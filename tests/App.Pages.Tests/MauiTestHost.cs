@@ -27,7 +27,7 @@ public static class MauiTestHost
             // the app assembly's resources the same way.
             var appAssembly = typeof(NorvaDex.App.Views.CheckoutPage).Assembly;
             using var xaml = new StreamReader(appAssembly.GetManifestResourceStream(
-                "NorvaDex.App.src.Core.Maui.NorvaDex.Resources.Styles.Colors.xaml")!);
+                "NorvaDex.App.src.NorvaDex.Resources.Styles.Colors.xaml")!);
             var colors = new ResourceDictionary().LoadFromXaml(xaml.ReadToEnd());
             app.Resources.MergedDictionaries.Add(colors);
             app.Resources.MergedDictionaries.Add(new NorvaDex.Resources.Styles.Styles());
