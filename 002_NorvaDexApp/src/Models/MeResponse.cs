@@ -15,18 +15,18 @@ public record MeResponse(
     int BalanceCents,
     int PayPerUseRateCentsPerMinute,
     DateTimeOffset CreatedAt,
-    // Phase 16 mobile ad-supported. API computes this on /me based on
+    // Ad-supported tier. API computes this on /me based on
     // settings + tier + sub status — no client-side gating logic.
     bool AdBlockEligible = false,
     // Lifetime VPN bandwidth aggregate, recorded by ApiHost when each
     // WireGuard session commits. 0 when nothing's been used yet.
     long TotalBytesDownloaded = 0L,
     long TotalBytesUploaded = 0L,
-    // Phase 17.16 mobile login nudge. True when the latest public legal
-    // doc version has advanced past the user's accepted version. Android
-    // intercepts at PostLoginRouter and shows LegalUpdateModal.
+    // Login nudge. True when the latest public legal doc version has
+    // advanced past the user's accepted version; the app then shows
+    // TermsGatePage.
     bool NeedsTermsAcceptance = false,
-    // Phase 17.28 mobile user dashboard banner. Sub fields are null when
+    // User dashboard banner. Sub fields are null when
     // the user has no Stripe / StoreKit-2 sub — banner hides.
     // SubscriptionBillingInterval: "monthly" or "annual".
     // SubscriptionRenewsAt: current_period_end if active; period-end
@@ -35,11 +35,11 @@ public record MeResponse(
     string? SubscriptionBillingInterval = null,
     DateTimeOffset? SubscriptionRenewsAt = null,
     bool SubscriptionCancelAtPeriodEnd = false,
-    // Phase 17.45 mobile trial-ended event dialog. True when an unread
-    // 'free_trial_ended' event exists for the caller. MainPage.OnAppearing
-    // shows a modal + writes the flip endpoint; api clears flag once read.
+    // Trial-ended event dialog. True when an unread 'free_trial_ended'
+    // event exists for the caller. ServersPage shows a modal + writes the
+    // flip endpoint; api clears flag once read.
     bool NeedsFreeTrialEndedNotice = false,
-    // Phase 17.51 mobile countdown banner. Non-null during an active
+    // Trial countdown banner. Non-null during an active
     // trial; both paths populate (Stripe + Apple). Null when inactive.
     // Banner's two display modes: >7d shows "Trial active until <date>";
     // 0-7d flips to "Trial ends in N days, M hours…".

@@ -58,8 +58,7 @@ public class ApiClient
     public async Task<LoginResult> LoginAsync(string email, string password, string? trustedDeviceToken = null)
     {
         // The response type is LoginResult and not AuthResponse, so one login call can end in
-        // either a final result or a step that needs VerifyTwoFactorAsync. The shown code does not
-        // inspect which.
+        // either a final result or a step that needs VerifyTwoFactorAsync.
         HttpResponseMessage response = await _http.PostAsJsonAsync("/api/auth/login", new { email, password, trustedDeviceToken });
         await ThrowIfFailedAsync(response);
         return await ReadJsonAsync<LoginResult>(response);

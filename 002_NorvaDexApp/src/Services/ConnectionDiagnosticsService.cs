@@ -147,8 +147,7 @@ public class ConnectionDiagnosticsService
             var addresses = await Dns.GetHostAddressesAsync(KnownBlockedTestDomain, AddressFamily.InterNetwork, timeoutCts.Token);
             // This compares the text form against the IPv4 "any" address. An empty result, or any
             // real address, counts as not blocked.
-            bool blocked = addresses.Any(a => a.ToString() == "0.0.0.0");
-            return blocked
+            return addresses.Any(a => a.ToString() == "0.0.0.0")
                 ? new("Ad/tracker blocking", true, "Confirmed: known ad/tracker domains are being blocked.")
                 : new("Ad/tracker blocking", false,
                     $"{KnownBlockedTestDomain} resolved normally instead of being blocked - filtering doesn't look active right now.");

@@ -167,8 +167,7 @@ public static class Socks5Client
         }
         // The bound address and 2-byte port must be drained so the reply is fully read; the values
         // themselves are never used.
-        int boundAddrAndPortLen = boundAddrLen + 2;
-        await ReadExactlyAsync(stream, boundAddrAndPortLen, ct);
+        await ReadExactlyAsync(stream, boundAddrLen + 2, ct);
     }
 
     private static async Task<byte[]> ReadExactlyAsync(NetworkStream stream, int count, CancellationToken ct)

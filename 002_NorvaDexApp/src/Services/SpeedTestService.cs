@@ -17,8 +17,8 @@ namespace NorvaDex.App.Services;
 public class SpeedTestService
 {
     /// <summary>
-    /// Throughput from all streams is summed into one counter, updated with Interlocked because
-    /// streams add concurrently.
+    /// Streams per direction. Throughput from all of them is summed into one counter, updated with
+    /// Interlocked because streams add concurrently.
     /// </summary>
     private const int ParallelStreams = 4;
 

@@ -129,12 +129,12 @@ public class TunnelManager
             // backend is never called again.
             try { await Task.Delay(TimeSpan.FromSeconds(2)); } catch { }
 
-            try { oldBackend?.Dispose(); } catch (Exception ex) { LogAndroid($"Disposing old GoBackend failed: {ex}"); }
-            try { (oldTunnel as System.IDisposable)?.Dispose(); } catch (Exception ex) { LogAndroid($"Disposing old SimpleTunnel failed: {ex}"); }
+            try { oldBackend?.Dispose(); } catch (Exception ex) { Log($"Disposing old GoBackend failed: {ex}"); }
+            try { oldTunnel?.Dispose(); } catch (Exception ex) { Log($"Disposing old SimpleTunnel failed: {ex}"); }
         });
     }
 
-    private static void LogAndroid(string message) => System.Console.WriteLine($"[NorvaDex] {message}");
+    private static void Log(string message) => System.Console.WriteLine($"[NorvaDex] {message}");
 
     /// <summary>
     /// Brings up the third-party proxy tunnel (see
@@ -200,7 +200,7 @@ public class TunnelManager
         _thirdPartyConnectCts?.Cancel();
         var context = Android.App.Application.Context;
         var intent = new Android.Content.Intent(context, typeof(ThirdPartyProxyVpnService));
-        intent.SetAction("com.norvadex.app.THIRD_PARTY_PROXY_DISCONNECT");
+        intent.SetAction(ThirdPartyProxyVpnService.ActionDisconnect);
         context.StartService(intent);
         return Task.CompletedTask;
     }

@@ -27,8 +27,7 @@ public class UpdateChecker
 
             if (info == null) return null;
 
-            var localVersion = AppVersion.Display;
-            return IsNewer(info.Version, localVersion) ? info : null;
+            return IsNewer(info.Version, AppVersion.Display) ? info : null;
         }
         catch
         {
@@ -44,7 +43,7 @@ public class UpdateChecker
     /// progress is reported from the poll loop rather than from inside the
     /// write path.
     /// </summary>
-    private static async Task DownloadWithProgressAsync_Android(HttpClient http, string url, string destPath, Action<DownloadProgress>? onProgress, long resumeFromByte = 0)
+    private static async Task DownloadWithProgressAsync(HttpClient http, string url, string destPath, Action<DownloadProgress>? onProgress, long resumeFromByte = 0)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         if (resumeFromByte > 0)
@@ -308,8 +307,7 @@ public class UpdateChecker
         {
             // Android 8+ needs the per-app "install unknown apps" toggle; if it is
             // off, open the system screen for it and stop here.
-            bool canInstall = context.PackageManager!.CanRequestPackageInstalls();
-            if (!canInstall)
+            if (!context.PackageManager!.CanRequestPackageInstalls())
             {
                 var settingsIntent = new global::Android.Content.Intent(
                     global::Android.Provider.Settings.ActionManageUnknownAppSources,
@@ -332,7 +330,7 @@ public class UpdateChecker
         await DownloadWithResumeAsync(
             apkPath,
             info.Version,
-            resumeFromByte => DownloadWithProgressAsync_Android(http, info.Url, apkPath, onProgress, resumeFromByte),
+            resumeFromByte => DownloadWithProgressAsync(http, info.Url, apkPath, onProgress, resumeFromByte),
             onStatusChanged);
 
         onStatusChanged?.Invoke("Verifying download…");
