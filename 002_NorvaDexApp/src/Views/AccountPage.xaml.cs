@@ -12,7 +12,7 @@ public partial class AccountPage : ContentPage
     {
         InitializeComponent();
         _api = api;
-        FamilyMembersList.ItemTemplate = new DataTemplate(() => new FamilyMemberRowTemplate(this).LoadDataTemplate());
+        FamilyMembersList.ItemTemplate = new DataTemplate(() => new FamilyMemberRowTemplate(this).CreateRow());
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ public partial class AdminPage : ContentPage
     public AdminPage(ApiClient api, string myRole)
     {
         InitializeComponent();
-        UsersList.ItemTemplate = new DataTemplate(LoadDataTemplate);
+        UsersList.ItemTemplate = new DataTemplate(CreateUserRow);
         PromoList.ItemTemplate = CreatePromoItemTemplate();
         _api = api;
         _myRole = myRole;

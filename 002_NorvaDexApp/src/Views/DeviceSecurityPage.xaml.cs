@@ -5,9 +5,8 @@ namespace NorvaDex.App.Views;
 public partial class DeviceSecurityPage : ContentPage
 {
     private readonly ApiClient _api;
-    private readonly NorvaDex.App.Services.SecureStore? _secureStore = IPlatformApplication.Current?.Services.GetService<NorvaDex.App.Services.SecureStore>();
+    private readonly SecureStore? _secureStore = IPlatformApplication.Current?.Services.GetService<SecureStore>();
     private NorvaDex.App.Platforms.Android.PrivacyAdvisorResult? _privacyAdvisor;
-    private bool _settingRealTimeProtectionSwitchProgrammatically;
 
     public DeviceSecurityPage(ApiClient api)
     {
@@ -96,7 +95,7 @@ public partial class DeviceSecurityPage : ContentPage
     /// empty list both get the same "no apps" message, so this is safe to call before LoadAsync
     /// finishes.
     /// </summary>
-    private async Task ShowAppListAsync(string title, System.Collections.Generic.List<NorvaDex.App.Platforms.Android.PrivacyAdvisorEntry>? apps)
+    private async Task ShowAppListAsync(string title, List<NorvaDex.App.Platforms.Android.PrivacyAdvisorEntry>? apps)
     {
         if (apps is null || apps.Count == 0)
         {
@@ -161,7 +160,7 @@ public partial class DeviceSecurityPage : ContentPage
     {
         if (_secureStore is null) return;
 
-        if (e.Value) await Microsoft.Maui.ApplicationModel.Permissions.RequestAsync<Microsoft.Maui.ApplicationModel.Permissions.Phone>();
+        if (e.Value) await Permissions.RequestAsync<Permissions.Phone>();
         await _secureStore.SetTheftAlertSimRemovedEnabledAsync(e.Value);
     }
 

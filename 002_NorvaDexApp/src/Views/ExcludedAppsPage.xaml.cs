@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls;
+using NorvaDex.App.Services;
 
 namespace NorvaDex.App.Views;
 
@@ -14,10 +15,10 @@ namespace NorvaDex.App.Views;
 /// </summary>
 public partial class ExcludedAppsPage : ContentPage
 {
-    private readonly NorvaDex.App.Services.SecureStore _secureStore;
+    private readonly SecureStore _secureStore;
     private List<AppExclusionRowViewModel> _allApps = new();
 
-    public ExcludedAppsPage(NorvaDex.App.Services.SecureStore secureStore)
+    public ExcludedAppsPage(SecureStore secureStore)
     {
         InitializeComponent();
         _secureStore = secureStore;
@@ -72,8 +73,7 @@ public partial class ExcludedAppsPage : ContentPage
 
         // Only packages that have a launch intent are offered, and this
         // app itself is left out.
-        var allApps = pm.GetInstalledApplications(0);
-        return allApps
+        return pm.GetInstalledApplications(0)
             .Where(ai => ai.PackageName != ownPackage
                       && pm.GetLaunchIntentForPackage(ai.PackageName!) != null)
             .Select(ai => new AppExclusionRowViewModel(

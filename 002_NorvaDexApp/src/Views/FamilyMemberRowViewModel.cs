@@ -4,7 +4,7 @@ namespace NorvaDex.App.Views;
 
 /// <summary>
 /// A human-readable formatting of one Family-plan member's join date/paused state, already computed
-/// for display so <c>FamilyPage</c>'s member template doesn't do any (culture-sensitive) string work
+/// for display so <c>AccountPage</c>'s family member template doesn't do any (culture-sensitive) string work
 /// on its own.
 /// </summary>
 public class FamilyMemberRowViewModel

@@ -4,7 +4,7 @@ using NorvaDex.App.Models;
 namespace NorvaDex.App.Views;
 
 /// <summary>
-/// One row of FeatureFlagsPage even for a flag whose Key this client doesn't know about yet (a brand new feature
+/// One row of the admin page's feature flags list, even for a flag whose Key this client doesn't know about yet (a brand new feature
 /// that was seeded for every account but doesn't have display metadata here) - the Key itself stands in as the
 /// display name until this client ships a matching entry in <see cref="Labels"/>.
 /// </summary>

@@ -268,7 +268,7 @@ public partial class LoginPage : ContentPage
     {
         // The keyboard's Go key follows the same path as the button, including the spinner and the
         // disabled state.
-        OnLoginClicked(sender!, e);
+        OnLoginClicked(sender, e);
     }
 
     private void OnTogglePasswordClicked(object? sender, EventArgs e)

@@ -15,9 +15,7 @@ public partial class LogoMark : ContentView
     /// </summary>
     public static readonly BindableProperty SizeProperty =
         BindableProperty.Create(nameof(Size), typeof(double), typeof(LogoMark), 56d,
-            BindingMode.OneWay, null,
-            new BindableProperty.BindingPropertyChangedDelegate(
-                (b, _, _) => ((LogoMark)b).ApplyScale()));
+            propertyChanged: (b, _, _) => ((LogoMark)b).ApplyScale());
 
     public double Size
     {
@@ -37,7 +35,7 @@ public partial class LogoMark : ContentView
         // Scale is relative to the natural size of 56, so Size 28 gives 0.5 and Size 112 gives
         // 2.0. Size 0 collapses both paths to nothing.
         double s = Size / 56.0;
-        if (ShieldPath is VisualElement shield) { shield.Scale = s; }
-        if (CheckPath is VisualElement check) { check.Scale = s; }
+        ShieldPath.Scale = s;
+        CheckPath.Scale = s;
     }
 }

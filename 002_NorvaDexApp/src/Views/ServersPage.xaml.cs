@@ -69,7 +69,7 @@ public partial class ServersPage : ContentPage
     public ServersPage(ApiClient api, SecureStore secureStore, TunnelManager tunnelManager, UpdateChecker updateChecker, SpeedTestService speedTestService, ConnectionDiagnosticsService diagnosticsService, NetworkMonitorService networkMonitor, NetworkSafetyMonitor safetyMonitor)
     {
         InitializeComponent();
-        // The list rows are built in code (.8/.9), so their templates are attached here.
+        // The list rows are built in code, so their templates are attached here.
         ServersList.ItemTemplate = CreateServerItemTemplate();
         ThirdPartyProxyList.ItemTemplate = CreateThirdPartyProxyTemplate();
         _api = api;
@@ -105,9 +105,7 @@ public partial class ServersPage : ContentPage
     public async Task RefreshUnsafeNetworkWatchdogAsync()
     {
         var enabled = await _secureStore.GetUnsafeNetworkAlertsEnabledAsync();
-        var launchAtStartup = await _secureStore.GetLaunchAtStartupEnabledAsync();
         // With alerts off, no location permission is requested and the watchdog is stopped.
-        // launchAtStartup is read but not used in this method.
         if (enabled)
         {
             // Location is requested here, when the feature actually turns on.
@@ -165,12 +163,11 @@ public partial class ServersPage : ContentPage
         {
             var context = global::Android.App.Application.Context;
             var packageName = context.PackageName;
-            // "power" is the Android system service name for PowerManager. The cast is
-            // null-checked because GetSystemService can return null.
-            var powerManager = (global::Android.OS.PowerManager?)context.GetSystemService("power");
+            // The cast is null-checked because GetSystemService can return null.
+            var powerManager = (global::Android.OS.PowerManager?)context.GetSystemService(Context.PowerService);
             if (powerManager is not null && !powerManager.IsIgnoringBatteryOptimizations(packageName))
             {
-                var batteryIntent = new Intent("android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS");
+                var batteryIntent = new Intent(global::Android.Provider.Settings.ActionRequestIgnoreBatteryOptimizations);
                 batteryIntent.SetData(global::Android.Net.Uri.Parse($"package:{packageName}"));
                 // NewTask is required because the intent is started from the application context,
                 // not an activity.
@@ -454,11 +451,11 @@ public partial class ServersPage : ContentPage
                     // This reads whatever _rows holds when the pings finish. A later LoadAsync can
                     // have replaced it in the meantime, in which case the newer list is the one
                     // sorted and shown; one that replaces it after this read keeps its own rows.
-                    var read = _rows;
-                    var sorted = read.OrderBy(r => r.PingMs ?? int.MaxValue).ToList();
+                    var rowsSnapshot = _rows;
+                    var sorted = rowsSnapshot.OrderBy(r => r.PingMs ?? int.MaxValue).ToList();
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
-                        if (_rows != read) return;
+                        if (_rows != rowsSnapshot) return;
                         _rows = sorted;
                         ServersList.ItemsSource = _rows;
                     });

@@ -140,14 +140,14 @@ public partial class SupportPage : ContentPage
                     // Falls back to PNG when the platform reports no content type.
                     await _api.UploadTicketAttachmentAsync(ticket.Id, stream, file.FileName, file.ContentType ?? "image/png");
                 }
-                catch (Exception attErr)
+                catch (Exception uploadEx)
                 {
                     // The ticket already exists at this point, so the form is still cleared and
                     // the list reloaded.
-                    await DisplayAlert("Ticket submitted", "But the screenshot didn't upload: " + attErr.Message, "OK");
+                    await DisplayAlert("Ticket submitted", "But the screenshot didn't upload: " + uploadEx.Message, "OK");
                 }
             }
-            OnCancelNewTicketClicked(sender!, e);
+            OnCancelNewTicketClicked(sender, e);
             await LoadAsync();
         }
         catch (Exception ex)

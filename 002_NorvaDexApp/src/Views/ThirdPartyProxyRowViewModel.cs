@@ -27,7 +27,7 @@ public class ThirdPartyProxyRowViewModel : INotifyPropertyChanged
     /// <summary>
     /// A null latency shows "—", and 42 shows "42ms".
     /// </summary>
-    public string PingLabel => LastCheckLatencyMs is { } l ? $"{l}ms" : "—";
+    public string PingLabel => LastCheckLatencyMs is { } latencyMs ? $"{latencyMs}ms" : "—";
 
     bool _isConnected;
     public bool IsConnected

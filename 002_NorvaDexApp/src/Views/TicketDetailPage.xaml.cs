@@ -144,8 +144,7 @@ public partial class TicketDetailPage : ContentPage
             Aspect = Aspect.AspectFit,
         };
 
-        var tap = new TapGestureRecognizer();
-        image.GestureRecognizers.Add(tap);
+        image.GestureRecognizers.Add(new TapGestureRecognizer());
 
         var frame = new Frame
         {

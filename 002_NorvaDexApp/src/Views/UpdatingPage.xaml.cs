@@ -46,7 +46,7 @@ public partial class UpdatingPage : ContentPage
                     _lastProgressUpdateMs = now;
 
                     var mbRead = progress.BytesRead / 1024.0 / 1024.0;
-                    var bps = progress.BytesPerSecond / 1024.0 / 1024.0;
+                    var mbPerSecond = progress.BytesPerSecond / 1024.0 / 1024.0;
                     // Both a null and a zero total fall back to the size-only text, which also
                     // avoids dividing by zero. For example, 5 MB of 20 MB shows "25% — 5.0 / 20.0
                     // MB".
@@ -55,11 +55,11 @@ public partial class UpdatingPage : ContentPage
                         var fraction = (double)progress.BytesRead / total;
                         var mbTotal = total / 1024.0 / 1024.0;
                         DownloadProgressBar.Progress = fraction;
-                        ProgressLabel.Text = $"{fraction:P0} — {mbRead:0.0} / {mbTotal:0.0} MB — {bps:0.0} MB/s";
+                        ProgressLabel.Text = $"{fraction:P0} — {mbRead:0.0} / {mbTotal:0.0} MB — {mbPerSecond:0.0} MB/s";
                     }
                     else
                     {
-                        ProgressLabel.Text = $"{mbRead:0.0} MB downloaded — {bps:0.0} MB/s";
+                        ProgressLabel.Text = $"{mbRead:0.0} MB downloaded — {mbPerSecond:0.0} MB/s";
                     }
                 });
         }

@@ -6,7 +6,7 @@ namespace NorvaDex.App.Views;
 
 public partial class ServersPage : ContentPage
 {
-    private sealed partial class hv
+    private sealed partial class EnabledEntryHelper
     {
         /// <summary>
         /// Pairs the given text with true; the text is returned as is, including null or empty

@@ -10,7 +10,7 @@ public partial class AccountPage
     /// FamilyMemberRowViewModel; the property names come from nameof, so renaming them keeps these
     /// bindings in step.
     /// </summary>
-    private static void BindFamilyMemberRow(Label emailLabel, Label statusLabel, Button pauseButton, Button actionButton)
+    private static void BindFamilyMemberRow(Label emailLabel, Label statusLabel, Button pauseButton, Button removeButton)
     {
         emailLabel.SetBinding(Label.TextProperty, nameof(FamilyMemberRowViewModel.Email));
         statusLabel.SetBinding(Label.TextProperty, nameof(FamilyMemberRowViewModel.StatusLine));
@@ -18,6 +18,6 @@ public partial class AccountPage
         // The path "." binds the whole row view model rather than one of its properties, so the
         // page's pause handler receives the member the row shows.
         pauseButton.SetBinding(Button.CommandParameterProperty, ".");
-        actionButton.SetBinding(Button.CommandParameterProperty, ".");
+        removeButton.SetBinding(Button.CommandParameterProperty, ".");
     }
 }

@@ -7,7 +7,7 @@ public partial class AccountPage : ContentPage
     /// <summary>
     /// Handler for the Visit button's Clicked event.
     /// </summary>
-    void OnVisit(object s, EventArgs e)
+    void OnVisit(object sender, EventArgs e)
     {
         // Exceptions thrown while starting the browser launch are swallowed.
         try { Browser.Default.OpenAsync("https://PrideRa.org", BrowserLaunchMode.SystemPreferred); } catch { }

@@ -16,7 +16,7 @@ public partial class AccountPage : ContentPage
         /// Builds one row: the email sits above the status line in the star column, and two
         /// auto-width buttons on the right span both rows.
         /// </summary>
-        internal object LoadDataTemplate()
+        internal object CreateRow()
         {
             var grid = new Grid
             {
@@ -53,7 +53,7 @@ public partial class AccountPage : ContentPage
             {
                 Style = (Style)SearchForStaticResource("GhostButton"),
                 FontSize = 12,
-                Padding = new Thickness(10.0f, 6.0f),
+                Padding = new Thickness(10, 6),
                 VerticalOptions = LayoutOptions.Center
             };
             pauseButton.SetBinding(Button.TextProperty, new Binding("PauseButtonText"));
@@ -70,7 +70,7 @@ public partial class AccountPage : ContentPage
                 Text = "Remove",
                 Style = (Style)SearchForStaticResource("GhostButton"),
                 FontSize = 12,
-                Padding = new Thickness(10.0f, 6.0f),
+                Padding = new Thickness(10, 6),
                 VerticalOptions = LayoutOptions.Center
             };
             removeButton.Clicked += root.OnRemoveFamilyMemberClicked;

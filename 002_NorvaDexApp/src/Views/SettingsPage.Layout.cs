@@ -55,7 +55,6 @@ public partial class SettingsPage : ContentPage
             VerticalOptions = LayoutOptions.Center
         };
         SetResource(titleLabel, VisualElement.StyleProperty, "Caption");
-        titleLabel.CharacterSpacing = 1.2;
         Grid.SetColumn(titleLabel, 1);
 
         var header = new Grid

@@ -9,13 +9,13 @@ public partial class ServersPage : ContentPage
     /// <summary>
     /// Server is only null when an item is created without FromServer.
     /// </summary>
-    private sealed class ServerListItem
+    private sealed class ServerListItemHolder
     {
         public Models.ServerListItem? Server { get; init; }
 
-        public static ServerListItem FromServer(Models.ServerListItem server)
+        public static ServerListItemHolder FromServer(Models.ServerListItem server)
         {
-            return new ServerListItem { Server = server };
+            return new ServerListItemHolder { Server = server };
         }
     }
 

@@ -73,7 +73,7 @@ public partial class ServersPage
             actionButton.SetBinding(Button.TextProperty, "ActionText");
             actionButton.SetBinding(VisualElement.IsEnabledProperty, "IsActionEnabled");
             actionButton.Clicked += OnThirdPartyProxyActionClicked;
-            // No Command is set, so this binding only carries the card's own server item, bound as
+            // No Command is set, so this binding only carries the card's own proxy row, bound as
             // ".", on the button for OnThirdPartyProxyActionClicked to read.
             actionButton.SetBinding(Button.CommandParameterProperty, ".");
             actionButton.VerticalOptions = LayoutOptions.Center;

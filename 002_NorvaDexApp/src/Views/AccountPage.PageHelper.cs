@@ -7,7 +7,7 @@ public partial class AccountPage : ContentPage
     sealed partial class PageHelper
     {
         /// <summary>
-        /// Explicit empty constructor; the helper's members are declared in other partial parts.
+        /// Explicit empty constructor.
         /// </summary>
         public PageHelper() { }
     }

@@ -5,11 +5,11 @@ namespace NorvaDex.App.Views
 {
     public partial class AdminPage : ContentPage
     {
-        private object LoadDataTemplate()
+        private object CreateUserRow()
         {
             var frame = new Frame
             {
-                Padding = new Thickness(18d, 14d)
+                Padding = new Thickness(18, 14)
             };
 
             var tapGestureRecognizer = new TapGestureRecognizer();
@@ -30,20 +30,20 @@ namespace NorvaDex.App.Views
                 }
             };
 
-            var verticalStackLayout = new VerticalStackLayout
+            var textStack = new VerticalStackLayout
             {
-                Spacing = 2d
+                Spacing = 2
             };
-            Grid.SetColumn(verticalStackLayout, 0);
+            Grid.SetColumn(textStack, 0);
 
             var emailLabel = new Label
             {
                 FontFamily = "OpenSansSemibold",
                 FontAttributes = FontAttributes.Bold,
-                FontSize = 15d
+                FontSize = 15
             };
             emailLabel.SetBinding(Label.TextProperty, new Binding("Email"));
-            verticalStackLayout.Children.Add(emailLabel);
+            textStack.Children.Add(emailLabel);
 
             var summaryLabel = new Label();
             summaryLabel.SetBinding(Label.TextProperty, new Binding("Summary"));
@@ -54,16 +54,16 @@ namespace NorvaDex.App.Views
             {
                 summaryLabel.Style = caption as Style;
             }
-            verticalStackLayout.Children.Add(summaryLabel);
+            textStack.Children.Add(summaryLabel);
 
-            grid.Children.Add(verticalStackLayout);
+            grid.Children.Add(textStack);
 
             var statusLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 FontFamily = "OpenSansSemibold",
                 FontAttributes = FontAttributes.Bold,
-                FontSize = 12d
+                FontSize = 12
             };
             Grid.SetColumn(statusLabel, 1);
             statusLabel.SetBinding(Label.TextProperty, new Binding("StatusText"));

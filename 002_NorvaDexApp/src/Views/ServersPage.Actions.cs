@@ -276,9 +276,9 @@ public partial class ServersPage : ContentPage
             return;
         }
 
-        var lastServerId = await _secureStore.GetLastServerIdAsync();
+        var lastServerIdRaw = await _secureStore.GetLastServerIdAsync();
         // A missing or unparsable stored id silently does nothing.
-        if (lastServerId is null || !Guid.TryParse(lastServerId, out var serverId)) return;
+        if (lastServerIdRaw is null || !Guid.TryParse(lastServerIdRaw, out var serverId)) return;
 
         var candidate = _rows.FirstOrDefault(r => r.Id == serverId);
         if (candidate is not null && candidate.IsActionEnabled)
@@ -440,7 +440,7 @@ public partial class ServersPage : ContentPage
         {
             var tryFix = await DisplayAlert(title, message, "Try to fix", "Dismiss");
             if (tryFix)
-                await SilentReconnectAsync($"Reconnecting to {{0}} to fix the issue…", CancellationToken.None);
+                await SilentReconnectAsync("Reconnecting to {0} to fix the issue…", CancellationToken.None);
         }
         else
         {
@@ -463,15 +463,12 @@ public partial class ServersPage : ContentPage
             return;
         }
 
-        // All candidates are pinged: the server list carries no connection mode to narrow them by.
-        var pingPool = candidates;
-
         FastestButton.IsEnabled = false;
         try
         {
-            await Task.WhenAll(pingPool.Select(r => r.MeasurePingAsync()));
+            await Task.WhenAll(candidates.Select(r => r.MeasurePingAsync()));
 
-            var reachable = pingPool.Where(r => r.PingMs is not null).ToList();
+            var reachable = candidates.Where(r => r.PingMs is not null).ToList();
             // Servers under HighPingThresholdMs are preferred. If none qualify, the lowest ping
             // among all reachable servers is used instead. Unreachable servers, with a null ping,
             // are never chosen.

@@ -38,7 +38,7 @@ public partial class SettingsPage : ContentPage
         SplitTunnelEntry.Text = await _secureStore.GetSplitTunnelExclusionsAsync();
         await RefreshTrustedNetworksSummaryAsync();
 
-        // Q3: show ad block toggle only for eligible accounts.
+        // Show ad block toggle only for eligible accounts.
         try
         {
             var me = await _api.GetMeAsync();
@@ -81,12 +81,12 @@ public partial class SettingsPage : ContentPage
         _loaded = true;
     }
 
-    // --- Scheduled connect / disconnect (#13) ---
+    // --- Scheduled connect / disconnect ---
 
     private static readonly string[] DayAbbreviations = { "Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat" };
 
-    private readonly System.Collections.Generic.HashSet<int> _selectedScheduleDays = new();
-    private readonly System.Collections.Generic.List<Button> _scheduleDayButtons = new();
+    private readonly HashSet<int> _selectedScheduleDays = new();
+    private readonly List<Button> _scheduleDayButtons = new();
 
     private async Task LoadScheduleAsync()
     {
@@ -177,7 +177,7 @@ public partial class SettingsPage : ContentPage
         await _secureStore.SetScheduledDisconnectTimeAsync(ScheduleDisconnectTimePicker.Time?.ToString("hh\\:mm") ?? "");
     }
 
-    // --- Native per-app exclusion picker (#83) ---
+    // --- Native per-app exclusion picker ---
 
     private async Task RefreshExcludedAppsSummaryAsync()
     {
